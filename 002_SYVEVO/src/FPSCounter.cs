@@ -1,4 +1,5 @@
 using UnityEngine;
+using SYVEVO;
 
 public class FPSCounter : MonoBehaviour {
     private string sFPS = "FPS : ";

@@ -9,7 +9,6 @@ using TriLibCore.Samples.Tutorials;
 using TriLibCore.Textures;
 using TriLibCore.Utils;
 using SYVEVO;
-using bird;
 using UnityEngine.SceneManagement;
 
 public static class QuaternionExtensions {

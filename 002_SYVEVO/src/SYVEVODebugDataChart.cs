@@ -102,7 +102,7 @@ public class SYVEVODebugDataChart : MonoBehaviour
         }  
     }
 
-    public void ShowHoverInfo(bool bShow, bool bShowTextX, bool bShowTextY, bool bShowTextZ)
+    public void ShowHoverInfo(bool bShow, bool bShowTextX = true, bool bShowTextY = true, bool bShowTextZ = true)
     {
         // Toggles the line only on a change, to avoid a SetActive call every frame.
         if(hoverLine.gameObject.activeSelf != bShow)

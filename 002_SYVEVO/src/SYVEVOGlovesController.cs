@@ -517,13 +517,13 @@ public class SYVEVOGlovesController : MonoBehaviour
             server.enabled = false;
         }
 
-        bUseManus = (mxController.mxGlovesType == SYVEVOController.eGlovesControllType.eMANUS_GLOVES || mxController.mxGlovesType == SYVEVOController.eGlovesControllType.eMANUS_VR_GLOVES);
+        bUseManus = (mxController.mxGlovesType == SYVEVOController.eGlovesControllType.MANUS || mxController.mxGlovesType == SYVEVOController.eGlovesControllType.MANUS_HAND);
         if (bUseManus)
         {
             // Only the VR gloves variant drives the hand bone. Plain gloves drive the fingers
             // only.
             bEnableManusHand = false;
-            if(mxController.mxGlovesType == SYVEVOController.eGlovesControllType.eMANUS_VR_GLOVES)
+            if(mxController.mxGlovesType == SYVEVOController.eGlovesControllType.MANUS_HAND)
             {
                 bEnableManusHand = true;
             }

@@ -14,6 +14,7 @@ public class SYVEVOConfig
     public const string CFG_FULL_RAWDATA = "enableFullRawData";
     public const string CFG_URDF_LOADER = "enableURDFLoader";
     public const string CFG_FLOOR_CONTACT = "enableFloorContact";
+    public const string CFG_PLAY_FILE = "playFile";
 
     public static int maximumPlayer = 4;
     public static int t2p_tcpPort = 6000;
@@ -23,6 +24,8 @@ public class SYVEVOConfig
     public static bool bEnableFullRawData = false;
     public static bool bEnableURDFLoader = false;
     public static bool bEnableFloorContact = true;
+    // Motion file that channel -1 (file playback) controllers play; a relative name is under StreamingAssets.
+    public static string PLAY_FILE_PATH = Path.Combine(Application.streamingAssetsPath, "SYVEVOPlayback.txt");
 
     public class SYVEVODevicePair
     {
@@ -161,6 +164,10 @@ public class SYVEVOConfig
                 {
                     bEnableFloorContact = false;
                 }
+            }
+            else if (sKey.Equals(CFG_PLAY_FILE, StringComparison.OrdinalIgnoreCase))
+            {
+                PLAY_FILE_PATH = Path.Combine(Application.streamingAssetsPath, sValue);
             }
         }
     }

@@ -212,10 +212,16 @@ namespace SYVEVO
 
         public void SetupSender(MOXIPController pCtrl)
         {
+            var channel = pCtrl.GetChannelID();
+            if (channel < 0) channel = pCtrl.GetFileChannelID();
+            SYVEVOToolHelperV2.InitialBoneToSender(pCtrl, channel);
         }
 
         public void UpdateMotionDataToSender(MOXIPController pCtrl)
         {
+            var channel = pCtrl.GetChannelID();
+            if (channel < 0) channel = pCtrl.GetFileChannelID();
+            SYVEVOToolHelperV2.UpdateMotionToSender(pCtrl, channel);
         }
 
         public void ReleaseSender(MOXIPController pCtrl)
@@ -1069,7 +1075,7 @@ namespace SYVEVO
             {
                 name = LoadAvatarFile(sPath, sPathName, goRoot, false);
                 var defaultpath = Application.streamingAssetsPath;
-                defaultpath = defaultpath.Replace('/', '\\');
+                defaultpath = defaultpath.Replace('/', Path.DirectorySeparatorChar);
                 if (sPath.Contains(defaultpath))
                 {
                     bDefault = true;
@@ -1148,7 +1154,7 @@ namespace SYVEVO
                 case eLoadModelType.EXIST:
                     name = LoadAvatarFile(sPath, sPathName, rootObject);
                     var defaultpath = Application.streamingAssetsPath;
-                    defaultpath = defaultpath.Replace('/', '\\');
+                    defaultpath = defaultpath.Replace('/', Path.DirectorySeparatorChar);
                     if (sPath.Contains(defaultpath))
                     {
                         bDefault = true;
@@ -1398,7 +1404,7 @@ namespace SYVEVO
             string pathName = directoyPath + "/setting.mxbone";
             if (sParentFolder != "")
                 pathName = sParentFolder + "/setting.mxbone";
-            pathName = pathName.Replace("/", "\\");
+            pathName = pathName.Replace('/', Path.DirectorySeparatorChar);
             boneBindCtrl.LoadSettingData(pathName, pCtrl, true);
 
             int index = directoyPath.LastIndexOf('/') + 1;
@@ -1431,7 +1437,7 @@ namespace SYVEVO
             pCtrl.isVRMAvatar = false;
             string directoyPath = assetLoaderContext.BasePath;
             string pathName = directoyPath + "/setting.mxbone";
-            pathName = pathName.Replace('/', '\\');
+            pathName = pathName.Replace('/', Path.DirectorySeparatorChar);
             boneBindCtrl.LoadSettingData(pathName, pCtrl, true);
 
             int index = directoyPath.LastIndexOf('/') + 1;
@@ -1482,7 +1488,7 @@ namespace SYVEVO
                 // Reset
                 RenderTexture.active = oldRT;
 
-                File.WriteAllBytes(filePath + "\\thumbnail.png", snap.EncodeToPNG());
+                File.WriteAllBytes(Path.Combine(filePath, "thumbnail.png"), snap.EncodeToPNG());
                 if (Application.isPlaying)
                 {
                     Destroy(snap);

@@ -482,7 +482,7 @@ public class SYVEVOBoneBindMenuCtrl : MonoBehaviour
         //def folder
         string targetPath = Application.streamingAssetsPath + "/" + avatarPath;
         // Paths are built with backslashes, matching the save and load code.
-        targetPath = targetPath.Replace('/', '\\');
+        targetPath = targetPath.Replace('/', Path.DirectorySeparatorChar);
         if (!Directory.Exists(targetPath))
         {
             Directory.CreateDirectory(targetPath);
@@ -541,7 +541,7 @@ public class SYVEVOBoneBindMenuCtrl : MonoBehaviour
 
         //Custom Avatar
         targetPath = _dataPath + "/" + avatarPath;
-        targetPath = targetPath.Replace('/', '\\');
+        targetPath = targetPath.Replace('/', Path.DirectorySeparatorChar);
         if (!Directory.Exists(targetPath))
         {
             Directory.CreateDirectory(targetPath);
@@ -1767,7 +1767,7 @@ public class SYVEVOBoneBindMenuCtrl : MonoBehaviour
 
         // Forward slashes become backslashes before writing. The same conversion happens on load
         // and when listing avatar folders.
-        savePath = savePath.Replace('/', '\\');
+        savePath = savePath.Replace('/', Path.DirectorySeparatorChar);
         File.WriteAllText(savePath, string.Join("\n", saveBoneSetting));
         Debug.Log("Save to " + savePath);
     }
@@ -1780,7 +1780,7 @@ public class SYVEVOBoneBindMenuCtrl : MonoBehaviour
     /// </summary>
     public bool LoadSettingData(string loadPath, MOXIPController controller, bool isCreateFile = true)
     {
-        loadPath = loadPath.Replace('/', '\\');
+        loadPath = loadPath.Replace('/', Path.DirectorySeparatorChar);
         if (!File.Exists(loadPath))
         {
             if (isCreateFile)

@@ -141,7 +141,7 @@ namespace SYVEVO
             else
             {
                 bool bUseGloves = syvevoController.mxBeUseGloves;
-                cDeviceBone[] matchBones = syvevoController.GetDeviceBones();
+                List<cDeviceBone> matchBones = syvevoController.GetDeviceBones();
                 foreach (cDeviceBone matchBone in matchBones)
                 {
                     if (matchBone.enable)
@@ -250,7 +250,7 @@ namespace SYVEVO
                 float PosY = Motions[frameCount][5];
                 float PosZ = Motions[frameCount][6];
                 MOXIPController target = syvevoController as MOXIPController;
-                HashSet<int> boneIndices = target.AllJointMotionFlag;
+                List<byte> boneIndices = target.AllJointMotionFlag;
 
                 int qIdx = 0;
                 foreach (float[] quaternions in Motions)

@@ -239,7 +239,7 @@ namespace SYVEVO {
 		/// </summary>
 		[DllImport(PLUGINNAME)]
 		public static extern void MxCApplyUnityDeviceData(uint id, int iDevice, 
-													float[] quat, float[] pos);
+													float[] quat, float[] pos = null);
 		
 		/// <summary>
 		/// The same facing-axis value as in MxCAddUnrealBoneJoint is expected here.

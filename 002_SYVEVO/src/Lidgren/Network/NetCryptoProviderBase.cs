@@ -80,7 +80,7 @@ namespace Lidgren.Network
             int bytesNeeded = NetUtility.BytesToHoldBits(unEncLenBits);
             byte[] decrypted = m_peer.GetStorage(bytesNeeded);
 
-            decStream.Read(decrypted, 0, bytesNeeded);
+            decStream.ReadExactly(decrypted, 0, bytesNeeded); // .NET CryptoStream.Read may return one block only
             decStream.Close();
 
             msg.m_data = decrypted;

@@ -56,7 +56,7 @@ namespace Lidgren.Network
             CryptoStream decStream = GetDecryptStream(ms);
 
             byte[] decrypted = m_peer.GetStorage(unEncLenBits);
-            decStream.Read(decrypted, 0, NetUtility.BytesToHoldBits(unEncLenBits));
+            decStream.ReadExactly(decrypted, 0, NetUtility.BytesToHoldBits(unEncLenBits)); // .NET CryptoStream.Read may return one block only
             decStream.Close();
             msg.m_data = decrypted;
             msg.m_bitLength = unEncLenBits;

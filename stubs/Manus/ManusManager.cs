@@ -1,0 +1,96 @@
+// Stand-in for the Manus glove SDK's connection to the Manus Core host program: hosts come from the
+// setting MANUS_HOSTS ("name|ip;name|ip;..."); when the setting is absent there is no Manus Core
+// (ManusManager.communicationHub is null). Search, connect and disconnect run at once on the caller's thread.
+using System;
+using System.Collections.Generic;
+using Manus.CoreSDK;
+using UnityEngine.Events;
+
+namespace Manus
+{
+    public static class ManusManager
+    {
+        static CommunicationHub s_Hub;
+
+        /// <summary>The hub, or null when no Manus Core is present (MANUS_HOSTS unset).</summary>
+        public static CommunicationHub communicationHub
+        {
+            get
+            {
+                if (s_Hub == null && Environment.GetEnvironmentVariable("MANUS_HOSTS") != null)
+                    s_Hub = new CommunicationHub();
+                return s_Hub;
+            }
+            set { s_Hub = value; }
+        }
+    }
+
+    public class CommunicationHub
+    {
+        public enum State { Disconnected, Searching, Connected }
+
+        public State currentState = State.Disconnected;
+        public UnityEvent onHostsFound = new UnityEvent();
+        public UnityEvent onDisconnectedFromCore = new UnityEvent();
+
+        List<ManusHost> m_Hosts = new List<ManusHost>();
+        ManusHost m_ConnectedHost;
+
+        /// <summary>Hosts found by the last search (a copy).</summary>
+        public List<ManusHost> GetHosts()
+        {
+            return new List<ManusHost>(m_Hosts);
+        }
+
+        /// <summary>Reads MANUS_HOSTS again and raises onHostsFound.</summary>
+        public void SearchAndFetchHosts()
+        {
+            State before = currentState;
+            currentState = State.Searching;
+            m_Hosts = ReadHosts(Environment.GetEnvironmentVariable("MANUS_HOSTS"));
+            currentState = before;
+            onHostsFound.Invoke();
+        }
+
+        /// <summary>Connects to a host named in MANUS_HOSTS; any other host leaves the hub disconnected.</summary>
+        public void Connect(ManusHost host)
+        {
+            if (currentState == State.Connected) Disconnect();
+            if (host == null) return;
+            foreach (ManusHost h in ReadHosts(Environment.GetEnvironmentVariable("MANUS_HOSTS")))
+            {
+                if (h.ipAddress == host.ipAddress && h.hostName == host.hostName)
+                {
+                    m_ConnectedHost = h;
+                    currentState = State.Connected;
+                    return;
+                }
+            }
+        }
+
+        public void Disconnect()
+        {
+            if (currentState != State.Connected) return;
+            m_ConnectedHost = null;
+            currentState = State.Disconnected;
+            onDisconnectedFromCore.Invoke();
+        }
+
+        static List<ManusHost> ReadHosts(string setting)
+        {
+            List<ManusHost> hosts = new List<ManusHost>();
+            if (string.IsNullOrEmpty(setting)) return hosts;
+            foreach (string entry in setting.Split(';'))
+            {
+                string e = entry.Trim();
+                if (e.Length == 0) continue;
+                int bar = e.IndexOf('|');
+                ManusHost h = new ManusHost();
+                h.hostName = bar < 0 ? e : e.Substring(0, bar).Trim();
+                h.ipAddress = bar < 0 ? e : e.Substring(bar + 1).Trim();
+                hosts.Add(h);
+            }
+            return hosts;
+        }
+    }
+}

@@ -1,0 +1,105 @@
+// Stand-in for the Manus glove SDK's skeleton component (Manus.Skeletons): it holds the skeleton description,
+// lists the object's hierarchy as nodes, and calls onDataApplied each frame while enabled and connected.
+// No glove data arrives, so no bone is moved.
+using System;
+using System.Collections.Generic;
+using Manus.CoreSDK;
+using UnityEngine;
+
+namespace Manus.Skeletons
+{
+    public class Skeleton : MonoBehaviour
+    {
+        public SkeletonData skeletonData = new SkeletonData();
+
+        /// <summary>Called after each frame's (absent) glove data has been applied.</summary>
+        public Action onDataApplied;
+
+        public void ResetSkeletonData()
+        {
+            skeletonData = new SkeletonData();
+        }
+
+        /// <summary>Lists this object and all its descendants (depth first, sibling order) as nodes; id = index.</summary>
+        public void SetupNodes()
+        {
+            skeletonData.nodes = new List<Node>();
+            AddNode(transform, uint.MaxValue);
+        }
+
+        void AddNode(Transform t, uint parentId)
+        {
+            Node n = new Node();
+            n.id = (uint)skeletonData.nodes.Count;
+            n.parentId = parentId;
+            n.name = t.name;
+            n.unityTransform = t;
+            skeletonData.nodes.Add(n);
+            for (int i = 0; i < t.childCount; i++) AddNode(t.GetChild(i), n.id);
+        }
+
+        void Update()
+        {
+            if (ManusManager.communicationHub?.currentState != CommunicationHub.State.Connected) return;
+            onDataApplied?.Invoke();
+        }
+    }
+
+    [Serializable]
+    public class SkeletonData
+    {
+        public SkeletonType type = SkeletonType.Invalid;
+        public SkeletonSettings settings = new SkeletonSettings();
+        public List<Node> nodes = new List<Node>();
+        public List<Chain> chains = new List<Chain>();
+    }
+
+    [Serializable]
+    public class SkeletonSettings
+    {
+        public bool scaleToTarget;
+        public bool useEndPointApproximations;
+        public SkeletonTargetType targetType = SkeletonTargetType.Invalid;
+        public SkeletonTargetUserIndexData skeletonTargetUserIndexData = new SkeletonTargetUserIndexData();
+    }
+
+    [Serializable]
+    public class Node
+    {
+        public uint id;
+        public uint parentId;
+        public string name;
+        public Transform unityTransform;
+    }
+
+    [Serializable]
+    public class Chain
+    {
+        public uint id;
+        public ChainType type = ChainType.Invalid;
+        public Side dataSide = Side.Invalid;
+        public ChainType appliedDataType = ChainType.Invalid;
+        public List<uint> nodeIds = new List<uint>();
+        public ChainSettings settings = new ChainSettings();
+    }
+
+    [Serializable]
+    public class ChainSettings
+    {
+        public ChainSettingsHand hand = new ChainSettingsHand();
+        public ChainSettingsFinger finger = new ChainSettingsFinger();
+    }
+
+    [Serializable]
+    public class ChainSettingsHand
+    {
+        public HandMotion handMotion = HandMotion.None;
+        public int[] fingerChainIds = new int[0];
+    }
+
+    [Serializable]
+    public class ChainSettingsFinger
+    {
+        public int handChainId = -1;
+    }
+}

@@ -1,0 +1,21 @@
+// Stand-in for TriLib's main-thread Dispatcher (TriLibCore.Utils), on top of the Unity stand-in's main-thread queue.
+using System;
+using UnityEngine;
+
+namespace TriLibCore.Utils
+{
+    public static class Dispatcher
+    {
+        /// <summary>Runs the action now when on the main thread, else on the main thread during the next frame.</summary>
+        public static void InvokeAsync(Action action)
+        {
+            Host.RunOnMainThread(action);
+        }
+
+        /// <summary>Runs the action on the main thread during the next frame, whichever thread asks.</summary>
+        internal static void Post(Action action)
+        {
+            Host.Post(action);
+        }
+    }
+}

@@ -1,0 +1,42 @@
+// Stand-in for TriLib's copy of the Standalone File Browser (TriLibCore.SFB): answers from the setting SFB_OPEN_FILE.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace TriLibCore.SFB
+{
+    public struct ExtensionFilter
+    {
+        public string Name;
+        public string[] Extensions;
+
+        public ExtensionFilter(string filterName, params string[] filterExtensions)
+        {
+            Name = filterName;
+            Extensions = filterExtensions;
+        }
+    }
+
+    /// <summary>A chosen file; Name is its path.</summary>
+    public class ItemWithStream
+    {
+        public string Name { get; set; }
+    }
+
+    /// <summary>
+    /// No desktop here: the "chosen" files are the paths in the environment variable SFB_OPEN_FILE
+    /// (';'-separated). The callback runs at once, with the items or with null when the setting is
+    /// unset or empty (cancelled).
+    /// </summary>
+    public static class StandaloneFileBrowser
+    {
+        public static void OpenFilePanelAsync(string title, string directory, ExtensionFilter[] extensions, bool multiselect, Action<IList<ItemWithStream>> cb)
+        {
+            var setting = Environment.GetEnvironmentVariable("SFB_OPEN_FILE") ?? "";
+            var items = setting.Split(';').Select(p => p.Trim()).Where(p => p.Length > 0)
+                .Select(p => new ItemWithStream { Name = p }).ToList();
+            if (!multiselect && items.Count > 1) items.RemoveRange(1, items.Count - 1);
+            cb?.Invoke(items.Count > 0 ? items : null);
+        }
+    }
+}

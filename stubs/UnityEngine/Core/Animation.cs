@@ -1,0 +1,64 @@
+// Stand-in for UnityEngine Animator, Avatar and HumanBodyBones (Unity engine animation): no playback, a humanoid bone map.
+namespace UnityEngine
+{
+    /// <summary>Unity's humanoid bones, names and numbers as in Unity.</summary>
+    public enum HumanBodyBones
+    {
+        Hips = 0, LeftUpperLeg = 1, RightUpperLeg = 2, LeftLowerLeg = 3, RightLowerLeg = 4, LeftFoot = 5, RightFoot = 6,
+        Spine = 7, Chest = 8, Neck = 9, Head = 10, LeftShoulder = 11, RightShoulder = 12, LeftUpperArm = 13, RightUpperArm = 14,
+        LeftLowerArm = 15, RightLowerArm = 16, LeftHand = 17, RightHand = 18, LeftToes = 19, RightToes = 20, LeftEye = 21,
+        RightEye = 22, Jaw = 23,
+        LeftThumbProximal = 24, LeftThumbIntermediate = 25, LeftThumbDistal = 26,
+        LeftIndexProximal = 27, LeftIndexIntermediate = 28, LeftIndexDistal = 29,
+        LeftMiddleProximal = 30, LeftMiddleIntermediate = 31, LeftMiddleDistal = 32,
+        LeftRingProximal = 33, LeftRingIntermediate = 34, LeftRingDistal = 35,
+        LeftLittleProximal = 36, LeftLittleIntermediate = 37, LeftLittleDistal = 38,
+        RightThumbProximal = 39, RightThumbIntermediate = 40, RightThumbDistal = 41,
+        RightIndexProximal = 42, RightIndexIntermediate = 43, RightIndexDistal = 44,
+        RightMiddleProximal = 45, RightMiddleIntermediate = 46, RightMiddleDistal = 47,
+        RightRingProximal = 48, RightRingIntermediate = 49, RightRingDistal = 50,
+        RightLittleProximal = 51, RightLittleIntermediate = 52, RightLittleDistal = 53,
+        UpperChest = 54, LastBone = 55,
+    }
+
+    /// <summary>Avatar asset: only whether it is a humanoid.</summary>
+    public class Avatar : Object
+    {
+        public bool isHuman { get; set; }
+        public bool isValid => true;
+    }
+
+    /// <summary>No animation playback; holds the humanoid bone map that loaders and the host fill.</summary>
+    public class Animator : Behaviour
+    {
+        // An array of Transforms so that Instantiate remaps the bones into the copied tree.
+        Transform[] m_bones = new Transform[(int)HumanBodyBones.LastBone];
+
+        public Avatar avatar { get; set; }
+
+        /// <summary>True when the avatar says so, or (without one) once any bone is mapped.</summary>
+        public bool isHuman
+        {
+            get
+            {
+                if (avatar != null) return avatar.isHuman;
+                foreach (var b in m_bones) if (b != null) return true;
+                return false;
+            }
+        }
+
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId)
+        {
+            int i = (int)humanBoneId;
+            return i >= 0 && i < m_bones.Length ? m_bones[i] : null;
+        }
+
+        public void SetBoneTransform(HumanBodyBones humanBoneId, Transform bone)
+        {
+            int i = (int)humanBoneId;
+            if (i >= 0 && i < m_bones.Length) m_bones[i] = bone;
+        }
+
+        public void CrossFade(string stateName, float normalizedTransitionDuration) { }
+    }
+}

@@ -1,0 +1,157 @@
+// Stand-in for UnityEngine Time, Input, KeyCode, Application, Debug, ILogger, LogType and LayerMask (Unity engine core).
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+
+namespace UnityEngine
+{
+    /// <summary>Game time advanced by the host's step; realtimeSinceStartup is the real clock.</summary>
+    public static class Time
+    {
+        const float DefaultStep = 1f / 60f;
+        static readonly Stopwatch clock = Stopwatch.StartNew();
+        internal static double m_time;
+
+        public static float deltaTime { get; private set; } = DefaultStep;
+        public static float unscaledDeltaTime => deltaTime;
+        public static float time => (float)m_time;
+        public static int frameCount { get; private set; }
+        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
+
+        internal static void Advance(float dt)
+        {
+            deltaTime = dt;
+            m_time += dt;
+            frameCount++;
+        }
+
+        internal static void Reset()
+        {
+            deltaTime = DefaultStep;
+            m_time = 0;
+            frameCount = 0;
+        }
+    }
+
+    /// <summary>Unity's key codes (names and numbers) for the keys a host may press.</summary>
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
+        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
+        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
+        Delete = 127,
+        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276,
+        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+    }
+
+    /// <summary>Answers from what the host delivered for the current frame.</summary>
+    public static class Input
+    {
+        static readonly object gate = new object();
+        static HashSet<KeyCode> pending = new HashSet<KeyCode>();
+        static HashSet<KeyCode> down = new HashSet<KeyCode>();
+
+        /// <summary>True only in the frame the key went down.</summary>
+        public static bool GetKeyDown(KeyCode key) { lock (gate) return down.Contains(key); }
+
+        /// <summary>Held keys: a host press lasts one frame.</summary>
+        public static bool GetKey(KeyCode key) => GetKeyDown(key);
+
+        public static Vector3 mousePosition { get; internal set; }
+
+        internal static void Press(KeyCode key) { lock (gate) pending.Add(key); }
+
+        internal static void BeginFrame()
+        {
+            lock (gate) { down = pending; pending = new HashSet<KeyCode>(); }
+        }
+
+        internal static void Reset()
+        {
+            lock (gate) { pending.Clear(); down.Clear(); }
+            mousePosition = new Vector3(0f, 0f, 0f);
+        }
+    }
+
+    /// <summary>Player settings; data folders come from UNITY_PERSISTENT_DATA_PATH / UNITY_STREAMING_ASSETS_PATH.</summary>
+    public static class Application
+    {
+        public static string persistentDataPath => Folder("UNITY_PERSISTENT_DATA_PATH", "PersistentData");
+        public static string streamingAssetsPath => Folder("UNITY_STREAMING_ASSETS_PATH", "StreamingAssets");
+        public static string version => "1.0.0";
+        public static bool isPlaying => true;
+        public static int targetFrameRate { get; set; } = -1;
+
+        /// <summary>Only raises Host.QuitRequested; the host decides what to do.</summary>
+        public static void Quit() => Host.QuitRequested = true;
+
+        static string Folder(string setting, string fallback)
+        {
+            var env = Environment.GetEnvironmentVariable(setting);
+            var path = Path.GetFullPath(string.IsNullOrEmpty(env) ? Path.Combine(Directory.GetCurrentDirectory(), fallback) : env);
+            Directory.CreateDirectory(path);
+            return path;
+        }
+    }
+
+    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+
+    public interface ILogger
+    {
+        bool logEnabled { get; set; }
+    }
+
+    /// <summary>One line per message on standard output, from any thread.</summary>
+    public static class Debug
+    {
+        sealed class Logger : ILogger { public bool logEnabled { get; set; } = true; }
+
+        static readonly object gate = new object();
+        public static ILogger unityLogger { get; } = new Logger();
+        public static bool isDebugBuild => true;
+
+        public static void Log(object message) => Write(LogType.Log, message);
+        public static void Log(object message, Object context) => Write(LogType.Log, message);
+        public static void LogWarning(object message) => Write(LogType.Warning, message);
+        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
+        public static void LogError(object message) => Write(LogType.Error, message);
+        public static void LogError(object message, Object context) => Write(LogType.Error, message);
+        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
+        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
+        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
+        public static void LogException(Exception exception) => Write(LogType.Exception, exception);
+
+        static void Write(LogType type, object message)
+        {
+            if (!unityLogger.logEnabled) return;
+            string text = message == null ? "Null" : message.ToString();
+            text = text.Replace("\r\n", "\\n").Replace("\n", "\\n");
+            string prefix = type == LogType.Log ? "" : type == LogType.Warning ? "Warning: " : type == LogType.Exception ? "Exception: " : "Error: ";
+            lock (gate)
+            {
+                Console.Out.WriteLine(prefix + text);
+                Console.Out.Flush();
+            }
+            Host.OnLog?.Invoke(type, text);
+        }
+    }
+
+    /// <summary>Layer names: Unity's built-ins plus user layers (Player 8, Tip 9 by default; Host.DefineLayer adds more).</summary>
+    public struct LayerMask
+    {
+        internal static readonly Dictionary<string, int> layers = new Dictionary<string, int>
+        {
+            { "Default", 0 }, { "TransparentFX", 1 }, { "Ignore Raycast", 2 }, { "Water", 4 }, { "UI", 5 }, { "Player", 8 }, { "Tip", 9 },
+        };
+
+        public int value;
+
+        public static implicit operator int(LayerMask mask) => mask.value;
+
+        public static int NameToLayer(string layerName)
+        {
+            lock (layers) return layerName != null && layers.TryGetValue(layerName, out var l) ? l : -1;
+        }
+    }
+}
