@@ -2,7 +2,7 @@ using SYVEVO;
 using UnityEngine;
 using Xunit;
 
-public class QuaternionTests
+public class QuaternionTests : EngineTest
 {
     [Theory]
     [InlineData(0.9f, 0.1f, -0.3f, 0.2f)]   // w largest

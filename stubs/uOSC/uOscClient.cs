@@ -30,6 +30,11 @@ namespace uOSC
             StopClient();
         }
 
+        protected virtual void Update()
+        {
+            UpdateChangePortAndAddress();
+        }
+
         void StartClient()
         {
             if (udp_ != null) return;
