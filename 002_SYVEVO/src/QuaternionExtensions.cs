@@ -92,14 +92,14 @@ public static class QuaternionExtensions {
 			break;
 
 		case RotationOrder.XZY:
-			y = Mathf.Asin (Mathf.Clamp (Mat.m02, -1.0f, 1.0f));
+			z = Mathf.Asin (Mathf.Clamp (-Mat.m01, -1.0f, 1.0f));
 
-			if (Mathf.Abs (Mat.m02) < 0.99999f) {
-				x = Mathf.Atan2 (Mat.m12, Mat.m22);
-				z = Mathf.Atan2 (Mat.m01, Mat.m00);
+			if (Mathf.Abs (Mat.m01) < 0.99999f) {
+				x = Mathf.Atan2 (Mat.m21, Mat.m11);
+				y = Mathf.Atan2 (Mat.m02, Mat.m00);
 			} else {
-				x = Mathf.Atan2 (-Mat.m21, Mat.m11);
-				z = 0.0f;
+				x = Mathf.Atan2 (-Mat.m12, Mat.m22);
+				y = 0.0f;
 			}
 			break;
 

@@ -382,7 +382,7 @@ public class SYVEVOConfig
             }
 
             if ((lines == null) || (lines.Length == 0))
-                return;
+                continue;
 
 
             sLine = "";

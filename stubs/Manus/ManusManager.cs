@@ -1,6 +1,7 @@
 // Stand-in for the Manus glove SDK's connection to the Manus Core host program: hosts come from the
 // setting MANUS_HOSTS ("name|ip;name|ip;..."); when the setting is absent there is no Manus Core
-// (ManusManager.communicationHub is null). Search, connect and disconnect run at once on the caller's thread.
+// (ManusManager.communicationHub is null). Connect and disconnect run at once on the caller's thread; a search
+// reads the hosts at once and raises onHostsFound in the next frame.
 using System;
 using System.Collections.Generic;
 using Manus.CoreSDK;
@@ -42,14 +43,14 @@ namespace Manus
             return new List<ManusHost>(m_Hosts);
         }
 
-        /// <summary>Reads MANUS_HOSTS again and raises onHostsFound.</summary>
+        /// <summary>Reads MANUS_HOSTS again and raises onHostsFound in the next frame.</summary>
         public void SearchAndFetchHosts()
         {
             State before = currentState;
             currentState = State.Searching;
             m_Hosts = ReadHosts(Environment.GetEnvironmentVariable("MANUS_HOSTS"));
             currentState = before;
-            onHostsFound.Invoke();
+            UnityEngine.Host.Post(onHostsFound.Invoke); // answered in the next frame, as the real search runs in the background
         }
 
         /// <summary>Connects to a host named in MANUS_HOSTS; any other host leaves the hub disconnected.</summary>

@@ -21,6 +21,7 @@ namespace FirmwareStandIn
     public static class FirmwareServer
     {
         static readonly Dictionary<string, TcpListener> s_Servers = new Dictionary<string, TcpListener>();
+        static readonly Dictionary<string, int> s_Requests = new Dictionary<string, int>();
 
         /// <summary>Starts serving root on 127.0.0.1:port (0 = a free port); returns the base URL, e.g. "http://127.0.0.1:5123".</summary>
         public static string Start(string root, int port)
@@ -30,8 +31,15 @@ namespace FirmwareStandIn
             listener.Start();
             string url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
             lock (s_Servers) s_Servers[url] = listener;
-            Task.Run(() => AcceptLoop(listener, fullRoot));
+            lock (s_Requests) foreach (string key in new List<string>(s_Requests.Keys)) if (key.StartsWith(url + "/", StringComparison.Ordinal)) s_Requests.Remove(key);
+            Task.Run(() => AcceptLoop(listener, fullRoot, url));
             return url;
+        }
+
+        /// <summary>How many requests the server at baseUrl got for path (e.g. "/firmware/IC18121/BMX/latest", no query) since it started.</summary>
+        public static int RequestCount(string baseUrl, string path)
+        {
+            lock (s_Requests) return s_Requests.TryGetValue(baseUrl.TrimEnd('/') + path, out int n) ? n : 0;
         }
 
         /// <summary>Stops the server at baseUrl, or every server when baseUrl is null.</summary>
@@ -48,18 +56,18 @@ namespace FirmwareStandIn
             }
         }
 
-        static async Task AcceptLoop(TcpListener listener, string root)
+        static async Task AcceptLoop(TcpListener listener, string root, string url)
         {
             while (true)
             {
                 TcpClient client;
                 try { client = await listener.AcceptTcpClientAsync(); }
                 catch (Exception) { return; } // stopped
-                _ = Task.Run(() => Serve(client, root));
+                _ = Task.Run(() => Serve(client, root, url));
             }
         }
 
-        static void Serve(TcpClient client, string root)
+        static void Serve(TcpClient client, string root, string url)
         {
             using (client)
             {
@@ -70,6 +78,11 @@ namespace FirmwareStandIn
                     string requestLine = ReadHead(stream);
                     if (requestLine == null) return;
                     string[] parts = requestLine.Split(' ');
+                    if (parts.Length >= 2)
+                    {
+                        string key = url + parts[1].Split('?')[0];
+                        lock (s_Requests) s_Requests[key] = s_Requests.TryGetValue(key, out int n) ? n + 1 : 1;
+                    }
                     if (parts.Length < 2) { Reply(stream, 400, "Bad Request", "text/plain", Encoding.UTF8.GetBytes("bad request")); return; }
                     if (parts[0] != "GET") { Reply(stream, 405, "Method Not Allowed", "text/plain", Encoding.UTF8.GetBytes("only GET")); return; }
                     Answer(stream, root, parts[1]);

@@ -24,7 +24,9 @@
  * MOXISDK_FAILED_DEVICES (sensors reported as not connected), MOXISDK_CONNECT_CODE (connection
  * callback code, default 0 = OK), MOXISDK_HUB_VERSION, MOXISDK_TRANSPONDER_VERSION,
  * MOXISDK_MOTI_VERSION, MOXISDK_TRANSPONDER_BATTERY, MOXISDK_MOTI_BATTERY,
- * MOXISDK_MOCAP_ERROR ("type;b0,b1,..": set-pose fails and the error callback gets these bytes).
+ * MOXISDK_MOCAP_ERROR ("type;b0,b1,..": set-pose fails and the error callback gets these bytes),
+ * MOXISDK_DROP_AFTER (N > 0: a live session drops its connection on its Nth MxCAcquireDeviceData, as
+ * an unplugged suit does: status 0 and the stored connection callback gets DISCONNECTED).
  * MOXISDK_DEVICES=none leaves every sensor unconnected. Settings are read with getenv, i.e. from the
  * process environment (set them before the process starts, or with libc setenv). */
 #define _GNU_SOURCE /* recursive mutex initializer */
@@ -64,7 +66,7 @@ typedef struct {
   float rbMin, rbMax, rbSpeed, rbReset, rbAngle;
 } Joint;
 typedef struct {
-  int used, channel, sensorType, status, isFile, connected, frame, dataFormat, settingMode;
+  int used, channel, sensorType, status, isFile, connected, frame, dataFormat, settingMode, acquired;
   int nJoints, capJoints;
   Joint *joints;
   Frame *frames; int nFrames;
@@ -304,7 +306,7 @@ static int connectSession(unsigned int id, const char *file, ConnectionCb cb) {
   if (!loadMotion(s, path) && file) code = CC_FAILED;
   int ok = code >= 0 && code != CC_DISCONNECTED;
   if (ok) {
-    s->connected = 1; s->frame = 0;
+    s->connected = 1; s->frame = 0; s->acquired = 0;
     s->status = s->isFile ? ST_FILE_CONNECTED : ST_ALL_READY;
     if (!s->isFile && countIMU(s) == 0) s->status = ST_NO_DEVICE;
     applyFrame(s, s->isFile ? 0 : -1);
@@ -456,6 +458,12 @@ int MxCAcquireDeviceData(unsigned int id, int extrapolate) {
   LOCK;
   Session *s = get(id);
   int ok = s && s->connected;
+  ConnectionCb dropCb = NULL; int ch = 0, drop = envInt("MOXISDK_DROP_AFTER", 0);
+  if (ok && !s->isFile && drop > 0 && ++s->acquired >= drop) { /* the suit goes away */
+    s->connected = 0; s->status = ST_IDLE; s->frame = 0;
+    memset(s->calibrated, 0, sizeof s->calibrated);
+    dropCb = s->connCb; ch = s->channel; ok = 0;
+  }
   if (ok && !s->isFile && s->status == ST_CAPTURING) {
     applyFrame(s, s->nFrames ? s->frame % s->nFrames : -1);
     s->frame++;
@@ -463,6 +471,7 @@ int MxCAcquireDeviceData(unsigned int id, int extrapolate) {
     writeFrameLine(s, s->recSensor);
   }
   UNLOCK;
+  if (dropCb) dropCb(ch, CC_DISCONNECTED, NULL);
   return ok;
 }
 int MxCFetchSensorDataFromFile(unsigned int id) {

@@ -411,7 +411,7 @@ namespace SYVEVO
                     packet.length -= 12;
                     if (packet.length > 2)
                     {
-                        int targetPort = BitConverter.ToInt16(packet.data);
+                        int targetPort = BitConverter.ToUInt16(packet.data);
                         int channelCount = (packet.length - 2) / 3;
                         if (channelCount >= 0)
                         {
@@ -422,7 +422,7 @@ namespace SYVEVO
                             for (int i = 2; i < packet.length; i += 3)
                             {
                                 channels[idx] = packet.data[i];
-                                udpPorts[idx] = BitConverter.ToInt16(packet.data, i + 1);
+                                udpPorts[idx] = BitConverter.ToUInt16(packet.data, i + 1);
                                 Debug.Log($"channel:{channels[idx]} udpPort:{udpPorts[idx]}");
                                 idx++;
                             }
@@ -1310,6 +1310,7 @@ namespace SYVEVO
             else
             {
                 File.Copy(filePath, Path.Combine(directoryName, $"model.vrm"));
+                fileName = Path.GetFileName(directoryName);
             }
 
             var assetObject = rootGameObject;
@@ -1349,7 +1350,7 @@ namespace SYVEVO
             int findLast = 1;
             while (Directory.Exists(directoryName))
             {
-                fileName = $"{fileName}-{findLast}";
+                fileName = $"{info.Name.Substring(0, find)}-{findLast}";
                 directoryName = Path.Combine(SYVEVOBoneBindMenuCtrl.dataPath, boneBindCtrl.avatarPath, fileName);
                 findLast++;
             }

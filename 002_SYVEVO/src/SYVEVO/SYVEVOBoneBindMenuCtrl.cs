@@ -669,6 +669,10 @@ public class SYVEVOBoneBindMenuCtrl : MonoBehaviour
                     // are new objects. A null source bone maps to null.
                     _targetSYVEVOController.mxDeviceBones[deviceIdx].bone = boneTrS.Find(a => controller.mxDeviceBones[deviceIdx].bone != null ? a.name == controller.mxDeviceBones[deviceIdx].bone.name : false);
                 }
+                if (controller.rootBone != null)
+                {
+                    _targetSYVEVOController.rootBone = boneTrS.Find(a => a.name == controller.rootBone.name);
+                }
                 // Init builds mxBonesData, and it is then re-pointed by index to the clone. The
                 // source's trBone must be non-null for each entry, or the name read throws.
                 _targetSYVEVOController.Init();
@@ -1044,13 +1048,12 @@ public class SYVEVOBoneBindMenuCtrl : MonoBehaviour
 
             //update bone 0 dropdown
             TMP_Dropdown dropdown;
-            if (cDeviceBone0 != null && parent1 != null)
+            if (cDeviceBone1 != null && parent1 != null)
             {
-                // The parent bone is shown in the bar of type - 1, but it is stored in the device
-                // bone found for type - 2, with the same crossing for the grandparent.
+                // The parent bone goes to type - 1 and its bar, the grandparent to type - 2.
                 dropdown = _boneSettingBar[SyvevoTargetID1].dropdown;
                 dropdown.onValueChanged.RemoveAllListeners();
-                cDeviceBone0.bone = parent1;
+                cDeviceBone1.bone = parent1;
                 int boneIdx = dropdown.options.FindIndex(a => a.text.TrimStart(boneTabHierarchySymbol) == parent1.name);
                 // The listener is removed so setting the value does not run
                 // OnBoneDropdownValueChange again.
@@ -1061,11 +1064,11 @@ public class SYVEVOBoneBindMenuCtrl : MonoBehaviour
                     OnBoneDropdownValueChange(SyvevoTargetID1, dpIdx);
                 });
             }
-            if (cDeviceBone1 != null && parent2 != null)
+            if (cDeviceBone0 != null && parent2 != null)
             {
                 dropdown = _boneSettingBar[SyvevoTargetID0].dropdown;
                 dropdown.onValueChanged.RemoveAllListeners();
-                cDeviceBone1.bone = parent2;
+                cDeviceBone0.bone = parent2;
                 int boneIdx = dropdown.options.FindIndex(a => a.text.TrimStart(boneTabHierarchySymbol) == parent2.name);
                 dropdown.value = boneIdx;
                 dropdown.itemText.text = dropdown.itemText.text.TrimStart(boneTabHierarchySymbol);

@@ -101,6 +101,8 @@ namespace SYVEVO
         public static int BoneNamesToPacket(SYVEVOController syvevoController, int iSendChannel, byte packetId, byte[] buffer, bool isAllBone)
         {
             int idx = headerLength;
+            buffer[idx] = (byte)iSendChannel;
+            idx++;
 
             float height = syvevoController.GetAvatarHeight();
             byte[] heigthBytes = BitConverter.GetBytes(height);
@@ -175,10 +177,6 @@ namespace SYVEVO
             buffer[0] = packetId;
             buffer[1] = (byte)(size);
             buffer[2] = (byte)(size >> 8);
-            buffer[3] = (byte)iSendChannel;
-            long timestamp = DateTimeOffset.Now.ToUnixTimeMilliseconds();
-            byte[] timestampbytes = BitConverter.GetBytes(timestamp);
-            Array.Copy(timestampbytes, 0, buffer, 4, 8);
 
             return idx;
         }

@@ -966,6 +966,11 @@ namespace SYVEVO
             {
                 foreach (cDeviceBone d in mxDeviceBones)
                 {
+                    // The name follows the mapped bone (a mapping copied by transform only has none yet).
+                    if (d.bone != null)
+                    {
+                        d.boneName = d.bone.name;
+                    }
                     if (d.bone != null && d.enable && !deviceOf.ContainsKey(d.bone))
                     {
                         deviceOf.Add(d.bone, (int)d.dId);

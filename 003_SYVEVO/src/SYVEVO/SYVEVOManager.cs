@@ -196,7 +196,7 @@ namespace SYVEVO
             for (int i = 0; i < num; ++i) {
               // syvevoControllerSource must be a GameObject that carries an SYVEVOController, or
               // the cast or GetComponent yields null.
-              SYVEVOController mc = ( Instantiate(syvevoControllerSource) as GameObject).GetComponent<SYVEVOController>();
+              SYVEVOController mc = ( Instantiate(syvevoControllerSource, transform) as GameObject).GetComponent<SYVEVOController>();
               mc.Init();
               syvevoControllers.Add(mc);
             }

@@ -30,8 +30,15 @@ namespace UnityEngine
         public static void Reset()
         {
             Engine.Reset();
+            GUI.Reset();
             QuitRequested = false;
         }
+
+        /// <summary>The next GUI.Button drawn with this label (in a later OnGUI) returns true, once.</summary>
+        public static void ClickGUI(string label) => GUI.pendingClick = label;
+
+        /// <summary>The texts of the GUI.Label calls of the last frame that drew any.</summary>
+        public static string[] GUILabels { get { lock (GUI.labels) return GUI.labels.ToArray(); } }
 
         /// <summary>The key is down (GetKeyDown true) in the next frame only.</summary>
         public static void PressKey(KeyCode key) => Input.Press(key);

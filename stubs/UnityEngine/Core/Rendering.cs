@@ -193,11 +193,36 @@ namespace UnityEngine
     }
 
     /// <summary>Immediate-mode GUI: labels draw nothing, buttons are never pressed.</summary>
+    /// <summary>Draws nothing. Labels are kept per frame (Host.GUILabels); a button returns true once after Host.ClickGUI(its label).</summary>
     public static class GUI
     {
-        public static void Label(Rect position, string text) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
-        public static bool Button(Rect position, string text) => false;
+        internal static string pendingClick;
+        internal static readonly List<string> labels = new List<string>();
+        static int labelFrame = -1;
+
+        public static void Label(Rect position, string text) => Label(position, text, null);
+
+        public static void Label(Rect position, string text, GUIStyle style)
+        {
+            lock (labels)
+            {
+                if (labelFrame != Time.frameCount) { labels.Clear(); labelFrame = Time.frameCount; }
+                labels.Add(text);
+            }
+        }
+
+        public static bool Button(Rect position, string text)
+        {
+            if (pendingClick == null || pendingClick != text) return false;
+            pendingClick = null;
+            return true;
+        }
+
+        internal static void Reset()
+        {
+            pendingClick = null;
+            lock (labels) { labels.Clear(); labelFrame = -1; }
+        }
     }
 
     public class GUIStyleState

@@ -1,0 +1,50 @@
+using SYVEVO;
+using UnityEngine;
+
+namespace Player
+{
+    /// <summary>
+    /// Streaming part: the VMC setting menu (one SYVEVOVmcSettingPanel per VRM player, built when the
+    /// menu opens), wired into MOXIPManager.vmcSettingMenu and the UI's VMC button.
+    /// </summary>
+    public partial class Scene
+    {
+        public SYVEVOVmcSettingMenu VmcSettingMenu;
+        public GameObject VmcSettingPanelTemplate;
+
+        partial void BuildStreaming()
+        {
+            var root = Root("VMCSettingCanvas");
+
+            // The menu starts closed: opening it (OnEnable) builds the panels, closing destroys them.
+            var menuGo = Child(root, "SYVEVOVmcSettingMenu", false, true);
+            var menu = menuGo.AddComponent<SYVEVOVmcSettingMenu>();
+            var panels = Child(menuGo, "Panels", true, true);
+            var noAvatar = Text(menuGo, "NoAvatarText", "No VRM avatar").gameObject;
+            noAvatar.SetActive(false);
+
+            var template = Prefab("SYVEVOVmcSettingPanel", true);
+            var panel = template.AddComponent<SYVEVOVmcSettingPanel>();
+            panel.menu = menu;
+            panel.enabledToggle = Toggle(template, "EnabledToggle");
+            panel.channelInput = Input(template, "ChannelInput");
+            panel.ipAddressInput = Input(template, "IPAddressInput");
+            panel.portInput = Input(template, "PortInput");
+
+            menu.settingPanelPrefab = template;
+            menu.noAvatarTextGo = noAvatar;
+            menu.settingPanelParent = panels.transform;
+            menu.mxManager = Manager;
+
+            // VMC sending starts off: the menu's toggle switches a player's sender on.
+            ControllerTemplate.GetComponent<SYVEVOVmcSender>().enabled = false;
+
+            MoxiManager.vmcSettingMenu = menu;
+            var ui = MoxiManager.uiManager;
+            if (ui != null && ui.vmcButton != null) ui.vmcButton.onClick.AddListener(menu.OnClickOpenUI);
+
+            VmcSettingMenu = menu;
+            VmcSettingPanelTemplate = template;
+        }
+    }
+}
