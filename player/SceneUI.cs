@@ -10,8 +10,8 @@ namespace Player
     /// UI part: MOXIUIManager on the "UI" root with the per-player setup panels (template "PlayerPanel",
     /// clones "PlayerPanel0".. under "UI/PlayerMenu"), the start warning, message boxes, device info,
     /// firmware update and select panels, the error panel template, the playback panel and the
-    /// settings panel; wired into MOXIPManager.uiManager. The top bar holds EditingButton, VMCButton
-    /// and SettingButton.
+    /// settings panel; wired into MOXIPManager.uiManager. The top bar holds EditingButton, VMCButton,
+    /// SettingButton and RecordButton (SYVEVORecordComponent).
     /// </summary>
     public partial class Scene
     {
@@ -36,6 +36,12 @@ namespace Player
             ui.editingButton = Button(root, "EditingButton", "Players");
             ui.vmcButton = Button(root, "VMCButton", "VMC");
             ui.settingButton = Button(root, "SettingButton", "Settings");
+            var record = Button(root, "RecordButton");
+            var recorder = record.gameObject.AddComponent<SYVEVORecordComponent>();
+            recorder.manager = Manager;
+            recorder.recordButton = record;
+            recorder.recordButtonText = Text(record.gameObject, "Text", "Record");
+            ui.mxRecordComponent = recorder;
 
             MessageBoxes = BuildMessageBoxes(root);
             PlayerMenu = BuildPlayerMenu(root);

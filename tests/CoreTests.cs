@@ -36,6 +36,7 @@ public class CoreTests : EngineTest
     void Build(int players = 1, string p0 = null)
     {
         Config(players, p0);
+        SetEnv("SYVEVO_UDP_PORT", SceneTest.FreeUdpPort().ToString());
         scene = Scene.Build();
         var tpl = scene.ControllerTemplate.GetComponent<MOXIPController>();
         tpl.mxTargetAvatar = Humanoid(scene.ControllerTemplate);
@@ -133,17 +134,6 @@ public class CoreTests : EngineTest
         return true;
     }
 
-    /// <summary>
-    /// AssertNoScriptExceptions, except the scene's MOXIPManager failing to bind its fixed UDP port
-    /// (10100) while another test process on this machine holds it (reported to the scene's owner).
-    /// </summary>
-    static void AssertNoExceptions()
-    {
-        var ex = Host.Exceptions.Where(e => !(e is System.Net.Sockets.SocketException se
-            && se.SocketErrorCode == System.Net.Sockets.SocketError.AddressAlreadyInUse)).ToArray();
-        Assert.True(ex.Length == 0, ex.Length == 0 ? "" : ex[0].ToString());
-    }
-
     static bool Under(Transform t, Transform ancestor)
     {
         for (; t != null; t = t.parent) if (t == ancestor) return true;
@@ -174,7 +164,7 @@ public class CoreTests : EngineTest
             Assert.Equal((int)eDeviceID.LEFT_FOREARM, forearm.iControllerId);
         }
         Assert.NotSame(list[0].FindDeviceBone(eDeviceID.LEFT_FOREARM).bone, list[1].FindDeviceBone(eDeviceID.LEFT_FOREARM).bone);
-        AssertNoExceptions();
+        AssertNoScriptExceptions();
     }
 
     [Theory]
@@ -212,7 +202,7 @@ public class CoreTests : EngineTest
         Assert.True(RunUntil(() => codes.Count == 4), string.Join(",", codes));
         Assert.Equal(eConnectionCode.DISCONNECTED_INTERNAL, codes[3]);
         Assert.False(c.IsConnected());
-        AssertNoExceptions();
+        AssertNoScriptExceptions();
     }
 
     [Fact]
@@ -267,7 +257,7 @@ public class CoreTests : EngineTest
         Assert.False(c.IsWaitingStopCommand());
         Assert.True(mgr.IsAllControllerIdle());
         Assert.False(mgr.IsAllControllerCapturing());
-        AssertNoExceptions();
+        AssertNoScriptExceptions();
     }
 
     [Fact]
@@ -328,7 +318,7 @@ public class CoreTests : EngineTest
         Host.Step();
         Host.Step();
         Assert.True(Quaternion.Angle(leftRest, left.rotation) < 0.01f);
-        AssertNoExceptions();
+        AssertNoScriptExceptions();
     }
 
     // Job 5.
@@ -365,7 +355,7 @@ public class CoreTests : EngineTest
         Host.Click(pb.prevStepBtn.gameObject);
         Assert.Equal(total - 1, c.MFC_GetCurrentFrame());
         Assert.False(c.MFC_IsPlaying());
-        AssertNoExceptions();
+        AssertNoScriptExceptions();
     }
 
     [Fact]
@@ -422,7 +412,7 @@ public class CoreTests : EngineTest
 
         c.StopMocapDevice();
         Assert.Equal("release 1", File.ReadAllLines(log).Last());
-        AssertNoExceptions();
+        AssertNoScriptExceptions();
     }
 }
 

@@ -13,7 +13,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Streaming and gloves through the scene: the external receiver (UDP 10100 + TCP + UDP motion), the
+/// Streaming and gloves through the scene: the external receiver (UDP 10100 or SYVEVO_UDP_PORT + TCP + UDP motion), the
 /// native sender, VMC out and its menu, VMC gloves in and the glove host, each against a peer on loopback.
 /// </summary>
 public class StreamingTests : EngineTest
@@ -34,6 +34,7 @@ public class StreamingTests : EngineTest
     /// <summary>Builds the scene and runs its first frames: the UI creates the players (channels 1..4).</summary>
     List<MOXIPController> Start()
     {
+        SetEnv("SYVEVO_UDP_PORT", (receiverPort = FreeUdpPort()).ToString());
         scene = Scene.Build();
         Host.Run(2);
         return scene.Manager.GetMxControllers().Cast<MOXIPController>().ToList();
@@ -136,12 +137,14 @@ public class StreamingTests : EngineTest
         return b;
     }
 
+    int receiverPort; // the scene's discovery port (10100, moved per test by SYVEVO_UDP_PORT so concurrent runs don't collide)
+
     /// <summary>Discovery: target TCP port, then (channel, UDP port) triplets.</summary>
-    static void Discover(int tcpPort, params (byte ch, int udp)[] channels)
+    void Discover(int tcpPort, params (byte ch, int udp)[] channels)
     {
         var payload = new List<byte>(BitConverter.GetBytes((ushort)tcpPort));
         foreach (var c in channels) { payload.Add(c.ch); payload.AddRange(BitConverter.GetBytes((ushort)c.udp)); }
-        using (var u = new UdpClient()) u.Send(Packet(1, 0, payload.ToArray()), 12 + payload.Count, "127.0.0.1", 10100);
+        using (var u = new UdpClient()) u.Send(Packet(1, 0, payload.ToArray()), 12 + payload.Count, "127.0.0.1", receiverPort);
     }
 
     static byte[] ReadN(NetworkStream s, int n)
@@ -296,6 +299,77 @@ public class StreamingTests : EngineTest
         Thread.Sleep(100);
         Collect(udp, 2);
         Assert.Empty(Collect(udp, 5));
+        AssertNoScriptExceptions();
+    }
+
+    /// <summary>Accepts the program's connection after a discovery packet for the given channel.</summary>
+    TcpClient Receiver(byte channel, UdpClient udp)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        peers.Add(new Disposer(listener.Stop));
+        Discover(((IPEndPoint)listener.LocalEndpoint).Port, (channel, ((IPEndPoint)udp.Client.LocalEndPoint).Port));
+        for (int i = 0; i < 500 && !listener.Pending(); i++) Thread.Sleep(10);
+        Assert.True(listener.Pending(), "no TCP connection");
+        var tcp = Peer(listener.AcceptTcpClient());
+        tcp.GetStream().ReadTimeout = 5000;
+        return tcp;
+    }
+
+    // A FILE player (channel -1, status 2) is asked for as channel 0xFF, the byte its packets carry
+    // (GetFileChannelID); the replies looked it up by 0 while the connection looked it up by 0xFF.
+    [Fact]
+    public void ExternalReceiverStreamsFilePlayer()
+    {
+        Directory.CreateDirectory(Application.streamingAssetsPath);
+        File.WriteAllText(Path.Combine(Application.streamingAssetsPath, "SYVEVOConfig.ini"), "maxPlayers=1\n");
+        var playback = Path.Combine(TempDir, "play.txt");
+        File.WriteAllLines(playback, Enumerable.Repeat("2 1 0 0 0", 5));
+        var player = Start().Single();
+        player.SetChannelID(-1);
+        GiveAvatar(player);
+        Assert.NotEqual(0u, scene.Manager.StartSYVEVOController(player));
+        Assert.True(player.ConnectFile(playback));
+        Host.Run(3);
+        Assert.Equal(2, player.GetCurrentDeviceStatus());
+
+        var udp = Peer(new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)));
+        var s = Receiver(0xFF, udp).GetStream();
+        Assert.Equal(new byte[] { 0xFF }, ReadPacket(s).Skip(12).ToArray());
+        var pose = Packet(MOXIPManager.HEADER_AQUIRE_INITIAL_POSE, 0xFF, new byte[0]);
+        s.Write(pose, 0, pose.Length);
+        var reply = ReadPacket(s);
+        Assert.Equal((MOXIPManager.HEADER_AQUIRE_INITIAL_POSE, 0xFF), (reply[0], reply[3]));
+        Assert.True(reply.Length > 12);
+        var m = Packet(MOXIPManager.HEADER_AQUIRE_RELATIVE_MOTION, 0xFF, new byte[0]);
+        s.Write(m, 0, m.Length);
+        Assert.Equal(MOXIPManager.HEADER_AQUIRE_RELATIVE_MOTION, ReadPacket(s)[0]);
+        var last = Collect(udp, 5).Last();
+        Assert.Equal((1, 0xFF, 12 + 12 + 4 * player.mxBonesData.Count), (last[0], last[3], last.Length));
+        AssertNoScriptExceptions();
+    }
+
+    // A TCP thread drops its entry from the manager's connection table when its peer closes, while the main and UDP
+    // threads walk, add to or clear the same table; unlocked, concurrent changes corrupted it (Dictionary throws
+    // "concurrent operations", which once crashed the test process). The test holds the table as those threads do.
+    [Fact]
+    public void ClosingConnectionWaitsForTheConnectionTable()
+    {
+        var players = Start();
+        foreach (var p in players) GiveAvatar(p);
+        Connect(players);
+        var tcp = Receiver((byte)players[0].GetChannelID(), Peer(new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))));
+        ReadPacket(tcp.GetStream());
+        var table = (System.Collections.IDictionary)typeof(MOXIPManager).GetField("_connectData", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(scene.MoxiManager);
+        for (int i = 0; i < 100 && table.Count == 0; i++) Thread.Sleep(10); // added just after the channel info is sent
+        lock (table)
+        {
+            tcp.Close();
+            Thread.Sleep(300);
+            Assert.Equal(1, table.Count);
+        }
+        for (int i = 0; i < 100 && table.Count > 0; i++) Thread.Sleep(10);
+        Assert.Empty(table);
         AssertNoScriptExceptions();
     }
 

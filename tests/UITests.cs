@@ -449,4 +449,37 @@ public class UITests : SceneTest
         Assert.False(s.transform.Find("Manus/Waiting").gameObject.activeSelf);
         AssertNoScriptExceptions();
     }
+
+    // Job 9: while the record button records a connected player, its manual disconnect is refused with a box;
+    // after stopping, the file holds the captured frames and disconnect works. Without a started player nothing records.
+    [Theory]
+    [InlineData(false, "_ch1.mxm")]
+    [InlineData(true, "_ch1_raw.mxm")]
+    public void RecordingRefusesDisconnect(bool raw, string fileEnd)
+    {
+        Build();
+        Scene.Manager.isRecordRawData = raw;
+        var record = UI("RecordButton");
+        Click(record);
+        Assert.False(Scene.UIManager.mxRecordComponent.IsRecording());
+        StartAndConnect();
+        Click(P(0, "Calibration/SetPoseButton"));
+        Click(record);
+        Assert.Equal("Stop", Text(record, "Text"));
+        RunUntil(() => Scene.Manager.GetCurrentRecordedFrame() >= 3, "recorded frames");
+
+        Click(P(0, "Disconnect/DisconnectButton"));
+        var box = Scene.MessageBoxes.transform.Find("MessageBox(Recording)");
+        Assert.Equal("Manual device disconnection is not allowed during recording.", Text(box.gameObject, "Message"));
+        Assert.True(Ctrl(0).IsConnected());
+
+        Click(record);
+        Assert.Equal("Record", Text(record, "Text"));
+        var file = Directory.GetFiles(Path.Combine(Application.persistentDataPath, "Records")).Single();
+        Assert.EndsWith(fileEnd, file);
+        Assert.NotEmpty(File.ReadAllLines(file));
+        Click(P(0, "Disconnect/DisconnectButton"));
+        Assert.False(Ctrl(0).IsConnected());
+        AssertNoScriptExceptions();
+    }
 }

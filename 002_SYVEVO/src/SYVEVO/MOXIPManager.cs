@@ -236,21 +236,25 @@ namespace SYVEVO
         // 요청 관련 TCP Action Code
         public void TCPStopConnect()
         {
-            isStopTCPFlag = true;
-            foreach (KeyValuePair<IPAddress, SyvevoConnect> item in _connectData)
+            lock (_connectData)
             {
-                SyvevoConnect obj = item.Value;
-                if (obj != null)
-                    obj.Close();
+                isStopTCPFlag = true;
+                foreach (KeyValuePair<IPAddress, SyvevoConnect> item in _connectData)
+                {
+                    SyvevoConnect obj = item.Value;
+                    if (obj != null)
+                        obj.Close();
+                }
+                _connectData.Clear();
+                isStopTCPFlag = false;
             }
-            _connectData.Clear();
-            isStopTCPFlag = false;
         }
 
         protected void RemoveTCPConnect(IPAddress target)
         {
             if (isStopTCPFlag) return;
                 
+            lock (_connectData)
             if (_connectData.ContainsKey(target))
             {
                 _connectData.Remove(target);
@@ -260,6 +264,7 @@ namespace SYVEVO
         // TCP BODY BONE UPDATE
         public void TCPBroadcastBoneUpdate()
         {
+            lock (_connectData)
             foreach (SyvevoConnect obj in _connectData.Values)
             {
                 if (obj != null)
@@ -270,6 +275,7 @@ namespace SYVEVO
         // TCP INIT BONE UPDATE
         public void TCPBroadcastInitUpdate(int channel)
         {
+            lock (_connectData)
             foreach (SyvevoConnect obj in _connectData.Values)
             {
                 if (obj != null)
@@ -279,6 +285,7 @@ namespace SYVEVO
 
         private void TCPConnect(IPAddress targetIPAddr, int targetPort, byte[] channels, int[] udpPorts)
         {
+            lock (_connectData)
             if (_connectData.ContainsKey(targetIPAddr))
                 return;
 
@@ -333,6 +340,7 @@ namespace SYVEVO
             }
 
             SyvevoConnect pSyvevoTCPConnect = new SyvevoConnect(this, socket, channels, udpPorts);
+            lock (_connectData)
             _connectData.Add(targetIPAddr, pSyvevoTCPConnect);
         }
         #endregion
@@ -747,7 +755,7 @@ namespace SYVEVO
                             if (channel[i] >= 0 && channel[i] <= 255)
                             {
                                 var c = _player.manager.GetSYVEVOController(channel[i]);
-                                if (c == null && channel[i] == 0)
+                                if (c == null && channel[i] == 0xFF)
                                 {
                                     c = _player.manager.GetSYVEVOController(-1);
                                 }
@@ -780,7 +788,7 @@ namespace SYVEVO
                             int validChannel = c;
                             
                             var controller = _player.GetSYVEVOController(validChannel);
-                            if (controller == null && validChannel == 0)
+                            if (controller == null && validChannel == 0xFF)
                             {
                                 controller = _player.GetSYVEVOController(-1);
                             }
@@ -832,7 +840,7 @@ namespace SYVEVO
                             }
 
                             var controller = _player.GetSYVEVOController(validChannel);
-                            if (controller == null && validChannel == 0)
+                            if (controller == null && validChannel == 0xFF)
                             {
                                 controller = _player.GetSYVEVOController(-1);
                             }

@@ -481,7 +481,7 @@ public class SYVEVOBoneBindMenuCtrl : MonoBehaviour
 
         //def folder
         string targetPath = Application.streamingAssetsPath + "/" + avatarPath;
-        // Paths are built with backslashes, matching the save and load code.
+        // Paths are built with the platform separator, matching the save and load code.
         targetPath = targetPath.Replace('/', Path.DirectorySeparatorChar);
         if (!Directory.Exists(targetPath))
         {
@@ -1768,7 +1768,7 @@ public class SYVEVOBoneBindMenuCtrl : MonoBehaviour
             saveBoneSetting.Add(data);
         }
 
-        // Forward slashes become backslashes before writing. The same conversion happens on load
+        // Forward slashes become the platform separator before writing. The same conversion happens on load
         // and when listing avatar folders.
         savePath = savePath.Replace('/', Path.DirectorySeparatorChar);
         File.WriteAllText(savePath, string.Join("\n", saveBoneSetting));

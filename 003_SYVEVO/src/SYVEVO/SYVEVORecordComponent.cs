@@ -8,23 +8,21 @@ using TMPro;
 namespace SYVEVO
 {
     /// <summary>
-    /// Records the motion of every controller with a native session into one .mxm file per channel
-    /// under persistentDataPath/recordFolder, and switches the manager's per-frame export on while
-    /// recording. (001_part's SYVEVORecorderComponent is the editor-only predecessor: it only holds
-    /// an export flag and is not built here.) Expected scene fields, all optional: manager (else the
-    /// SYVEVOManager instance), recordButton (toggles recording), recordButtonText, recordedFrameText.
+    /// Records every controller with a native session into one file per channel under
+    /// persistentDataPath/Records (motion data, or sensor data when the manager's isRecordRawData is
+    /// set, file name ending "_raw.mxm"), and switches the manager's per-frame export on while
+    /// recording. A manual disconnect is refused while IsRecording(). (001_part's
+    /// SYVEVORecorderComponent is the editor-only predecessor and is not built here.) Scene fields:
+    /// manager (else the SYVEVOManager instance), recordButton (toggles recording), recordButtonText.
     /// </summary>
     public class SYVEVORecordComponent : MonoBehaviour
     {
         public SYVEVOManager manager;
         public Button recordButton;
         public TMP_Text recordButtonText;
-        public TMP_Text recordedFrameText;
-        public string recordFolder = "Records";
-        public int fileFormat = 0;
-        public float worldScale = 1.0f;
 
         bool bRecording = false;
+        bool bRawData = false;
         readonly List<uint> recordingIds = new List<uint>();
 
         public bool IsRecording()
@@ -39,19 +37,6 @@ namespace SYVEVO
                 recordButton.onClick.AddListener(OnClickRecord);
             }
             RefreshUI();
-        }
-
-        void Update()
-        {
-            if (bRecording && recordedFrameText != null)
-            {
-                recordedFrameText.text = GetManager().GetCurrentRecordedFrame().ToString();
-            }
-        }
-
-        void OnDestroy()
-        {
-            StopRecording();
         }
 
         SYVEVOManager GetManager()
@@ -76,17 +61,20 @@ namespace SYVEVO
             {
                 return false;
             }
-            string folder = Path.Combine(Application.persistentDataPath, recordFolder);
+            string folder = Path.Combine(Application.persistentDataPath, "Records");
             Directory.CreateDirectory(folder);
             string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
             float fps = SYVEVOUtilities.GetMocapFPS(mgr.frameRateType);
+            bRawData = mgr.isRecordRawData;
 
             foreach (SYVEVOController ctrl in mgr.GetMxControllers())
             {
                 uint id = (ctrl == null) ? 0 : ctrl.GetSyvevoID();
                 if (id == 0) continue;
-                string file = Path.Combine(folder, stamp + "_ch" + ctrl.GetChannelID() + ".mxm");
-                if (MOXICFunction.MxCStartRecordMotionData(id, file, fps, fileFormat, worldScale))
+                string file = Path.Combine(folder, stamp + "_ch" + ctrl.GetChannelID() + (bRawData ? "_raw" : "") + ".mxm");
+                bool ok = bRawData ? MOXICFunction.MxCStartRecordSensorData(id, file, fps, false)
+                                   : MOXICFunction.MxCStartRecordMotionData(id, file, fps, 0, 1.0f);
+                if (ok)
                 {
                     recordingIds.Add(id);
                     Debug.Log("record start " + file);
@@ -120,7 +108,8 @@ namespace SYVEVO
             }
             foreach (uint id in recordingIds)
             {
-                MOXICFunction.MxCFinishRecordMotionData(id);
+                if (bRawData) MOXICFunction.MxCFinishRecordSensorData(id);
+                else MOXICFunction.MxCFinishRecordMotionData(id);
             }
             recordingIds.Clear();
             bRecording = false;
