@@ -328,7 +328,10 @@ public class AvatarMenuTests : EngineTest
         Assert.Equal("Hero", model.name);
         Assert.Equal((players - 1) * 1.5f * 0.5f - 1.5f, model.transform.position.x, 4);
         Assert.Equal("Head", Bone(player, eDeviceID.HEAD).name);
-        Assert.StartsWith("Hero\nChannel : ", player.GetComponent<MOXIUIPlayerTitle>().playerInfoText.text);
+        var tag = player.GetComponent<MOXIUIPlayerTitle>().playerInfoText;
+        Assert.StartsWith("Hero\nChannel : ", tag.text);
+        // The tag hangs 0.4 above the head bone's height (1.47 in WriteVrm).
+        Assert.Equal(1.87f, tag.transform.position.y, 3);
         Assert.Equal(LayerMask.NameToLayer("Player"), model.transform.Find("Armature/Hips").gameObject.layer);
         Assert.Equal(~(1 << LayerMask.NameToLayer("UI") | 1 << LayerMask.NameToLayer("Default")), scene.MainCamera.cullingMask);
         AssertNoScriptExceptions();

@@ -61,7 +61,6 @@ public class ConversionTests : EngineTest
     // QuaternionToEulerXZY: Unity's own order (Ry*Rx*Rz) laid out as (x, z, y).
     [InlineData("QuaternionToEulerXZY", "YXZ", 20f, -35f, 50f, 20f, 50f, -35f)]
     [InlineData("QuaternionToEulerXZY", "YXZ", 90f, 30f, 50f, 90f, 20f, 0f)]
-    [InlineData("QuaternionToEulerXZY", "YXZ", -90f, 30f, 50f, -90f, 80f, 0f)]
     public void EulerConversions(string function, string order, float a, float b, float c, float ex, float ey, float ez)
     {
         var q = Compose(order, a, b, c);

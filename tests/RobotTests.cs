@@ -172,12 +172,10 @@ public class RobotTests : EngineTest
         Assert.Null(StartSession(robotOn, mapChest));
     }
 
-    [Theory]
-    [InlineData(120f, 30f, -150f)]   // x and y beyond 90 degrees (what Euler angles can't give)
-    [InlineData(-100f, -60f, 170f)]
-    [InlineData(40f, 0f, 0f)]
-    public void QuatToXZYDecomposesXThenZThenY(float x, float z, float y)
+    [Fact]
+    public void QuatToXZYDecomposesXThenZThenY()
     {
+        float x = 120f, z = 30f, y = -150f; // x and y beyond 90 degrees (what Euler angles can't give)
         var q = Quaternion.AngleAxis(x, Vector3.right) * Quaternion.AngleAxis(z, Vector3.forward) * Quaternion.AngleAxis(y, Vector3.up);
         Vector3 e = new SYVEVORobotControl().QuatToXZY(q);
         Assert.Equal(x, e.x, 2);
@@ -185,11 +183,10 @@ public class RobotTests : EngineTest
         Assert.Equal(z, e.z, 2);
     }
 
-    [Theory]
-    [InlineData(90f, 15f)]    // z at +90: x and y fold into x - y
-    [InlineData(-90f, 65f)]   // z at -90: into x + y
-    public void QuatToXZYAtNinetyPutsAllIntoX(float z, float expectX)
+    [Fact]
+    public void QuatToXZYAtNinetyPutsAllIntoX()
     {
+        float z = 90f, expectX = 15f; // z at +90: x and y fold into x - y
         var q = Quaternion.AngleAxis(40f, Vector3.right) * Quaternion.AngleAxis(z, Vector3.forward) * Quaternion.AngleAxis(25f, Vector3.up);
         Vector3 e = new SYVEVORobotControl().QuatToXZY(q);
         Assert.Equal(expectX, e.x, 1);

@@ -147,7 +147,7 @@ public class StandInJobTests : EngineTest
         msg.Write(payload);
         msg.LengthBits = 165;
         Assert.True(encryption.Encrypt(msg));
-        return new NetIncomingMessage(msg.Data.Take(msg.LengthBytes).ToArray(), msg.LengthBits);
+        return new NetIncomingMessage(msg.m_data.Take(msg.LengthBytes).ToArray(), msg.LengthBits);
     }
 
     [Theory]
@@ -165,17 +165,17 @@ public class StandInJobTests : EngineTest
         foreach (var (enc, dec) in new[] { (fromString, fromBytes), (fromBytes, fromString) })
         {
             var wire = Send(enc, payload);
-            Assert.NotEqual(payload, wire.Data.Skip(4).Take(21).ToArray());
+            Assert.NotEqual(payload, wire.m_data.Skip(4).Take(21).ToArray());
             Assert.True(dec.Decrypt(wire));
             Assert.Equal(165, wire.LengthBits);
-            Assert.Equal(payload, wire.Data.Take(21).ToArray());
+            Assert.Equal(payload, wire.m_data.Take(21).ToArray());
         }
 
         var other = Send(fromString, payload);
         try
         {
             Make(algorithm, peer, "other-key").Decrypt(other);
-            Assert.NotEqual(payload, other.Data.Take(21).ToArray());
+            Assert.NotEqual(payload, other.m_data.Take(21).ToArray());
         }
         catch (CryptographicException) { } // bad padding: also not the message
     }

@@ -54,10 +54,10 @@ public class StartTests : SceneTest
     public void Start_WithoutConfig_WarnsAndUsesDefaults()
     {
         var logs = new List<string>();
-        Host.OnLog = (t, s) => { lock (logs) logs.Add(s); };
+        Host.OnLog = (t, s) => { lock (logs) logs.Add(t + " " + s); };
         try { BuildScene(("SYVEVOConfig.ini", null)); }
         finally { Host.OnLog = null; }
-        Assert.Contains(logs, s => s.Contains("read config file failed"));
+        Assert.Contains(logs, s => s.StartsWith("Warning read config file failed"));
         Assert.Equal(4, Scene.Manager.GetMxControllers().Count);
         Assert.Equal(6000, Scene.Manager.t2p_tcpPort);
         Assert.False(Scene.InfoText.IsEnableFPSText());
@@ -135,6 +135,10 @@ public class StartTests : SceneTest
         var joints = Scene.DebugInfo.bonesRoot.Cast<Transform>().Where(t => t.name.StartsWith("BoneJoint")).ToList();
         Assert.True((joints[i].position - lowerArm.position).magnitude < 1e-4f);
         Assert.Equal(2 * SYVEVOController.DEFAULT_BONE_RADIUS, joints[i].localScale.x, 4);
+        // Its bone segment sits midway to the parent joint, stretched to the distance.
+        var segment = Scene.DebugInfo.bonesRoot.Cast<Transform>().Where(t => t.name.StartsWith("Bone(")).ElementAt(i);
+        Assert.True((segment.position - (lowerArm.parent.position + lowerArm.position) * 0.5f).magnitude < 1e-4f);
+        Assert.Equal((lowerArm.parent.position - lowerArm.position).magnitude, segment.localScale.z, 4);
 
         var chart = Scene.DebugCharts[0];
         var ui = chart.uiObjects;
@@ -173,6 +177,13 @@ public class StartTests : SceneTest
         Assert.True(chart.hoverLine.gameObject.activeSelf);
         Assert.Equal("1.000000", chart.hoverTextX.text);
         Assert.False(chart.hoverTextY.enabled);
+
+        // SLIDE: the debug values (0 from the stand-in) on all three lines again, hover included.
+        Assert.True(Host.Pick(ui.dataOptions.gameObject, "SLIDE"));
+        Host.Step();
+        Assert.True(ui.dataChartX.enabled && ui.dataChartY.enabled);
+        Assert.Equal(0f, ui.dataChartZ.points[0].y);
+        Assert.Equal("Z:0.000000", chart.hoverTextZ.text);
         AssertNoScriptExceptions();
     }
 

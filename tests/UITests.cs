@@ -153,6 +153,7 @@ public class UITests : SceneTest
         else
         {
             Assert.Equal(refusal, Text(box.gameObject, "Message"));
+            Assert.False(box.Find("CancelButton").gameObject.activeSelf);
             Assert.False(UI("StartWarning").activeSelf);
             Click(box.Find("OKButton").gameObject);
             Assert.Null(Scene.MessageBoxes.transform.Find("MessageBox(Gloves)"));
@@ -186,6 +187,9 @@ public class UITests : SceneTest
         BindAvatar(0);
         Click(P(0, "Start/StartButton"));
         Assert.True(UI("StartWarning").activeSelf);
+        Click(UI("StartWarning/CancelButton"));
+        Assert.False(UI("StartWarning").activeSelf);
+        Click(P(0, "Start/StartButton"));
         Assert.Equal(0u, Ctrl(0).GetSyvevoID());
         Assert.True(Host.SetToggle(UI("StartWarning/DontAskAgainToggle"), true));
         Click(UI("StartWarning/ConfirmButton"));

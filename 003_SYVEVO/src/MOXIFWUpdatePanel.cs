@@ -39,7 +39,6 @@ public class MOXIFWUpdatePanel : MonoBehaviour
     public eFWUpdateType currentType { get; private set; }
     public string currentProductID { get; private set; } = "";
     public bool isUpdating { get; private set; }
-    public SYVEVOController currentController { get; private set; }
 
     bool bUnknownPart;
     float fPollTime;
@@ -60,7 +59,6 @@ public class MOXIFWUpdatePanel : MonoBehaviour
             Debug.Log("firmware update already running");
             return;
         }
-        currentController = ctrl;
         currentType = type;
         bUnknownPart = unknownPart;
         // The Bluetooth firmware comes with the transponder's file.
@@ -83,7 +81,6 @@ public class MOXIFWUpdatePanel : MonoBehaviour
         {
             return;
         }
-        currentController = null;
         if (root != null) root.SetActive(false);
     }
 

@@ -9,8 +9,8 @@ using SYVEVO;
 /// (SYVEVOManager.SetPlayerNumber with the configured maximum, unless some exist), hands them to the
 /// player menu, and routes manager events: errors open an error panel, a connected FILE controller
 /// binds the playback panel. Expected scene fields (all optional except what a job uses):
-/// syvevoManager (else SYVEVOManager.Instance()), playerMenu, editingUI (root of the per-player setup
-/// UI, default playerMenu's object), editingButton (toggles it), vmcButton, settingButton and
+/// syvevoManager (else SYVEVOManager.Instance()), playerMenu, editingButton (shows or hides the
+/// player menu, the per-player setup UI), vmcButton, settingButton and
 /// settingUI, deviceInfo, fwUpdatePanel, fwSelectPanel, errorInfo (template whose root is inactive),
 /// playback (its object is hidden until a FILE controller connects), mxRecordComponent.
 /// </summary>
@@ -20,7 +20,6 @@ public class MOXIUIManager : MonoBehaviour
 
     public SYVEVOManager syvevoManager;
     public SYVEVOControllerMenuManager playerMenu;
-    public GameObject editingUI;
     public Button editingButton;
     public Button vmcButton;
     public Button settingButton;
@@ -89,7 +88,6 @@ public class MOXIUIManager : MonoBehaviour
 
     GameObject GetEditingUI()
     {
-        if (editingUI != null) return editingUI;
         return playerMenu != null ? playerMenu.gameObject : null;
     }
 

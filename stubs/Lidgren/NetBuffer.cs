@@ -15,8 +15,6 @@ namespace Lidgren.Network
         internal int m_bitLength;
         internal int m_readPosition;
 
-        public byte[] Data { get { return m_data; } set { m_data = value; } }
-
         /// <summary>Length in bits; setting it also moves the write position (and grows the buffer).</summary>
         public int LengthBits
         {
@@ -25,8 +23,6 @@ namespace Lidgren.Network
         }
 
         public int LengthBytes { get { return NetUtility.BytesToHoldBits(m_bitLength); } }
-
-        public long Position { get { return m_readPosition; } set { m_readPosition = (int)value; } }
 
         /// <summary>Grows m_data to hold at least numberOfBits, keeping its content.</summary>
         public void EnsureBufferSize(int numberOfBits)
@@ -57,15 +53,6 @@ namespace Lidgren.Network
             uint v = NetBitWriter.ReadUInt32(m_data, 32, m_readPosition);
             m_readPosition += 32;
             return v;
-        }
-
-        public byte[] ReadBytes(int numberOfBytes)
-        {
-            if (m_readPosition + numberOfBytes * 8 > m_bitLength) throw new InvalidOperationException("Reading past the end of the buffer");
-            byte[] result = new byte[numberOfBytes];
-            NetBitWriter.ReadBytes(m_data, numberOfBytes, m_readPosition, result, 0);
-            m_readPosition += numberOfBytes * 8;
-            return result;
         }
     }
 
@@ -118,17 +105,6 @@ namespace Lidgren.Network
             }
             for (int i = 0; i < numberOfBytes; i++)
                 WriteUInt32(source[sourceByteOffset + i], 8, destination, destinationBitOffset + i * 8);
-        }
-
-        public static void ReadBytes(byte[] fromBuffer, int numberOfBytes, int readBitOffset, byte[] destination, int destinationByteOffset)
-        {
-            if ((readBitOffset & 7) == 0)
-            {
-                Buffer.BlockCopy(fromBuffer, readBitOffset >> 3, destination, destinationByteOffset, numberOfBytes);
-                return;
-            }
-            for (int i = 0; i < numberOfBytes; i++)
-                destination[destinationByteOffset + i] = (byte)ReadUInt32(fromBuffer, 8, readBitOffset + i * 8);
         }
     }
 

@@ -1,37 +1,15 @@
-// Stand-in for the Lidgren networking library's peer and encryption base: only the byte-buffer pool and key
+// Stand-in for the Lidgren networking library's peer and encryption base: only the buffer storage and key
 // setting the in-repo encryption classes use; no networking.
-using System.Collections.Generic;
 using System.Text;
 
 namespace Lidgren.Network
 {
     public class NetPeer
     {
-        readonly List<byte[]> m_storagePool = new List<byte[]>();
-
-        /// <summary>A buffer of at least the given size, taken from the pool (or new); it now belongs to the caller.</summary>
+        /// <summary>A buffer of at least the given size for the caller to keep (nothing here gives buffers back, so no pool).</summary>
         internal byte[] GetStorage(int minimumCapacityInBytes)
         {
-            lock (m_storagePool)
-            {
-                for (int i = 0; i < m_storagePool.Count; i++)
-                {
-                    byte[] b = m_storagePool[i];
-                    if (b.Length >= minimumCapacityInBytes)
-                    {
-                        m_storagePool.RemoveAt(i);
-                        return b;
-                    }
-                }
-            }
             return new byte[minimumCapacityInBytes];
-        }
-
-        /// <summary>Gives a buffer back to the pool for a later GetStorage.</summary>
-        public void Recycle(byte[] storage)
-        {
-            if (storage == null) return;
-            lock (m_storagePool) m_storagePool.Add(storage);
         }
     }
 

@@ -35,7 +35,6 @@ namespace Manus
         public UnityEvent onDisconnectedFromCore = new UnityEvent();
 
         List<ManusHost> m_Hosts = new List<ManusHost>();
-        ManusHost m_ConnectedHost;
 
         /// <summary>Hosts found by the last search (a copy).</summary>
         public List<ManusHost> GetHosts()
@@ -62,7 +61,6 @@ namespace Manus
             {
                 if (h.ipAddress == host.ipAddress && h.hostName == host.hostName)
                 {
-                    m_ConnectedHost = h;
                     currentState = State.Connected;
                     return;
                 }
@@ -72,7 +70,6 @@ namespace Manus
         public void Disconnect()
         {
             if (currentState != State.Connected) return;
-            m_ConnectedHost = null;
             currentState = State.Disconnected;
             onDisconnectedFromCore.Invoke();
         }

@@ -20,22 +20,19 @@ namespace Manus.Skeletons
             skeletonData = new SkeletonData();
         }
 
-        /// <summary>Lists this object and all its descendants (depth first, sibling order) as nodes; id = index.</summary>
+        /// <summary>Lists this object and all its descendants (depth first, sibling order) as nodes; a node's id is its index.</summary>
         public void SetupNodes()
         {
             skeletonData.nodes = new List<Node>();
-            AddNode(transform, uint.MaxValue);
+            AddNode(transform);
         }
 
-        void AddNode(Transform t, uint parentId)
+        void AddNode(Transform t)
         {
             Node n = new Node();
-            n.id = (uint)skeletonData.nodes.Count;
-            n.parentId = parentId;
-            n.name = t.name;
             n.unityTransform = t;
             skeletonData.nodes.Add(n);
-            for (int i = 0; i < t.childCount; i++) AddNode(t.GetChild(i), n.id);
+            for (int i = 0; i < t.childCount; i++) AddNode(t.GetChild(i));
         }
 
         void Update()
@@ -66,9 +63,6 @@ namespace Manus.Skeletons
     [Serializable]
     public class Node
     {
-        public uint id;
-        public uint parentId;
-        public string name;
         public Transform unityTransform;
     }
 

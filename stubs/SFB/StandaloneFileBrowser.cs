@@ -4,18 +4,6 @@ using System.Linq;
 
 namespace SFB
 {
-    public struct ExtensionFilter
-    {
-        public string Name;
-        public string[] Extensions;
-
-        public ExtensionFilter(string filterName, params string[] filterExtensions)
-        {
-            Name = filterName;
-            Extensions = filterExtensions;
-        }
-    }
-
     /// <summary>
     /// No desktop here: the "chosen" files are the paths in the environment variable SFB_OPEN_FILE
     /// (';'-separated); unset or empty means the dialog was cancelled (empty array).
@@ -23,12 +11,6 @@ namespace SFB
     public static class StandaloneFileBrowser
     {
         public static string[] OpenFilePanel(string title, string directory, string extension, bool multiselect)
-        {
-            var filters = string.IsNullOrEmpty(extension) ? null : new[] { new ExtensionFilter("", extension) };
-            return OpenFilePanel(title, directory, filters, multiselect);
-        }
-
-        public static string[] OpenFilePanel(string title, string directory, ExtensionFilter[] extensions, bool multiselect)
         {
             var setting = Environment.GetEnvironmentVariable("SFB_OPEN_FILE") ?? "";
             var paths = setting.Split(';').Select(p => p.Trim()).Where(p => p.Length > 0).ToArray();

@@ -27,21 +27,14 @@ namespace TriLibCore
     /// <summary>A loading error with the context it happened in.</summary>
     public interface IContextualizedError
     {
-        object GetContext();
-        Exception GetInnerException();
     }
 
     internal class ContextualizedError : Exception, IContextualizedError
     {
-        readonly object context_;
-
-        public ContextualizedError(string message, object context, Exception inner) : base(message, inner)
+        public ContextualizedError(string message, Exception inner) : base(message, inner)
         {
-            context_ = context;
         }
 
-        public object GetContext() { return context_; }
-        public Exception GetInnerException() { return InnerException; }
         public override string ToString() { return "TriLib error: " + Message + (InnerException != null ? " (" + InnerException.Message + ")" : ""); }
     }
 
@@ -67,7 +60,7 @@ namespace TriLibCore
             {
                 if (!File.Exists(path))
                 {
-                    var error = new ContextualizedError("file not found: " + path, context, new FileNotFoundException("file not found", path));
+                    var error = new ContextualizedError("file not found: " + path, new FileNotFoundException("file not found", path));
                     if (onError != null) onError(error); else Debug.LogError(error);
                     return;
                 }

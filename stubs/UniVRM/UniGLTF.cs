@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace UniGLTF
 {
-    /// <summary>Reads a .glb/.vrm (binary) or .gltf (JSON) file.</summary>
+    /// <summary>Reads a .glb/.vrm file (binary glTF: header, then the JSON chunk).</summary>
     public class GlbFileParser
     {
         readonly string path_;
@@ -21,19 +21,13 @@ namespace UniGLTF
         public GltfData Parse()
         {
             var bytes = File.ReadAllBytes(path_);
-            string json;
-            if (bytes.Length >= 4 && BitConverter.ToUInt32(bytes, 0) == 0x46546C67) // "glTF"
-            {
-                if (bytes.Length < 20 || BitConverter.ToUInt32(bytes, 16) != 0x4E4F534A) // "JSON"
-                    throw new InvalidDataException("GLB without a JSON chunk: " + path_);
-                int length = (int)BitConverter.ToUInt32(bytes, 12);
-                if (20 + length > bytes.Length) throw new InvalidDataException("GLB JSON chunk too long: " + path_);
-                json = Encoding.UTF8.GetString(bytes, 20, length);
-            }
-            else
-            {
-                json = Encoding.UTF8.GetString(bytes);
-            }
+            if (bytes.Length < 4 || BitConverter.ToUInt32(bytes, 0) != 0x46546C67) // "glTF"
+                throw new InvalidDataException("not a GLB file: " + path_);
+            if (bytes.Length < 20 || BitConverter.ToUInt32(bytes, 16) != 0x4E4F534A) // "JSON"
+                throw new InvalidDataException("GLB without a JSON chunk: " + path_);
+            int length = (int)BitConverter.ToUInt32(bytes, 12);
+            if (20 + length > bytes.Length) throw new InvalidDataException("GLB JSON chunk too long: " + path_);
+            string json = Encoding.UTF8.GetString(bytes, 20, length);
             using (var doc = JsonDocument.Parse(json))
             {
                 return new GltfData(glTF.FromJson(doc.RootElement, path_));

@@ -12,7 +12,7 @@
  *   a joint without a device keeps its rest local rotation under its (moving) parent. Positions are
  *   the rest local positions carried along the chain. Identity device rotations give the rest pose.
  * - MxCGetUnityBoneJointMotionData gives the LOCAL row (relative to the parent joint; for a root
- *   joint this is avatar-base space), MxCGetBoneJointMotionData local or world as bWorld says.
+ *   joint this is avatar-base space).
  * - Device rotations come from a text file: MOXISDK_MOTION (or MxCConnectFile's file), one frame per
  *   line, groups "device w x y z"; '#' starts a comment line. Live sessions read the next line on each
  *   MxCAcquireDeviceData while capturing (wrapping around); file sessions advance on
@@ -46,11 +46,8 @@ typedef void (*ConnectionCb)(int channel, int code, void *custom);
 typedef void (*CalibrationCb)(int channel, unsigned char link, int nIMU, int isOK, void *custom);
 typedef void (*CheckDeviceCb)(int channel, unsigned char link, int nMOTI, void *custom);
 typedef void (*StopCb)(int channel, unsigned int isOK);
-typedef void (*RecoverCb)(int channel, int isOK, int size, void *data);
 typedef void (*StartCb)(int channel, int isOK, int result, void *custom);
 typedef void (*ErrorCb)(int channel, int type, int size, void *data, void *custom);
-typedef void (*SensorRawCb)(void *data, int len);
-typedef void (*SensorSyncCb)(double t, void *data, int len);
 
 enum { ST_IDLE = 0, ST_FILE_CONNECTED = 2, ST_ALL_READY = 4, ST_NO_DEVICE = 6, ST_CALIBRATING = 10,
        ST_RESET_POSE = 20, ST_CAPTURING = 21 };
@@ -60,22 +57,19 @@ typedef struct { float q[4]; } Quat;
 typedef struct { int n; int *dev; Quat *q; char *line; } Frame;
 typedef struct {
   char name[NAME_LEN];
-  int parent, device, axis;
+  int parent, device;
   float radius, restLQ[4], restLP[3], restWQ[4], restWP[3];
   float curLQ[4], curWQ[4], curWP[3];
-  float rbMin, rbMax, rbSpeed, rbReset, rbAngle;
 } Joint;
 typedef struct {
-  int used, channel, sensorType, status, isFile, connected, frame, dataFormat, settingMode, acquired;
+  int used, channel, sensorType, status, isFile, connected, frame, acquired;
   int nJoints, capJoints;
   Joint *joints;
   Frame *frames; int nFrames;
-  float devQ[MAX_DEV][4], applyQ[MAX_DEV][4], muteQ[MAX_DEV][4];
-  unsigned char applied[MAX_DEV], muted[MAX_DEV], calibrated[MAX_DEV], locator[MAX_DEV];
-  float locatorH[MAX_DEV];
-  float baseQ[4], baseP[3], baseInitQ[4], baseInitP[3];
+  float devQ[MAX_DEV][4], applyQ[MAX_DEV][4];
+  unsigned char applied[MAX_DEV], calibrated[MAX_DEV];
   char filePath[1024];
-  ConnectionCb connCb; ErrorCb errCb; SensorRawCb rawCb; SensorSyncCb syncCb;
+  ConnectionCb connCb; ErrorCb errCb;
   FILE *recMotion, *recSensor, *exportFile;
 } Session;
 
@@ -85,7 +79,6 @@ static char appDataPath[1024];
 static int tcpPort;
 static int fwStatus, fwQueries, fwActive;
 static float fwProgress;
-static unsigned char zeroBytes[16];
 
 #define LOCK pthread_mutex_lock(&lock)
 #define UNLOCK pthread_mutex_unlock(&lock)
@@ -111,11 +104,6 @@ static void qrot(float *r, const float *q, const float *v) {
   float p[4] = {0, v[0], v[1], v[2]}, c[4], t[4];
   qinv(c, q); qmul(t, q, p); qmul(t, t, c);
   r[0] = t[1]; r[1] = t[2]; r[2] = t[3];
-}
-static float qangle(const float *a, const float *b) { /* degrees between two rotations */
-  float d = fabsf(a[0] * b[0] + a[1] * b[1] + a[2] * b[2] + a[3] * b[3]);
-  if (d > 1) d = 1;
-  return 2.0f * acosf(d) * 57.29578f;
 }
 static void copyf(float *dst, const float *src, int n) { if (dst && src) memcpy(dst, src, n * sizeof(float)); }
 
@@ -206,7 +194,6 @@ static void applyFrame(Session *s, int i) {
   for (int k = 0; k < fr->n; k++) if (fr->dev[k] >= 0 && fr->dev[k] < MAX_DEV) qset(s->devQ[fr->dev[k]], fr->q[k].q);
 }
 static const float *deviceRotation(Session *s, int d) {
-  if (s->muted[d]) return s->muteQ[d];
   if (s->applied[d]) return s->applyQ[d];
   return s->devQ[d];
 }
@@ -271,8 +258,7 @@ unsigned int MxCStartMocap(int channel, int sensorType) {
     Session *s = &sessions[id];
     memset(s, 0, sizeof *s);
     s->used = 1; s->channel = channel; s->sensorType = sensorType;
-    for (int d = 0; d < MAX_DEV; d++) { qident(s->devQ[d]); qident(s->applyQ[d]); qident(s->muteQ[d]); }
-    qident(s->baseQ); qident(s->baseInitQ);
+    for (int d = 0; d < MAX_DEV; d++) { qident(s->devQ[d]); qident(s->applyQ[d]); }
   }
   UNLOCK;
   return id;
@@ -354,7 +340,7 @@ static int addJoint(unsigned int id, const char *name, const char *parent, const
   Joint *J = &s->joints[s->nJoints];
   memset(J, 0, sizeof *J);
   snprintf(J->name, NAME_LEN, "%s", name ? name : "");
-  J->parent = -1; J->device = -1; J->radius = 0.05f; J->axis = -1; J->rbMin = -180; J->rbMax = 180;
+  J->parent = -1; J->device = -1; J->radius = 0.05f;
   for (int j = 0; parent && *parent && j < s->nJoints; j++) if (!strcmp(s->joints[j].name, parent)) J->parent = j;
   if (q) { qset(J->restLQ, q); qnorm(J->restLQ); } else qident(J->restLQ);
   copyf(J->restLP, p, 3);
@@ -438,19 +424,11 @@ int MxCSetupNaturalPose(unsigned int id, StartCb cb) {
   return ok;
 }
 
-int MxCRecoverDevice(unsigned int id, RecoverCb cb) {
-  LOCK; Session *s = get(id); int ch = s ? s->channel : 0; UNLOCK;
-  if (!s) return 0;
-  if (cb) cb(ch, 1, 0, zeroBytes);
-  return 1;
-}
 
 int MxCSetCaptureDataFormat(unsigned int id, int fmt, int gait, int latency, int mode) {
-  (void)gait; (void)latency; (void)mode;
-  LOCK; Session *s = get(id); if (s) s->dataFormat = fmt; UNLOCK;
-  return s != NULL;
+  (void)fmt; (void)gait; (void)latency; (void)mode;
+  return get(id) != NULL;
 }
-int MxCGetCaptureDataFormat(unsigned int id) { LOCK; Session *s = get(id); int f = s ? s->dataFormat : 0; UNLOCK; return f; }
 
 /* ---- per-frame data ---- */
 int MxCAcquireDeviceData(unsigned int id, int extrapolate) {
@@ -515,19 +493,8 @@ static void applyDevice(unsigned int id, int dev, const float *q) {
   if (s && dev >= 0 && dev < MAX_DEV && q) { qset(s->applyQ[dev], q); qnorm(s->applyQ[dev]); s->applied[dev] = 1; }
   UNLOCK;
 }
-void MxCApplyDeviceData(unsigned int id, int dev, float *q, float *p) { (void)p; applyDevice(id, dev, q); }
 void MxCApplyUnityDeviceData(unsigned int id, int dev, float *q, float *p) { (void)p; applyDevice(id, dev, q); }
-void MxCApplyUnrealDeviceData(unsigned int id, int dev, float *q, float *p, int a) { (void)p; (void)a; applyDevice(id, dev, q); }
 
-void MxCMuteDevice(unsigned int id, int dev, int mute, float *q) {
-  LOCK;
-  Session *s = get(id);
-  if (s && dev >= 0 && dev < MAX_DEV) {
-    s->muted[dev] = mute != 0;
-    if (q) { qset(s->muteQ[dev], q); qnorm(s->muteQ[dev]); } else qident(s->muteQ[dev]);
-  }
-  UNLOCK;
-}
 
 int MxCGenerateMotionFromMocapData(unsigned int id, int basePos, int baseDir, int toeIK, int multi, int devPos, int g) {
   (void)basePos; (void)baseDir; (void)toeIK; (void)multi; (void)devPos; (void)g;
@@ -538,52 +505,13 @@ int MxCGenerateMotionFromMocapData(unsigned int id, int basePos, int baseDir, in
 static void boneData(unsigned int id, int j, float *data, int world, int initial) {
   LOCK; Joint *J = joint(get(id), j); if (J) jointRow(J, data, world, initial); UNLOCK;
 }
-void MxCGetBoneJointMotionData(unsigned int id, int j, float *data, int world) { boneData(id, j, data, world, 0); }
 void MxCGetUnityBoneJointMotionData(unsigned int id, int j, float *data) { boneData(id, j, data, 0, 0); }
-void MxCGetUnrealBoneJointMotionData(unsigned int id, int j, float *data, int a) { (void)a; boneData(id, j, data, 0, 0); }
-void MxCGetBoneJointInitialData(unsigned int id, int j, float *data, int world) { boneData(id, j, data, world, 1); }
 
-/* ---- locator and base ---- */
-void MxCSetLocator(unsigned int id, int dev, float h) {
-  LOCK; Session *s = get(id);
-  if (s && dev >= 0 && dev < MAX_DEV) { s->locator[dev] = 1; s->locatorH[dev] = h; }
-  UNLOCK;
-}
-static int locatorData(unsigned int id, float *q, float *p) {
-  LOCK; Session *s = get(id); int ok = 0;
-  for (int d = 0; s && d < MAX_DEV && !ok; d++) if (s->locator[d]) {
-    if (q) qset(q, deviceRotation(s, d));
-    if (p) { p[0] = 0; p[1] = s->locatorH[d]; p[2] = 0; }
-    ok = 1;
-  }
-  UNLOCK; return ok;
-}
-int MxCGetLocatorMotionData(unsigned int id, float *q, float *p, int w) { (void)w; return locatorData(id, q, p); }
-int MxCGetUnityLocatorMotionData(unsigned int id, float *q, float *p, int w) { (void)w; return locatorData(id, q, p); }
-int MxCGetUnrealLocatorMotionData(unsigned int id, float *q, float *p, int w, int a) { (void)w; (void)a; return locatorData(id, q, p); }
-
-static void setBase(unsigned int id, const float *q, const float *p) {
-  LOCK; Session *s = get(id);
-  if (s) {
-    if (q) { qset(s->baseInitQ, q); qnorm(s->baseInitQ); qset(s->baseQ, s->baseInitQ); }
-    if (p) { copyf(s->baseInitP, p, 3); copyf(s->baseP, p, 3); }
-  }
-  UNLOCK;
-}
-void MxCSetBaseInitialMotionData(unsigned int id, float *q, float *p) { setBase(id, q, p); }
-void MxCSetUnityBaseInitialMotionData(unsigned int id, float *q, float *p) { setBase(id, q, p); }
-void MxCSetUnrealBaseInitialMotionData(unsigned int id, float *q, float *p, int a) { (void)a; setBase(id, q, p); }
-static void getBase(unsigned int id, float *q, float *p) {
-  LOCK; Session *s = get(id);
-  if (s) { if (q) qset(q, s->baseQ); copyf(p, s->baseP, 3); }
-  UNLOCK;
-}
-void MxCGetBaseMotionData(unsigned int id, float *q, float *p) { getBase(id, q, p); }
-void MxCGetUnityBaseMotionData(unsigned int id, float *q, float *p) { getBase(id, q, p); }
-void MxCGetUnrealBaseMotionData(unsigned int id, float *q, float *p, int a) { (void)a; getBase(id, q, p); }
+/* ---- locator and base (state only: the project reads neither back) ---- */
+void MxCSetLocator(unsigned int id, int dev, float h) { (void)id; (void)dev; (void)h; }
 void MxCResetCharacterPosition(unsigned int id, int beBase, int beRoot) {
   LOCK; Session *s = get(id);
-  if (s && beBase) { qset(s->baseQ, s->baseInitQ); copyf(s->baseP, s->baseInitP, 3); }
+  (void)beBase;
   if (s && beRoot) { computeRest(s); }
   UNLOCK;
 }
@@ -599,22 +527,12 @@ void MxCGetDeviceRawData(unsigned int id, int dev, float *q, float *raw, float *
   }
   UNLOCK;
 }
-int MxCGetDeviceFrameRawData(unsigned int id, int f, int dev, float *q, float *raw, double *t) {
-  LOCK; Session *s = get(id);
-  int ok = s && f >= 0 && f < s->nFrames && dev >= 0 && dev < MAX_DEV;
-  if (q) qident(q);
-  if (raw) { memset(raw, 0, 9 * sizeof(float)); raw[2] = 1.0f; }
-  if (t) *t = ok ? f / 60.0 : 0.0;
-  if (ok && q) for (int k = 0; k < s->frames[f].n; k++) if (s->frames[f].dev[k] == dev) qset(q, s->frames[f].q[k].q);
-  UNLOCK; return ok;
-}
 int MxCGetDeviceStatus(unsigned int id) { LOCK; Session *s = get(id); int st = s ? s->status : 0; UNLOCK; return st; }
 int MxCIsDeviceCalibration(unsigned int id, int dev) {
   LOCK; Session *s = get(id); int c = s && dev >= 0 && dev < MAX_DEV && s->calibrated[dev] && isConnected(s, dev); UNLOCK; return c;
 }
 int MxCIsDeviceConnected(unsigned int id, int dev) { LOCK; int c = isConnected(get(id), dev); UNLOCK; return c; }
 int MxCGetConnectionChannel(unsigned int id) { LOCK; Session *s = get(id); int c = s ? s->channel : -1; UNLOCK; return c; }
-void MxCAssignChannelID(unsigned int id, int ch) { LOCK; Session *s = get(id); if (s) s->channel = ch; UNLOCK; }
 
 unsigned char MxCGetTransponderBattery(unsigned int id) { (void)id; return (unsigned char)envInt("MOXISDK_TRANSPONDER_BATTERY", 90); }
 unsigned char MxCGetMOTiBattery(unsigned int id, int dev) {
@@ -637,9 +555,6 @@ int MxCGetMOTiVersion(unsigned int id, char *out) {
   UNLOCK;
   writeVersion(out, "MOXISDK_MOTI_VERSION", def);
   return s != NULL;
-}
-int MxCSwitchTransponderSettingMode(unsigned int id) {
-  LOCK; Session *s = get(id); int ok = s && !s->settingMode; if (ok) s->settingMode = 1; UNLOCK; return ok;
 }
 
 /* ---- plugin-wide ---- */
@@ -689,9 +604,6 @@ int MxCFinishRecordMotionData(unsigned int id) {
   if (ok) { fclose(s->recMotion); s->recMotion = NULL; }
   UNLOCK; return ok;
 }
-void MxCBindSensorDataCallbacks(unsigned int id, SensorRawCb raw, SensorSyncCb sync) {
-  LOCK; Session *s = get(id); if (s) { s->rawCb = raw; s->syncCb = sync; } UNLOCK;
-}
 int MxCStartRecordSensorData(unsigned int id, const char *file, float fps, int sync) {
   (void)fps; (void)sync;
   LOCK; Session *s = get(id); int ok = 0;
@@ -717,37 +629,12 @@ int MxCFinishExportSensorData(unsigned int id) {
   UNLOCK; return ok;
 }
 
-/* ---- maths helpers ---- */
-float MxCGetQuaternionAngle(int type, float *q0, float *q1) {
-  (void)type;
-  float a[4], b[4];
-  if (!q0 || !q1) return 0;
-  qset(a, q0); qset(b, q1); qnorm(a); qnorm(b);
-  return qangle(a, b);
-}
-float MxCGetQuaternionAngleWithGravity(int type, float *q0) { /* angle of the turned up axis from up */
-  (void)type;
-  float a[4], up[3] = {0, 1, 0}, v[3];
-  if (!q0) return 0;
-  qset(a, q0); qnorm(a); qrot(v, a, up);
-  float c = v[1] > 1 ? 1 : (v[1] < -1 ? -1 : v[1]);
-  return acosf(c) * 57.29578f;
-}
-
 /* ---- options and diagnostics (state only) ---- */
-int MxCUseChair(unsigned int id, int use, int aut) { (void)use; (void)aut; return get(id) != NULL; }
 int MxCUseFootConstraint(unsigned int id, int use) { (void)use; return get(id) != NULL; }
-void MxCSetSpineMotionWeight(unsigned int id, float w) { (void)id; (void)w; }
 int MxCGetContactJoints(unsigned int id, int *list, float *rate, int n, float *h) { (void)id; (void)list; (void)rate; (void)n; (void)h; return 0; }
 int MxCGetLastOnFloorStatus(unsigned int id) { return get(id) != NULL; }
 float MxCGetChairHeight(unsigned int id) { (void)id; return 0; }
 float MxCGetJointRadius(unsigned int id, int j) { LOCK; Joint *J = joint(get(id), j); float r = J ? J->radius : -1; UNLOCK; return r; }
-void MxCGetGravityCenterData(unsigned int id, float *p, float *v) {
-  LOCK; Session *s = get(id);
-  if (p) { memset(p, 0, 3 * sizeof(float)); if (s && s->nJoints) copyf(p, s->joints[0].curWP, 3); }
-  if (v) memset(v, 0, 3 * sizeof(float));
-  UNLOCK;
-}
 float MxCGetHipAccelerationZeroLevel(unsigned int id) { (void)id; return 1.0f; }
 float MxCGetFootAccelerationZeroLevel(unsigned int id) { (void)id; return 1.0f; }
 int MxCGetGait(unsigned int id, int dev) { (void)dev; return get(id) ? 1 : 0; } /* 1 = stand */
@@ -757,38 +644,13 @@ int MxCGetDebugData(unsigned int id, float *buf, int iS, int iE) {
   memset(buf + iS, 0, (iE - iS + 1) * sizeof(float));
   return iE - iS + 1;
 }
-void MxCConfigureNetworkChecker(unsigned int id, int on, float ci, float ri, int rc) { (void)id; (void)on; (void)ci; (void)ri; (void)rc; }
 int MxCTwiddleFloorContact(unsigned int id, int on) { (void)on; return get(id) != NULL; }
-void MxCFreezeAncesterMotion(unsigned int id, int j) { (void)id; (void)j; }
 
-/* ---- robot: angle of each joint's current local rotation about its roller axis ---- */
-unsigned int MxCQueryRobotInterface(unsigned int id) { return get(id) ? id : 0; }
+/* ---- robot (state only: the project reads no joint angle back) ---- */
 unsigned int MxCRbSetup(unsigned int id, float fps) { (void)fps; return get(id) ? id : 0; }
-void MxCRbSetRollerAxis(unsigned int id, int j, int axis) { LOCK; Joint *J = joint(get(id), j); if (J) J->axis = axis; UNLOCK; }
-void MxCRbSetResetAngle(unsigned int id, int j, float a) { LOCK; Joint *J = joint(get(id), j); if (J) J->rbReset = a; UNLOCK; }
-void MxCRbSetJointRotationLimits(unsigned int id, int j, float mn, float mx, float sp) {
-  LOCK; Joint *J = joint(get(id), j); if (J) { J->rbMin = mn; J->rbMax = mx; J->rbSpeed = sp; } UNLOCK;
-}
 void MxCRbAddElbowHinge(unsigned int id, int j) { (void)id; (void)j; }
 void MxCRbAddWristBallSocket(unsigned int id, int j) { (void)id; (void)j; }
 void MxCRbAddShoulderBallSocket(unsigned int id, int j) { (void)id; (void)j; }
 void MxCRbAddThumbLinks(unsigned int id, int j) { (void)id; (void)j; }
 void MxCRbAddFingerLinks(unsigned int id, int j) { (void)id; (void)j; }
-void MxCRbAddWaistBallSocket(unsigned int id, int j) { (void)id; (void)j; }
-void MxCRbTwiddleConstraints(unsigned int id, int rot, int col) { (void)id; (void)rot; (void)col; }
-void MxCRbCalculateRobotLimbAngles(unsigned int id) {
-  LOCK; Session *s = get(id);
-  for (int j = 0; s && j < s->nJoints; j++) {
-    Joint *J = &s->joints[j];
-    if (J->axis < 0 || J->axis > 5) { J->rbAngle = 0; continue; }
-    float inv[4], d[4];
-    qinv(inv, J->restLQ); qmul(d, inv, J->curLQ); /* twist about axis (0..2 = X,Y,Z, 3..5 = -X,-Y,-Z) */
-    float comp = d[1 + J->axis % 3] * (J->axis > 2 ? -1.0f : 1.0f);
-    float a = 2.0f * atan2f(comp, d[0]) * 57.29578f + J->rbReset;
-    while (a > 180) a -= 360;
-    while (a < -180) a += 360;
-    J->rbAngle = a < J->rbMin ? J->rbMin : (a > J->rbMax ? J->rbMax : a);
-  }
-  UNLOCK;
-}
-float MxCRbGetJointRotationAngle(unsigned int id, int j) { LOCK; Joint *J = joint(get(id), j); float a = J ? J->rbAngle : 0; UNLOCK; return a; }
+void MxCRbCalculateRobotLimbAngles(unsigned int id) { (void)id; }

@@ -14,17 +14,12 @@ namespace uOSC
             this.address = address;
             this.values = values ?? new object[0];
         }
-
-        public override string ToString()
-        {
-            return address + " " + string.Join(", ", values ?? new object[0]);
-        }
     }
 
-    /// <summary>An OSC bundle of messages and nested bundles; its time tag is "immediately".</summary>
+    /// <summary>An OSC bundle of messages; its time tag is "immediately".</summary>
     public class Bundle
     {
-        internal readonly List<object> elements = new List<object>();
+        internal readonly List<Message> elements = new List<Message>();
 
         public Bundle()
         {
@@ -33,11 +28,6 @@ namespace uOSC
         public void Add(Message message)
         {
             elements.Add(message);
-        }
-
-        public void Add(Bundle bundle)
-        {
-            elements.Add(bundle);
         }
     }
 }

@@ -64,7 +64,7 @@ namespace uOSC
             WriteInt(ms, (int)(Immediately & 0xFFFFFFFF));
             foreach (var element in bundle.elements)
             {
-                var bytes = element is Bundle b ? Encode(b) : Encode((Message)element);
+                var bytes = Encode(element);
                 WriteInt(ms, bytes.Length);
                 ms.Write(bytes, 0, bytes.Length);
             }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using UnityEngine;
-using UnityEngine.Events;
 
 namespace uOSC
 {
@@ -12,8 +11,6 @@ namespace uOSC
     {
         public string address = "127.0.0.1";
         public int port = 3333;
-        public UnityEvent<string, int> onClientStarted = new UnityEvent<string, int>();
-        public UnityEvent<string, int> onClientStopped = new UnityEvent<string, int>();
 
         UdpClient udp_;
         IPEndPoint endPoint_;
@@ -56,7 +53,6 @@ namespace uOSC
                 Debug.LogError("uOscClient: cannot start for " + address + ":" + port + " (" + e.Message + ")");
                 return;
             }
-            onClientStarted.Invoke(address, port);
         }
 
         void StopClient()
@@ -64,7 +60,6 @@ namespace uOSC
             if (udp_ == null) return;
             udp_.Dispose();
             udp_ = null;
-            onClientStopped.Invoke(startedAddress_, startedPort_);
         }
 
         /// <summary>Restarts the client when address or port changed since it started.</summary>

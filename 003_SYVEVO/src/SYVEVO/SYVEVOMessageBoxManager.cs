@@ -26,9 +26,6 @@ namespace SYVEVO
         public Button cancelButton;
         public TMP_Text cancelButtonText;
 
-        /// <summary>Boxes currently open, oldest first.</summary>
-        [NonSerialized] public List<GameObject> openBoxes = new List<GameObject>();
-
         void Awake()
         {
             if (instanse == null)
@@ -80,13 +77,11 @@ namespace SYVEVO
                 cancel.gameObject.SetActive(!string.IsNullOrEmpty(cancelText));
             }
 
-            openBoxes.Add(box);
             box.SetActive(true);
         }
 
         void CloseBox(GameObject box, Action<bool> onClose, bool bOK)
         {
-            openBoxes.Remove(box);
             Destroy(box);
             if (onClose != null)
             {
