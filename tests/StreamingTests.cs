@@ -530,7 +530,7 @@ public class StreamingTests : EngineTest
 
         var panel = panels[0];
         var sender = players[0].vmcSender;
-        Host.Type(panel.ipAddressInput.gameObject, "localhost");
+        Host.Type(panel.ipAddressInput.gameObject, "127.0.0.9:80");
         Assert.Equal("127.0.0.1", panel.ipAddressInput.text);
         Host.Type(panel.portInput.gameObject, "65536");
         Assert.Equal("3333", panel.portInput.text);

@@ -116,7 +116,7 @@ public class SYVEVOVmcSettingPanel : MonoBehaviour
     public TMP_InputField ipAddressInput;
     public TMP_InputField portInput;
 
-    private Regex ipAddressRegex = new Regex(@"\d+\.\d+\.\d+\.\d+");
+    private Regex ipAddressRegex = new Regex(@"^\d+\.\d+\.\d+\.\d+$");
 
     SYVEVOVmcSender sender;
 
