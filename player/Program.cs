@@ -36,7 +36,7 @@ namespace Player
             Frame();
             reader.Start();
 
-            while (!Host.QuitRequested)
+            while (true)
             {
                 string line;
                 if (live)
@@ -69,7 +69,7 @@ namespace Player
 
         static void Frames(int n)
         {
-            for (int i = 0; i < n && !Host.QuitRequested; i++) Frame();
+            for (int i = 0; i < n; i++) Frame();
         }
 
         /// <summary>Runs one command line; false ends the program.</summary>

@@ -21,10 +21,6 @@ namespace Player
     /// </summary>
     public partial class Scene
     {
-        public SYVEVOBoneBindMenuCtrl AvatarMenu;
-        public GameObject LoadingPanel;
-        public Button AvatarButton;
-
         partial void BuildAvatarMenu()
         {
             var root = Root("AvatarMenuCanvas");
@@ -33,21 +29,17 @@ namespace Player
             Set(menu, "uiManager", UIManager);
             menu.syvevoPlayer = MoxiManager;
 
-            // Header and the avatar view (the render-texture image with its zoom and height scrollbars).
+            // Header and the avatar view (the image with its zoom and height scrollbars).
             Set(menu, "avatarNameLabel", Text(go, "AvatarNameLabel"));
             Set(menu, "closeBtn", Button(go, "CloseBtn", "Close"));
             var view = Child(go, "AvatarImageParent", true, true);
-            var image = Add<RawImage>(view, "AvatarImage");
-            var viewTexture = new RenderTexture(512, 512, 24);
-            image.texture = viewTexture;
+            var image = Child(view, "AvatarImage", true, true);
             Set(menu, "avatarImageParent", (RectTransform)view.transform);
             Set(menu, "avatarImage", (RectTransform)image.transform);
             Set(menu, "avatarHScrollbar", Add<Scrollbar>(view, "ZoomScrollbar"));
             Set(menu, "avatarVScrollbar", Add<Scrollbar>(view, "HeightScrollbar"));
             var camera = Child(go, "RenderTextureCamera").AddComponent<Camera>();
             camera.transform.rotation = Quaternion.Euler(0, 180, 0);
-            camera.targetTexture = viewTexture;
-            camera.cullingMask = 1 << LayerMask.NameToLayer("UI") | 1 << LayerMask.NameToLayer("Tip");
             Set(menu, "renderTextureCamera", camera);
             Set(menu, "applyAvatarBtn", Button(Child(go, "ApplyPanel", true, true), "ApplyBtn", "Apply"));
 
@@ -101,16 +93,15 @@ namespace Player
 
             // MOXIPManager's loader: loading panel, model wrapper, icon camera (faces the avatar, which looks
             // toward +Z), humanoid mapper and loader options.
-            LoadingPanel = Child(root, "LoadingPanel", false, true);
-            var loadingBar = Add<Slider>(LoadingPanel, "LoadingBar");
+            var loadingPanel = Child(root, "LoadingPanel", false, true);
+            var loadingBar = Add<Slider>(loadingPanel, "LoadingBar");
             var iconCamera = Child(root, "RenderTextureIconCamera").AddComponent<Camera>();
             iconCamera.transform.rotation = Quaternion.Euler(0, 180, 0);
             iconCamera.targetTexture = new RenderTexture(128, 128, 24);
-            iconCamera.cullingMask = 1 << LayerMask.NameToLayer("UI");
             var options = AssetLoader.CreateDefaultLoaderOptions();
             options.EnforceTPose = false;
             options.AnimationType = AnimationType.Humanoid;
-            Set(MoxiManager, "loadingPanel", LoadingPanel);
+            Set(MoxiManager, "loadingPanel", loadingPanel);
             Set(MoxiManager, "loadingBar", loadingBar);
             Set(MoxiManager, "_modelImportWrapper", Child(root, "ModelImportWrapper"));
             Set(MoxiManager, "renderTextureIconCamera", iconCamera);
@@ -119,10 +110,7 @@ namespace Player
             MoxiManager.bindBoneMenu = menu;
 
             // The top bar's avatar database button.
-            AvatarButton = Button(UIManager != null ? UIManager.gameObject : root, "AvatarButton", "Avatar");
-            AvatarButton.onClick.AddListener(MoxiManager.OnClickAvatardatabase);
-
-            AvatarMenu = menu;
+            Button(UIManager != null ? UIManager.gameObject : root, "AvatarButton", "Avatar").onClick.AddListener(MoxiManager.OnClickAvatardatabase);
         }
     }
 }

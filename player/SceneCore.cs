@@ -18,17 +18,6 @@ namespace Player
         /// <summary>The controller template (first child of the manager): MOXIPController, SYVEVOVmcSender, SYVEVOGlovesController, MOXIUIPlayerTitle.</summary>
         public GameObject ControllerTemplate;
         public MOXIPManager MoxiManager;
-        /// <summary>The main UI canvas; the info texts live here, other parts may add their panels.</summary>
-        public GameObject Canvas;
-        public SYVEVOCommonInfoText InfoText;
-        public SYVEVODeveloperCheck DeveloperCheck;
-        public FPSCounter FpsCounter;
-        public SYVEVODebugInformation DebugInfo;
-        public GameObject DebugCanvas;
-        public Camera DebugCamera;
-        public List<SYVEVODebugDataChart> DebugCharts = new List<SYVEVODebugDataChart>();
-        public MOXIFWUpdateManager FWUpdateManager;
-        public ExportJoints JointExporter;
 
         partial void BuildCore()
         {
@@ -39,7 +28,6 @@ namespace Player
             MainCamera = cam.AddComponent<Camera>();
 
             var ground = Root("Ground");
-            ground.AddComponent<MeshFilter>();
             var groundRenderer = ground.AddComponent<MeshRenderer>();
 
             // SYVEVOManager: reads SYVEVOConfig.ini / SYVEVO_P<n>.ini in Awake, instantiates the template per player.
@@ -63,20 +51,20 @@ namespace Player
             }
 
             // Info texts: FPS, foot constraint, robot/freeze.
-            Canvas = Root("Canvas");
-            Canvas.AddComponent<RectTransform>();
-            var info = Child(Canvas, "InfoText", true, true);
-            InfoText = info.AddComponent<SYVEVOCommonInfoText>();
-            InfoText.fpsText = Text(info, "FPSText", "FPS : ");
-            InfoText.fcText = Text(info, "FCText", "Foot Constraint : Off");
-            InfoText.rbText = Text(info, "RobotText", "Robot:Off - Freeze:Off");
+            var canvas = Root("Canvas");
+            canvas.AddComponent<RectTransform>();
+            var info = Child(canvas, "InfoText", true, true);
+            var infoText = info.AddComponent<SYVEVOCommonInfoText>();
+            infoText.fpsText = Text(info, "FPSText", "FPS : ");
+            infoText.fcText = Text(info, "FCText", "Foot Constraint : Off");
+            infoText.rbText = Text(info, "RobotText", "Robot:Off - Freeze:Off");
 
-            DeveloperCheck = Root("SYVEVODeveloperCheck").AddComponent<SYVEVODeveloperCheck>();
-            FpsCounter = Root("FPSCounter").AddComponent<FPSCounter>();
+            Root("SYVEVODeveloperCheck").AddComponent<SYVEVODeveloperCheck>();
+            Root("FPSCounter").AddComponent<FPSCounter>();
 
             BuildDebugView(groundRenderer);
 
-            FWUpdateManager = Root("MOXIFWUpdateManager").AddComponent<MOXIFWUpdateManager>();
+            Root("MOXIFWUpdateManager").AddComponent<MOXIFWUpdateManager>();
 
             BuildExportJoints();
         }
@@ -135,44 +123,43 @@ namespace Player
         void BuildDebugView(MeshRenderer groundRenderer)
         {
             var jointPrefab = Prefab("BoneJoint");
-            jointPrefab.AddComponent<MeshFilter>();
             jointPrefab.AddComponent<MeshRenderer>();
             var bonePrefab = Prefab("Bone");
-            bonePrefab.AddComponent<MeshFilter>();
             bonePrefab.AddComponent<MeshRenderer>();
 
-            DebugCanvas = Root("DebugCanvas");
-            DebugCanvas.AddComponent<RectTransform>();
-            var channelInput = Input(DebugCanvas, "DebugChannelInput", "-1");
-            var textInfo = Dropdown(DebugCanvas, "TextInfoDropdown");
-            var contactRoot = Child(DebugCanvas, "ContactInfo", true, true);
+            var debugCanvas = Root("DebugCanvas");
+            debugCanvas.AddComponent<RectTransform>();
+            var channelInput = Input(debugCanvas, "DebugChannelInput", "-1");
+            var textInfo = Dropdown(debugCanvas, "TextInfoDropdown");
+            var contactRoot = Child(debugCanvas, "ContactInfo", true, true);
             var contacts = new TMP_Text[4];
             for (int i = 0; i < contacts.Length; i++) contacts[i] = Text(contactRoot, "Contact" + i);
             var chair = Text(contactRoot, "ChairHeight", "Chair Height : ");
-            var chartToggle = Toggle(DebugCanvas, "DataChartToggle");
-            var chartRoot = Child(DebugCanvas, "DataCharts", true, true);
-            for (int i = 0; i < 2; i++) DebugCharts.Add(BuildChart(chartRoot, "Chart" + i, new Vector3(1000f, 200f + 250f * i, 0f)));
+            var chartToggle = Toggle(debugCanvas, "DataChartToggle");
+            var chartRoot = Child(debugCanvas, "DataCharts", true, true);
+            var charts = new List<SYVEVODebugDataChart>();
+            for (int i = 0; i < 2; i++) charts.Add(BuildChart(chartRoot, "Chart" + i, new Vector3(1000f, 200f + 250f * i, 0f)));
 
             var debugGo = Root("SYVEVODebugInformation");
             var camGo = Child(debugGo, "DebugCamera");
-            DebugCamera = camGo.AddComponent<Camera>();
+            var debugCamera = camGo.AddComponent<Camera>();
             var bones = Child(debugGo, "Bones");
-            DebugInfo = debugGo.AddComponent<SYVEVODebugInformation>();
-            DebugInfo.contactsText = contacts;
-            DebugInfo.chairText = chair;
-            DebugInfo.groundRenderer = groundRenderer;
-            DebugInfo.boneJointPrefab = jointPrefab;
-            DebugInfo.bonePrefab = bonePrefab;
-            DebugInfo.bonesRoot = bones.transform;
-            DebugInfo.mainCamera = MainCamera;
-            DebugInfo.debugCamera = DebugCamera;
-            DebugInfo.debugCanvas = DebugCanvas;
-            DebugInfo.textInfoDropdown = textInfo;
-            DebugInfo.textContactRoot = contactRoot;
-            DebugInfo.dataChartToggle = chartToggle;
-            DebugInfo.dataChartRoot = chartRoot;
-            DebugInfo.dataChartGPs = new List<SYVEVODebugDataChart>(DebugCharts);
-            DebugInfo.debugChannelInput = channelInput;
+            var debugInfo = debugGo.AddComponent<SYVEVODebugInformation>();
+            debugInfo.contactsText = contacts;
+            debugInfo.chairText = chair;
+            debugInfo.groundRenderer = groundRenderer;
+            debugInfo.boneJointPrefab = jointPrefab;
+            debugInfo.bonePrefab = bonePrefab;
+            debugInfo.bonesRoot = bones.transform;
+            debugInfo.mainCamera = MainCamera;
+            debugInfo.debugCamera = debugCamera;
+            debugInfo.debugCanvas = debugCanvas;
+            debugInfo.textInfoDropdown = textInfo;
+            debugInfo.textContactRoot = contactRoot;
+            debugInfo.dataChartToggle = chartToggle;
+            debugInfo.dataChartRoot = chartRoot;
+            debugInfo.dataChartGPs = charts;
+            debugInfo.debugChannelInput = channelInput;
         }
 
         /// <summary>
@@ -224,9 +211,9 @@ namespace Player
             Joint(body, "arm_joint_left", new Vector3(-0.2f, 0.3f, 0f), Quaternion.Euler(0f, 0f, 90f));
             Joint(body, "arm_joint_right", new Vector3(0.2f, 0.3f, 0f), Quaternion.Euler(0f, 0f, -90f));
 
-            JointExporter = root.AddComponent<ExportJoints>();
-            JointExporter.startJoint = robot.transform;
-            JointExporter.mxCtrl = ControllerTemplate.GetComponent<MOXIPController>();
+            var exporter = root.AddComponent<ExportJoints>();
+            exporter.startJoint = robot.transform;
+            exporter.mxCtrl = ControllerTemplate.GetComponent<MOXIPController>();
         }
 
         static GameObject Joint(GameObject parent, string name, Vector3 position, Quaternion rotation)

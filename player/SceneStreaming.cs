@@ -9,9 +9,6 @@ namespace Player
     /// </summary>
     public partial class Scene
     {
-        public SYVEVOVmcSettingMenu VmcSettingMenu;
-        public GameObject VmcSettingPanelTemplate;
-
         partial void BuildStreaming()
         {
             var root = Root("VMCSettingCanvas");
@@ -42,9 +39,6 @@ namespace Player
             MoxiManager.vmcSettingMenu = menu;
             var ui = MoxiManager.uiManager;
             if (ui != null && ui.vmcButton != null) ui.vmcButton.onClick.AddListener(menu.OnClickOpenUI);
-
-            VmcSettingMenu = menu;
-            VmcSettingPanelTemplate = template;
         }
     }
 }

@@ -15,21 +15,11 @@ namespace Player
     /// </summary>
     public partial class Scene
     {
-        public GameObject UIRoot;
         public MOXIUIManager UIManager;
-        public SYVEVOControllerMenuManager PlayerMenu;
-        public SYVEVOMessageBoxManager MessageBoxes;
-        public SYVEVODeviceInfo DeviceInfo;
-        public MOXIFWUpdatePanel FWUpdatePanel;
-        public MOXIFWSelectPanel FWSelectPanel;
-        public SYVEVOErrorInfo ErrorInfoTemplate;
-        public MOXIUIMXSPlayback Playback;
-        public MOXIPSettingUI SettingUI;
 
         partial void BuildUI()
         {
             var root = Root("UI");
-            UIRoot = root;
             var ui = root.AddComponent<MOXIUIManager>();
             ui.syvevoManager = Manager;
 
@@ -43,21 +33,20 @@ namespace Player
             recorder.recordButtonText = Text(record.gameObject, "Text", "Record");
             ui.mxRecordComponent = recorder;
 
-            MessageBoxes = BuildMessageBoxes(root);
-            PlayerMenu = BuildPlayerMenu(root);
-            ui.playerMenu = PlayerMenu;
-            ui.deviceInfo = DeviceInfo = BuildDeviceInfo(root);
-            ui.fwUpdatePanel = FWUpdatePanel = BuildFWUpdatePanel(root);
-            ui.fwSelectPanel = FWSelectPanel = BuildFWSelectPanel(root);
-            ui.errorInfo = ErrorInfoTemplate = BuildErrorInfo();
-            ui.playback = Playback = BuildPlayback(root);
-            ui.settingUI = SettingUI = BuildSettings(root);
+            BuildMessageBoxes(root);
+            ui.playerMenu = BuildPlayerMenu(root);
+            ui.deviceInfo = BuildDeviceInfo(root);
+            ui.fwUpdatePanel = BuildFWUpdatePanel(root);
+            ui.fwSelectPanel = BuildFWSelectPanel(root);
+            ui.errorInfo = BuildErrorInfo();
+            ui.playback = BuildPlayback(root);
+            ui.settingUI = BuildSettings(root);
 
             UIManager = ui;
             MoxiManager.uiManager = ui;
         }
 
-        SYVEVOMessageBoxManager BuildMessageBoxes(GameObject root)
+        void BuildMessageBoxes(GameObject root)
         {
             var go = Child(root, "MessageBoxes", true, true);
             var mb = go.AddComponent<SYVEVOMessageBoxManager>();
@@ -70,7 +59,6 @@ namespace Player
             mb.okButtonText = Text(mb.okButton.gameObject, "Text");
             mb.cancelButton = Button(box, "CancelButton");
             mb.cancelButtonText = Text(mb.cancelButton.gameObject, "Text");
-            return mb;
         }
 
         static readonly string[] SensorNames =

@@ -101,17 +101,17 @@ public class AvatarMenuTests : EngineTest
     }
 
     /// <summary>The controller the menu edits.</summary>
-    MOXIPController Edit => (MOXIPController)typeof(SYVEVOBoneBindMenuCtrl).GetField("_targetSYVEVOController", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scene.AvatarMenu);
+    MOXIPController Edit => (MOXIPController)typeof(SYVEVOBoneBindMenuCtrl).GetField("_targetSYVEVOController", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scene.MoxiManager.bindBoneMenu);
 
     static Transform Bone(MOXIPController c, eDeviceID id) => c.mxDeviceBones.Find(d => d.dId == id).bone;
 
-    string Label => ((TMP_Text)typeof(SYVEVOBoneBindMenuCtrl).GetField("avatarNameLabel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scene.AvatarMenu)).text;
+    string Label => ((TMP_Text)typeof(SYVEVOBoneBindMenuCtrl).GetField("avatarNameLabel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(scene.MoxiManager.bindBoneMenu)).text;
 
     void OpenAndLoad(string name)
     {
-        Assert.True(Host.Click(scene.AvatarButton.gameObject));
+        Assert.True(Host.Click(Host.Find("UI/AvatarButton")));
         Assert.True(Host.Click(Icon(name).transform.Find("IconBtn").gameObject));
-        Until(() => Label == name && !scene.LoadingPanel.activeSelf, "load " + name);
+        Until(() => Label == name && !Host.Find("AvatarMenuCanvas/LoadingPanel").activeSelf, "load " + name);
     }
 
     // ---------- 1. avatar list ----------
@@ -122,8 +122,8 @@ public class AvatarMenuTests : EngineTest
         Avatar(Defaults, "Alice", thumbnail: true);
         var bob = Avatar(Customs, "Bob");
         Start();
-        Assert.True(Host.Click(scene.AvatarButton.gameObject));
-        Assert.True(scene.AvatarMenu.gameObject.activeInHierarchy);
+        Assert.True(Host.Click(Host.Find("UI/AvatarButton")));
+        Assert.True(scene.MoxiManager.bindBoneMenu.gameObject.activeInHierarchy);
 
         Assert.Equal("Alice", Icon("Alice").GetComponentInChildren<TMP_Text>().text);
         Assert.Equal(3, Icon("Alice").GetComponentInChildren<RawImage>().texture.height);
@@ -147,7 +147,7 @@ public class AvatarMenuTests : EngineTest
         // Opening hid the player layer and disabled the VMC button; closing gives both back.
         Assert.False(scene.UIManager.vmcButton.interactable);
         Click("CloseBtn");
-        Assert.False(scene.AvatarMenu.gameObject.activeSelf);
+        Assert.False(scene.MoxiManager.bindBoneMenu.gameObject.activeSelf);
         Assert.Equal(~(1 << LayerMask.NameToLayer("UI") | 1 << LayerMask.NameToLayer("Default")), scene.MainCamera.cullingMask);
         Assert.True(scene.UIManager.vmcButton.interactable);
         AssertNoScriptExceptions();
@@ -166,11 +166,11 @@ public class AvatarMenuTests : EngineTest
         if (ext == ".vrm") WriteVrm(src); else { Directory.CreateDirectory(Path.GetDirectoryName(src)); File.WriteAllText(src, "fbx"); }
         SetEnv("SFB_OPEN_FILE", src);
         Start();
-        Assert.True(Host.Click(scene.AvatarButton.gameObject));
+        Assert.True(Host.Click(Host.Find("UI/AvatarButton")));
 
         Click("AvatarPanel/ImportBtn");
-        Until(() => scene.LoadingPanel.activeSelf, "loading panel");
-        Until(() => !scene.LoadingPanel.activeSelf, "import");
+        Until(() => Host.Find("AvatarMenuCanvas/LoadingPanel").activeSelf, "loading panel");
+        Until(() => !Host.Find("AvatarMenuCanvas/LoadingPanel").activeSelf, "import");
         var dir = Path.Combine(Customs, "Hero-2");
         Assert.True(File.Exists(Path.Combine(dir, model)));
         var lines = File.ReadAllLines(Path.Combine(dir, "setting.mxbone"));
@@ -186,10 +186,10 @@ public class AvatarMenuTests : EngineTest
     public void Import_Cancelled_ChangesNothing()
     {
         Start();
-        Assert.True(Host.Click(scene.AvatarButton.gameObject));
+        Assert.True(Host.Click(Host.Find("UI/AvatarButton")));
         Click("AvatarPanel/ImportBtn");
         Host.Run(3);
-        Assert.False(scene.LoadingPanel.activeSelf);
+        Assert.False(Host.Find("AvatarMenuCanvas/LoadingPanel").activeSelf);
         Assert.Empty(Directory.GetDirectories(Customs));
         Assert.Null(Host.Find("AssetLoaderFilePicker"));
         AssertNoScriptExceptions();
@@ -292,10 +292,10 @@ public class AvatarMenuTests : EngineTest
     MOXIPController OpenForPlayer(int index)
     {
         // Further players' panels show after the next-player button.
-        while (!Host.Find("PlayerPanel" + index).activeSelf) scene.PlayerMenu.OnClickNextPlayer();
+        while (!Host.Find("PlayerPanel" + index).activeSelf) scene.UIManager.playerMenu.OnClickNextPlayer();
         var panel = Host.Find("PlayerPanel" + index);
         Assert.True(Host.Click(panel.transform.Find("EditAvatar/EditAvatarButton").gameObject));
-        Assert.True(scene.AvatarMenu.gameObject.activeInHierarchy);
+        Assert.True(scene.MoxiManager.bindBoneMenu.gameObject.activeInHierarchy);
         Assert.True(M("ApplyPanel").activeSelf);
         return (MOXIPController)scene.Manager.GetMxControllers()[index];
     }
@@ -313,7 +313,7 @@ public class AvatarMenuTests : EngineTest
         Until(() => Label == "NoFeet", "load NoFeet");
         Click("ApplyPanel/ApplyBtn");
         Assert.NotNull(Host.Find("MessageBox(Bone)"));
-        Assert.True(scene.AvatarMenu.gameObject.activeSelf);
+        Assert.True(scene.MoxiManager.bindBoneMenu.gameObject.activeSelf);
 
         Assert.True(Host.Click(Icon("Hero").transform.Find("IconBtn").gameObject));
         Until(() => Label == "Hero", "load Hero");
@@ -322,7 +322,7 @@ public class AvatarMenuTests : EngineTest
         Click("ApplyPanel/ApplyBtn");
         Host.Step();
 
-        Assert.False(scene.AvatarMenu.gameObject.activeSelf);
+        Assert.False(scene.MoxiManager.bindBoneMenu.gameObject.activeSelf);
         Assert.Same(model.GetComponent<Animator>(), player.mxTargetAvatar);
         Assert.Null(model.GetComponent<MOXIPController>());
         Assert.Equal("Hero", model.name);

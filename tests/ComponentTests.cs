@@ -92,7 +92,7 @@ public class ComponentTests : EngineTest
         Assert.True(line.InitializeLine(4));
 
         Mesh mesh = line.GetComponent<CanvasRenderer>().GetMesh();
-        Assert.Equal(12, mesh.vertexCount);
+        Assert.Equal(12, mesh.vertices.Length);
         Assert.Equal(QuadIndices(3), mesh.triangles);
         Assert.All(mesh.colors, c => Assert.Equal(line.color, c));
 
@@ -123,8 +123,8 @@ public class ComponentTests : EngineTest
         var withPh = Scene.Dropdown(root, "DropdownWithPlaceholder");
         foreach (var dd in new[] { plain, withPh })
             dd.options = new List<TMP_Dropdown.OptionData> { new TMP_Dropdown.OptionData("A"), new TMP_Dropdown.OptionData("B"), new TMP_Dropdown.OptionData("C") };
-        withPh.placeholder = Scene.Text(withPh.gameObject, "Placeholder", "Pick one");
-        withPh.SetValueWithoutNotify(-1);
+        Scene.Set(withPh, "m_Placeholder", Scene.Text(withPh.gameObject, "Placeholder", "Pick one"));
+        Scene.Set(withPh, "m_Value", -1);
         Scene.Set(sample, "text", text);
         Scene.Set(sample, "dropdownWithoutPlaceholder", plain);
         Scene.Set(sample, "dropdownWithPlaceholder", withPh);
@@ -194,7 +194,7 @@ public class ComponentTests : EngineTest
         Vector3 finger = new Vector3(0, -1, 0), thumb = new Vector3(1, 1, 0);
         hands.MappingHandRotation(left, finger, thumb);
         Quaternion turn = hand.rotation * Quaternion.Inverse(rest);
-        Near(finger, turn * (left ? Vector3.left : Vector3.right));
+        Near(finger, turn * (left ? -Vector3.right : Vector3.right));
         Near(new Vector3(1, 0, 0), turn * Vector3.forward);   // the thumb's part at right angles to the finger
         Near(otherRest, other.rotation);
         AssertNoScriptExceptions();
@@ -212,10 +212,10 @@ public class ComponentTests : EngineTest
         for (int i = 0; i < 4; i++) Assert.Equal(i == 0 ? 1f : 0f, q[i], 4);
 
         Vector3 axis = new Vector3(1, 2, 3).normalized;
-        go.transform.rotation = Quaternion.AngleAxis(60, axis) * start;
+        go.transform.rotation = AngleAxis(60, axis) * start;
         Host.Step();
         // The world turn since Start, in SYVEVO layout w, x, z, -y.
-        float s = Mathf.Sin(30 * Mathf.Deg2Rad), c = Mathf.Cos(30 * Mathf.Deg2Rad);
+        float s = System.MathF.Sin(30 * Mathf.Deg2Rad), c = System.MathF.Cos(30 * Mathf.Deg2Rad);
         float[] expected = { c, axis.x * s, axis.z * s, -axis.y * s };
         for (int i = 0; i < 4; i++) Assert.Equal(expected[i], q[i], 4);   // same buffer, refilled
         AssertNoScriptExceptions();

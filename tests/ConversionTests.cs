@@ -43,7 +43,7 @@ public class ConversionTests : EngineTest
     {
         var q = Quaternion.identity;
         foreach (char axis in order)
-            q = q * (axis == 'X' ? Quaternion.AngleAxis(a, Vector3.right) : axis == 'Y' ? Quaternion.AngleAxis(b, Vector3.up) : Quaternion.AngleAxis(c, Vector3.forward));
+            q = q * (axis == 'X' ? AngleAxis(a, Vector3.right) : axis == 'Y' ? AngleAxis(b, Vector3.up) : AngleAxis(c, Vector3.forward));
         return q;
     }
 
@@ -125,7 +125,7 @@ public class ConversionTests : EngineTest
         Assert.Equal(new[] { 3f, -1f, 2f }, p);
 
         // A rotation moved into a space must turn the moved points as the Unity rotation turns the points.
-        var q = Quaternion.AngleAxis(40f, new Vector3(1, 2, 3).normalized);
+        var q = AngleAxis(40f, new Vector3(1, 2, 3).normalized);
         var v = new Vector3(0.3f, -0.5f, 0.8f);
         foreach (bool robot in new[] { false, true })
         {

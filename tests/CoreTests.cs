@@ -77,7 +77,7 @@ public class CoreTests : EngineTest
         {
             var t = Scene.Child(p.gameObject, hb.ToString()).transform;
             t.localPosition = pos;
-            t.localRotation = Quaternion.Euler(euler);
+            t.localRotation = Quaternion.Euler(euler.x, euler.y, euler.z);
             anim.SetBoneTransform(hb, t);
             return t;
         }
@@ -309,15 +309,15 @@ public class CoreTests : EngineTest
         Quaternion turn = new Quaternion(0, 0.70710678f, 0, 0.70710678f);
         Quaternion expected = turn * leftRest;
         mgr.OnStartMocap();
-        Assert.True(RunUntil(() => Quaternion.Angle(left.rotation, expected) < 0.5f),
-            $"left forearm {left.rotation.eulerAngles}, expected {expected.eulerAngles}");
-        Assert.True(Quaternion.Angle(rightRestLocal, right.localRotation) < 0.01f);
+        Assert.True(RunUntil(() => Angle(left.rotation, expected) < 0.5f),
+            $"left forearm {left.rotation}, expected {expected}");
+        Assert.True(Angle(rightRestLocal, right.localRotation) < 0.01f);
 
         // Capture ending puts the avatar back in its rest pose.
         c.StopCapture(false);
         Host.Step();
         Host.Step();
-        Assert.True(Quaternion.Angle(leftRest, left.rotation) < 0.01f);
+        Assert.True(Angle(leftRest, left.rotation) < 0.01f);
         AssertNoScriptExceptions();
     }
 
@@ -333,7 +333,7 @@ public class CoreTests : EngineTest
         Assert.Equal(600, total);
 
         // The connection response hands the file controller to the playback panel.
-        var pb = scene.Playback;
+        var pb = scene.UIManager.playback;
         Assert.Same(c, pb.currentMXController);
         Assert.True(pb.gameObject.activeInHierarchy);
         Assert.False(c.MFC_IsPlaying());

@@ -176,7 +176,7 @@ public class RobotTests : EngineTest
     public void QuatToXZYDecomposesXThenZThenY()
     {
         float x = 120f, z = 30f, y = -150f; // x and y beyond 90 degrees (what Euler angles can't give)
-        var q = Quaternion.AngleAxis(x, Vector3.right) * Quaternion.AngleAxis(z, Vector3.forward) * Quaternion.AngleAxis(y, Vector3.up);
+        var q = AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward) * AngleAxis(y, Vector3.up);
         Vector3 e = new SYVEVORobotControl().QuatToXZY(q);
         Assert.Equal(x, e.x, 2);
         Assert.Equal(y, e.y, 2);
@@ -187,7 +187,7 @@ public class RobotTests : EngineTest
     public void QuatToXZYAtNinetyPutsAllIntoX()
     {
         float z = 90f, expectX = 15f; // z at +90: x and y fold into x - y
-        var q = Quaternion.AngleAxis(40f, Vector3.right) * Quaternion.AngleAxis(z, Vector3.forward) * Quaternion.AngleAxis(25f, Vector3.up);
+        var q = AngleAxis(40f, Vector3.right) * AngleAxis(z, Vector3.forward) * AngleAxis(25f, Vector3.up);
         Vector3 e = new SYVEVORobotControl().QuatToXZY(q);
         Assert.Equal(expectX, e.x, 1);
         Assert.Equal(0f, e.y, 3);

@@ -18,7 +18,7 @@ public abstract class SceneTest : EngineTest
     protected Scene Scene;
 
     /// <summary>files: (path under StreamingAssets, content); a null content removes the shipped file.</summary>
-    protected Scene BuildScene(params (string name, string content)[] files)
+    protected void BuildScene(params (string name, string content)[] files)
     {
         CopyDir(Path.Combine(RepoRoot, "StreamingAssets"), StreamingAssetsDir);
         foreach (var (name, content) in files)
@@ -30,7 +30,6 @@ public abstract class SceneTest : EngineTest
         if (Environment.GetEnvironmentVariable("SYVEVO_UDP_PORT") == null) SetEnv("SYVEVO_UDP_PORT", FreeUdpPort().ToString());
         Scene = Scene.Build();
         Host.Step();
-        return Scene;
     }
 
     /// <summary>SYVEVOConfig's static settings as a fresh program starts with them (they outlive a test otherwise).</summary>

@@ -42,10 +42,10 @@ public class StartTests : SceneTest
         Assert.True(Bone(p, HumanBodyBones.RightLowerArm).bUpdate);
 
         Host.Run(12);
-        Assert.True(Scene.InfoText.IsEnableFPSText());
-        Assert.Equal("FPS : 60", Scene.InfoText.fpsText.text);
-        Assert.True(Scene.InfoText.IsEnableFCText());
-        Assert.Equal("Foot Constraint : On", Scene.InfoText.fcText.text);
+        Assert.True(SYVEVOCommonInfoText.Instance().IsEnableFPSText());
+        Assert.Equal("FPS : 60", SYVEVOCommonInfoText.Instance().fpsText.text);
+        Assert.True(SYVEVOCommonInfoText.Instance().IsEnableFCText());
+        Assert.Equal("Foot Constraint : On", SYVEVOCommonInfoText.Instance().fcText.text);
         RunUntil(() => m.GetAcquringFPS() > 0, "acquisition rate");
         AssertNoScriptExceptions();
     }
@@ -60,8 +60,8 @@ public class StartTests : SceneTest
         Assert.Contains(logs, s => s.StartsWith("Warning read config file failed"));
         Assert.Equal(4, Scene.Manager.GetMxControllers().Count);
         Assert.Equal(6000, Scene.Manager.t2p_tcpPort);
-        Assert.False(Scene.InfoText.IsEnableFPSText());
-        Assert.False(Scene.InfoText.IsEnableFCText());
+        Assert.False(SYVEVOCommonInfoText.Instance().IsEnableFPSText());
+        Assert.False(SYVEVOCommonInfoText.Instance().IsEnableFCText());
         AssertNoScriptExceptions();
     }
 
@@ -79,24 +79,24 @@ public class StartTests : SceneTest
     {
         BuildScene();
         Press(KeyCode.F6, 5);
-        Assert.False(Scene.DebugInfo.gameObject.activeSelf);
+        Assert.False(SYVEVODebugInformation.instance.gameObject.activeSelf);
         Press(KeyCode.F6);
-        Assert.True(Scene.DebugInfo.gameObject.activeSelf);
-        Assert.True(Scene.DebugCanvas.activeSelf);
-        Assert.True(Scene.DebugCamera.gameObject.activeSelf);
+        Assert.True(SYVEVODebugInformation.instance.gameObject.activeSelf);
+        Assert.True(SYVEVODebugInformation.instance.debugCanvas.activeSelf);
+        Assert.True(SYVEVODebugInformation.instance.debugCamera.gameObject.activeSelf);
 
         Thread.Sleep(600);
         Press(KeyCode.F8, 3);
         Assert.True(Scene.Manager.bEnableFootConstraint);
         Assert.All(Scene.Manager.GetMxControllers(), c => Assert.True(FootConstraintOf(c)));
-        Assert.Equal("Foot Constraint : On", Scene.InfoText.fcText.text);
+        Assert.Equal("Foot Constraint : On", SYVEVOCommonInfoText.Instance().fcText.text);
 
         Thread.Sleep(600);
         Press(KeyCode.F3, 3);
-        Assert.Equal("Robot:On - Freeze:Off", Scene.InfoText.rbText.text);
+        Assert.Equal("Robot:On - Freeze:Off", SYVEVOCommonInfoText.Instance().rbText.text);
         Thread.Sleep(600);
         Press(KeyCode.F4, 3);
-        Assert.Equal("Robot:On - Freeze:On", Scene.InfoText.rbText.text);
+        Assert.Equal("Robot:On - Freeze:On", SYVEVOCommonInfoText.Instance().rbText.text);
         Assert.True(Scene.Manager.bEnableRobotCalculation && Scene.Manager.bEnableFreezeBones);
         AssertNoScriptExceptions();
     }
@@ -111,7 +111,7 @@ public class StartTests : SceneTest
             Press(KeyCode.F8);
         }
         Assert.False(Scene.Manager.bEnableFootConstraint);
-        Assert.Equal("Foot Constraint : Off", Scene.InfoText.fcText.text);
+        Assert.Equal("Foot Constraint : Off", SYVEVOCommonInfoText.Instance().fcText.text);
     }
 
     [Fact]
@@ -124,25 +124,25 @@ public class StartTests : SceneTest
         var p = LoadDefaultAvatar(Scene.Manager.GetMxControllers()[0]);
         StartCapture(p);
         Press(KeyCode.F6, 6);
-        Assert.True(Host.Type(Scene.DebugCanvas.transform.Find("DebugChannelInput").gameObject, p.GetChannelID().ToString()));
+        Assert.True(Host.Type(SYVEVODebugInformation.instance.debugCanvas.transform.Find("DebugChannelInput").gameObject, p.GetChannelID().ToString()));
         Host.Run(2);
-        Assert.Equal("00:0.000000  height : 0.000000", Scene.DebugInfo.contactsText[0].text);
-        Assert.Equal("Chair Height : 0.000000", Scene.DebugInfo.chairText.text);
+        Assert.Equal("00:0.000000  height : 0.000000", SYVEVODebugInformation.instance.contactsText[0].text);
+        Assert.Equal("Chair Height : 0.000000", SYVEVODebugInformation.instance.chairText.text);
 
         // Bones and joints: one joint per bone at its position, scaled to the joint's diameter.
         var lowerArm = p.mxTargetAvatar.GetBoneTransform(HumanBodyBones.LeftLowerArm);
         int i = p.mxBonesData.FindIndex(b => b.trBone == lowerArm);
-        var joints = Scene.DebugInfo.bonesRoot.Cast<Transform>().Where(t => t.name.StartsWith("BoneJoint")).ToList();
+        var joints = SYVEVODebugInformation.instance.bonesRoot.Cast<Transform>().Where(t => t.name.StartsWith("BoneJoint")).ToList();
         Assert.True((joints[i].position - lowerArm.position).magnitude < 1e-4f);
         Assert.Equal(2 * SYVEVOController.DEFAULT_BONE_RADIUS, joints[i].localScale.x, 4);
         // Its bone segment sits midway to the parent joint, stretched to the distance.
-        var segment = Scene.DebugInfo.bonesRoot.Cast<Transform>().Where(t => t.name.StartsWith("Bone(")).ElementAt(i);
+        var segment = SYVEVODebugInformation.instance.bonesRoot.Cast<Transform>().Where(t => t.name.StartsWith("Bone(")).ElementAt(i);
         Assert.True((segment.position - (lowerArm.parent.position + lowerArm.position) * 0.5f).magnitude < 1e-4f);
         Assert.Equal((lowerArm.parent.position - lowerArm.position).magnitude, segment.localScale.z, 4);
 
-        var chart = Scene.DebugCharts[0];
+        var chart = SYVEVODebugInformation.instance.dataChartGPs[0];
         var ui = chart.uiObjects;
-        Assert.True(Host.SetToggle(Scene.DebugInfo.dataChartToggle.gameObject, true));
+        Assert.True(Host.SetToggle(SYVEVODebugInformation.instance.dataChartToggle.gameObject, true));
         Assert.True(Host.Pick(ui.deviceOptions.gameObject, 1));
         Assert.Equal(eDeviceID.DEVICE_SYVEVO_LEFTFOOT, ui.currentDeviceID);
         Assert.True(ui.dataChart.activeSelf);

@@ -456,7 +456,7 @@ public class StreamingTests : EngineTest
     {
         Assert.True(Host.Click(scene.UIManager.vmcButton.gameObject));
         Host.Run(1);
-        return scene.VmcSettingMenu.GetComponentsInChildren<SYVEVOVmcSettingPanel>().ToList();
+        return scene.MoxiManager.vmcSettingMenu.GetComponentsInChildren<SYVEVOVmcSettingPanel>().ToList();
     }
 
     [Fact]
@@ -516,7 +516,7 @@ public class StreamingTests : EngineTest
     {
         var players = Start();
         Assert.Empty(OpenVmcMenu());
-        var noAvatar = scene.VmcSettingMenu.noAvatarTextGo;
+        var noAvatar = scene.MoxiManager.vmcSettingMenu.noAvatarTextGo;
         Assert.True(noAvatar.activeSelf);
         Assert.True(Host.Click(scene.UIManager.vmcButton.gameObject));
         Host.Run(1);
@@ -609,7 +609,7 @@ public class StreamingTests : EngineTest
         Assert.Equal(turn, vrmFinger.localRotation);
         Quaternion reported;
         Assert.True(gloves.TryGetFingerQuaternion(eDeviceID.LEFT_INDEX_0, out reported));
-        Assert.True(Mathf.Abs(Quaternion.Angle(Quaternion.identity, reported) - 40f) < 0.5f, reported.ToString());
+        Assert.True(Mathf.Abs(Angle(Quaternion.identity, reported) - 40f) < 0.5f, reported.ToString());
         Near(reported, DeviceRotation(player, eDeviceID.LEFT_INDEX_0), 1e-5f);
         Assert.True(gloves.TryGetFingerQuaternion(eDeviceID.RIGHT_INDEX_0, out reported));
         Near(Quaternion.identity, reported, 1e-5f);
@@ -666,9 +666,9 @@ public class StreamingTests : EngineTest
         Host.Run(1);
         var sentHand = DeviceRotation(player, eDeviceID.LEFT_HAND);
         bool driveHand = type == SYVEVOController.eGlovesControllType.MANUS_HAND;
-        Assert.Equal(driveHand ? 30f : 0f, Quaternion.Angle(Quaternion.identity, sentHand), 0);
+        Assert.Equal(driveHand ? 30f : 0f, Angle(Quaternion.identity, sentHand), 0);
         var sent = DeviceRotation(player, eDeviceID.LEFT_INDEX_0);
-        Assert.Equal(driveHand ? 60f : 30f, Quaternion.Angle(Quaternion.identity, sent), 0);
+        Assert.Equal(driveHand ? 60f : 30f, Angle(Quaternion.identity, sent), 0);
         Quaternion reported;
         Assert.True(player.GetComponent<SYVEVOGlovesController>().TryGetFingerQuaternion(eDeviceID.LEFT_INDEX_0, out reported));
         Near(sent, reported, 1e-5f);

@@ -31,8 +31,8 @@ public class UITests : SceneTest
         return Scene;
     }
 
-    GameObject P(int player, string path) => Scene.PlayerMenu.playerPanels[player].transform.Find(path).gameObject;
-    GameObject UI(string path) => Scene.UIRoot.transform.Find(path).gameObject;
+    GameObject P(int player, string path) => Scene.UIManager.playerMenu.playerPanels[player].transform.Find(path).gameObject;
+    GameObject UI(string path) => Scene.UIManager.transform.Find(path).gameObject;
     SYVEVOController Ctrl(int player) => Scene.Manager.GetMxControllers()[player];
     string Status(int player) => P(player, "Status/StatusText").GetComponent<TMP_Text>().text;
     static string Text(GameObject go, string path) => go.transform.Find(path).GetComponent<TMP_Text>().text;
@@ -143,7 +143,7 @@ public class UITests : SceneTest
 
         Assert.True(Host.Type(P(0, "GlovesInput/GlovesPort/GlovesPortInput"), port));
         Click(P(0, "Start/StartButton"));
-        var box = Scene.MessageBoxes.transform.Find("MessageBox(Gloves)");
+        var box = SYVEVOMessageBoxManager.instanse.transform.Find("MessageBox(Gloves)");
         if (refusal == null)
         {
             Assert.Null(box);
@@ -156,7 +156,7 @@ public class UITests : SceneTest
             Assert.False(box.Find("CancelButton").gameObject.activeSelf);
             Assert.False(UI("StartWarning").activeSelf);
             Click(box.Find("OKButton").gameObject);
-            Assert.Null(Scene.MessageBoxes.transform.Find("MessageBox(Gloves)"));
+            Assert.Null(SYVEVOMessageBoxManager.instanse.transform.Find("MessageBox(Gloves)"));
         }
         AssertNoScriptExceptions();
     }
@@ -173,7 +173,7 @@ public class UITests : SceneTest
         Click(P(0, "Start/StartButton"));
         Assert.Equal(7, Ctrl(0).mxGlovesID);
         Click(UI("StartWarning/ConfirmButton"));
-        Assert.NotNull(Scene.MessageBoxes.transform.Find("MessageBox(Manus Connection)"));
+        Assert.NotNull(SYVEVOMessageBoxManager.instanse.transform.Find("MessageBox(Manus Connection)"));
         Assert.Equal(0u, Ctrl(0).GetSyvevoID());
         Assert.True(P(0, "Start").activeSelf);
         AssertNoScriptExceptions();
@@ -253,10 +253,10 @@ public class UITests : SceneTest
     public void PlaybackStepsWrapRound()
     {
         Build(("SYVEVOPlayback.txt", string.Join("\n", Enumerable.Range(0, 5).Select(i => "2 1 0 0 0." + i))));
-        Assert.False(Scene.Playback.gameObject.activeSelf);
+        Assert.False(Scene.UIManager.playback.gameObject.activeSelf);
         Assert.True(Host.Pick(P(0, "ConnectType/ConnectTypeDropdown"), "FILE"));
         StartAndConnect();
-        Assert.True(Scene.Playback.gameObject.activeSelf);
+        Assert.True(Scene.UIManager.playback.gameObject.activeSelf);
         var ctrl = Ctrl(0);
         Assert.Equal(5, ctrl.MFC_GetTotalFrame());
         Assert.Equal(0, ctrl.MFC_GetCurrentFrame());
@@ -342,7 +342,7 @@ public class UITests : SceneTest
         Assert.True(Host.Pick(UI("FWSelectPanel/ProductDropdown"), "SYVEVO S100+"));
         Click(UI("FWSelectPanel/SelectButton"));
         Assert.False(UI("FWSelectPanel").activeSelf);
-        Assert.Equal("MR25091", Scene.FWUpdatePanel.currentProductID);
+        Assert.Equal("MR25091", Scene.UIManager.fwUpdatePanel.currentProductID);
         Assert.Equal("SYVEVO S100+ - HUB", Text(UI("FWUpdatePanel"), "Title"));
         AssertNoScriptExceptions();
     }
@@ -364,12 +364,12 @@ public class UITests : SceneTest
 
         Scene.UIManager.OpenFWUpdatePanel(ctrl, MOXIFWUpdatePanel.eFWUpdateType.MOCAP_SUIT_UPPER, "IC-18121");
         Click(UI("FWUpdatePanel/UpdateButton"));
-        Assert.True(Scene.FWUpdatePanel.isUpdating);
-        Assert.False(Scene.FWUpdatePanel.closeButton.interactable);
+        Assert.True(Scene.UIManager.fwUpdatePanel.isUpdating);
+        Assert.False(Scene.UIManager.fwUpdatePanel.closeButton.interactable);
         Host.Run(60);
         Assert.StartsWith("Update finished", Text(UI("FWUpdatePanel"), "Status"));
-        Assert.False(Scene.FWUpdatePanel.isUpdating);
-        Assert.True(Scene.FWUpdatePanel.updateButton.interactable);
+        Assert.False(Scene.UIManager.fwUpdatePanel.isUpdating);
+        Assert.True(Scene.UIManager.fwUpdatePanel.updateButton.interactable);
         AssertNoScriptExceptions();
     }
 
@@ -401,7 +401,7 @@ public class UITests : SceneTest
         SetEnv("MOXISDK_CONNECT_CODE", code.ToString());
         Build();
         StartAndConnect();
-        var box = Scene.MessageBoxes.transform.Find("MessageBox()");
+        var box = SYVEVOMessageBoxManager.instanse.transform.Find("MessageBox()");
         Assert.NotNull(box);
         Assert.StartsWith(message, Text(box.gameObject, "Message"));
         Assert.Equal("Connection Failed", Text(box.gameObject, "Title"));
@@ -473,7 +473,7 @@ public class UITests : SceneTest
         RunUntil(() => Scene.Manager.GetCurrentRecordedFrame() >= 3, "recorded frames");
 
         Click(P(0, "Disconnect/DisconnectButton"));
-        var box = Scene.MessageBoxes.transform.Find("MessageBox(Recording)");
+        var box = SYVEVOMessageBoxManager.instanse.transform.Find("MessageBox(Recording)");
         Assert.Equal("Manual device disconnection is not allowed during recording.", Text(box.gameObject, "Message"));
         Assert.True(Ctrl(0).IsConnected());
 

@@ -74,9 +74,6 @@ namespace SYVEVO
         bool mxFootConstraint = false;
         bool mxDynamicTerrain = true;
         byte mxLinkStatus = 0;
-        int mxCalibratedIMU = 0;
-        bool mxCalibrationOK = false;
-        bool mxSetPoseOK = false;
         int mxLastStatus = 0;
 
         bool mxExporting = false;
@@ -637,13 +634,10 @@ namespace SYVEVO
         public void SyvevoCalibrationResponse(int channel, byte linkStatus, int nIMU, bool isOK)
         {
             mxLinkStatus = linkStatus;
-            mxCalibratedIMU = nIMU;
-            mxCalibrationOK = isOK;
         }
 
         public void OnSyvevoStartMocapDataResponse(bool bResult, int iResult)
         {
-            mxSetPoseOK = bResult;
             if (!bResult)
             {
                 Debug.Log("SYVEVOController set pose failed, channel " + mxChannel + " result " + iResult);
@@ -677,7 +671,6 @@ namespace SYVEVO
             {
                 return false;
             }
-            mxSetPoseOK = false;
             MOXICFunction.MxCSetCaptureDataFormat(mxSyvevoId, (int)type, type == eMocapDataType.SYVEVO_MOCAP_TYPE_MOTION_FOR_GAIT);
             mxStartCB = SYVEVOManager.SYVEVOStartMocapDataResponse;
             return MOXICFunction.MxCSetupNaturalPose(mxSyvevoId, mxStartCB);

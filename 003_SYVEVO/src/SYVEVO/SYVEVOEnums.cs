@@ -83,7 +83,6 @@ namespace SYVEVO
     public enum eDeviceType
     {
         IMU = 0,
-        GLOVE = 1,
     }
 
     /// <summary>Connection callback codes; CCC_* mirror the device status numbers they are compared with.</summary>
@@ -123,7 +122,6 @@ namespace SYVEVO
 
     public enum eMocapDataType
     {
-        SYVEVO_MOCAP_TYPE_MOTION = 0,
         DATA_TYPE_BVH_ONLY = 0,
         SYVEVO_MOCAP_TYPE_RAWMOTION = 1,
         DATA_TYPE_RAW_ONLY = 1,

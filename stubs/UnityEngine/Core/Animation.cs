@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine Animator, Avatar and HumanBodyBones (Unity engine animation): no playback, a humanoid bone map.
+// Stand-in for UnityEngine Animator and HumanBodyBones (Unity engine animation): no playback, a humanoid bone map.
 namespace UnityEngine
 {
     /// <summary>Unity's humanoid bones, names and numbers as in Unity.</summary>
@@ -21,31 +21,11 @@ namespace UnityEngine
         UpperChest = 54, LastBone = 55,
     }
 
-    /// <summary>Avatar asset: only whether it is a humanoid.</summary>
-    public class Avatar : Object
-    {
-        public bool isHuman { get; set; }
-        public bool isValid => true;
-    }
-
     /// <summary>No animation playback; holds the humanoid bone map that loaders and the host fill.</summary>
     public class Animator : Behaviour
     {
         // An array of Transforms so that Instantiate remaps the bones into the copied tree.
         Transform[] m_bones = new Transform[(int)HumanBodyBones.LastBone];
-
-        public Avatar avatar { get; set; }
-
-        /// <summary>True when the avatar says so, or (without one) once any bone is mapped.</summary>
-        public bool isHuman
-        {
-            get
-            {
-                if (avatar != null) return avatar.isHuman;
-                foreach (var b in m_bones) if (b != null) return true;
-                return false;
-            }
-        }
 
         public Transform GetBoneTransform(HumanBodyBones humanBoneId)
         {

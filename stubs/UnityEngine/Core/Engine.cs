@@ -111,8 +111,7 @@ namespace UnityEngine
             if (typeof(Transform).IsAssignableFrom(type))
                 return type == typeof(RectTransform) && !(go.transform is RectTransform) ? ToRectTransform(go) : go.transform;
             foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var req in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
-                    if (req != null && !req.IsAbstract && go.GetComponent(req) == null) AddComponent(go, req);
+                if (r.m_Type0 != null && !r.m_Type0.IsAbstract && go.GetComponent(r.m_Type0) == null) AddComponent(go, r.m_Type0);
             var c = (Component)Activator.CreateInstance(type, true);
             c.m_gameObject = go;
             go.m_components.Add(c);

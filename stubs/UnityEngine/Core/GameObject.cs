@@ -10,8 +10,6 @@ namespace UnityEngine
         internal readonly List<Component> m_components = new List<Component>();
         internal bool m_activeSelf = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name) : this(name, false) { Engine.Register(this); }
 
         public GameObject(string name, params Type[] components) : this(name)

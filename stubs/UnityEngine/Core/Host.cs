@@ -12,9 +12,6 @@ namespace UnityEngine
         /// <summary>Called for every Debug.Log* line (type, text), after it was printed.</summary>
         public static Action<LogType, string> OnLog;
 
-        /// <summary>Set by Application.Quit().</summary>
-        public static bool QuitRequested { get; set; }
-
         /// <summary>Exceptions thrown by scripts (messages, coroutines, main-thread actions) since the last Reset.</summary>
         public static Exception[] Exceptions { get { lock (Engine.exceptions) return Engine.exceptions.ToArray(); } }
 
@@ -31,7 +28,6 @@ namespace UnityEngine
         {
             Engine.Reset();
             GUI.Reset();
-            QuitRequested = false;
         }
 
         /// <summary>The next GUI.Button drawn with this label (in a later OnGUI) returns true, once.</summary>
@@ -78,14 +74,6 @@ namespace UnityEngine
         public static void RunOnMainThread(Action action)
         {
             if (Engine.IsMainThread) action(); else Engine.Post(action);
-        }
-
-        public static bool IsMainThread => Engine.IsMainThread;
-
-        /// <summary>Names a user layer for LayerMask.NameToLayer.</summary>
-        public static void DefineLayer(string name, int layer)
-        {
-            lock (LayerMask.layers) LayerMask.layers[name] = layer;
         }
     }
 }

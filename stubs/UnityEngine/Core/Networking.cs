@@ -57,7 +57,7 @@ namespace UnityEngine.Networking
     /// <summary>A GET request run on a worker; yield the operation from SendWebRequest in a coroutine.</summary>
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError }
 
         static readonly HttpClient client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
         readonly Dictionary<string, string> m_headers = new Dictionary<string, string>();
@@ -69,12 +69,10 @@ namespace UnityEngine.Networking
         public static UnityWebRequest Get(string uri) => new UnityWebRequest(uri) { downloadHandler = new DownloadHandler() };
 
         public string url { get; set; }
-        public string method => "GET";
         public DownloadHandler downloadHandler { get; set; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
         public long responseCode { get; private set; }
-        public bool isDone => m_operation != null && m_operation.isDone;
 
         public void SetRequestHeader(string name, string value) => m_headers[name] = value;
 

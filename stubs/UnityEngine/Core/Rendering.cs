@@ -6,13 +6,13 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, ARGB4444 = 2, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, RGBAFloat = 20 }
+    public enum TextureFormat { RGBA32 = 4, RGBAFloat = 20 }
 
     public class Texture : Object
     {
         internal int m_width, m_height;
-        public virtual int width { get => m_width; set => m_width = value; }
-        public virtual int height { get => m_height; set => m_height = value; }
+        public virtual int width => m_width;
+        public virtual int height => m_height;
     }
 
     /// <summary>Pixels kept as 8-bit RGBA rows, first row at the top (PNG order) whatever the format.</summary>
@@ -92,9 +92,7 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public int cullingMask { get; set; } = -1;
-        public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public float fieldOfView { get; set; } = 60f;
         public RenderTexture targetTexture { get; set; }
     }
 
@@ -106,11 +104,7 @@ namespace UnityEngine
 
         public bool enabled { get; set; } = true;
 
-        public Material sharedMaterial
-        {
-            get => m_materials.Length > 0 ? m_materials[0] : null;
-            set { m_materials = new[] { value }; m_instanced = false; }
-        }
+        public Material sharedMaterial => m_materials.Length > 0 ? m_materials[0] : null;
 
         public Material material
         {
@@ -124,10 +118,9 @@ namespace UnityEngine
                 }
                 return m_materials[0];
             }
-            set { m_materials = new[] { value }; m_instanced = true; }
         }
 
-        public Material[] materials { get => (Material[])m_materials.Clone(); set => m_materials = (Material[])value.Clone(); }
+        public Material[] materials => (Material[])m_materials.Clone();
     }
 
     public class MeshRenderer : Renderer { }
@@ -136,7 +129,7 @@ namespace UnityEngine
     {
         Mesh m_mesh;
         public Mesh sharedMesh { get => m_mesh; set => m_mesh = value; }
-        public Mesh mesh { get => m_mesh ?? (m_mesh = new Mesh()); set => m_mesh = value; }
+        public Mesh mesh => m_mesh ?? (m_mesh = new Mesh());
     }
 
     /// <summary>Vertex data; arrays are copied in and out as in Unity.</summary>
@@ -149,7 +142,6 @@ namespace UnityEngine
         public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set => m_vertices = (Vector3[])value.Clone(); }
         public int[] triangles { get => (int[])m_triangles.Clone(); set => m_triangles = (int[])value.Clone(); }
         public Color[] colors { get => (Color[])m_colors.Clone(); set => m_colors = (Color[])value.Clone(); }
-        public int vertexCount => m_vertices.Length;
     }
 
     /// <summary>Property bag: color, named colors/floats and the main texture.</summary>
@@ -174,7 +166,6 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => m_colors[name] = value;
         public Color GetColor(string name) => m_colors.TryGetValue(name, out var c) ? c : new Color(1f, 1f, 1f, 1f);
         public void SetFloat(string name, float value) => m_floats[name] = value;
-        public float GetFloat(string name) => m_floats.TryGetValue(name, out var f) ? f : 0f;
 
         internal override Object CloneShallow()
         {
@@ -192,15 +183,12 @@ namespace UnityEngine
         public static void DrawLine(Vector3 from, Vector3 to) { }
     }
 
-    /// <summary>Immediate-mode GUI: labels draw nothing, buttons are never pressed.</summary>
     /// <summary>Draws nothing. Labels are kept per frame (Host.GUILabels); a button returns true once after Host.ClickGUI(its label).</summary>
     public static class GUI
     {
         internal static string pendingClick;
         internal static readonly List<string> labels = new List<string>();
         static int labelFrame = -1;
-
-        public static void Label(Rect position, string text) => Label(position, text, null);
 
         public static void Label(Rect position, string text, GUIStyle style)
         {
@@ -233,7 +221,7 @@ namespace UnityEngine
     public class GUIStyle
     {
         public static GUIStyle none => new GUIStyle();
-        public GUIStyleState normal { get; set; } = new GUIStyleState();
+        public GUIStyleState normal { get; } = new GUIStyleState();
         public int fontSize { get; set; }
     }
 }

@@ -14,8 +14,6 @@ namespace UnityEngine
         internal static double m_time;
 
         public static float deltaTime { get; private set; } = DefaultStep;
-        public static float unscaledDeltaTime => deltaTime;
-        public static float time => (float)m_time;
         public static int frameCount { get; private set; }
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
 
@@ -34,15 +32,11 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Unity's key codes (names and numbers) for the keys a host may press.</summary>
+    /// <summary>Unity's key codes (names and numbers) for the keys the program checks.</summary>
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        Delete = 127,
-        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276,
-        F1 = 282, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12,
+        Space = 32,
+        F3 = 284, F4 = 285, F6 = 287, F8 = 289,
     }
 
     /// <summary>Answers from what the host delivered for the current frame.</summary>
@@ -54,9 +48,6 @@ namespace UnityEngine
 
         /// <summary>True only in the frame the key went down.</summary>
         public static bool GetKeyDown(KeyCode key) { lock (gate) return down.Contains(key); }
-
-        /// <summary>Held keys: a host press lasts one frame.</summary>
-        public static bool GetKey(KeyCode key) => GetKeyDown(key);
 
         public static Vector3 mousePosition { get; internal set; }
 
@@ -83,9 +74,6 @@ namespace UnityEngine
         public static bool isPlaying => true;
         public static int targetFrameRate { get; set; } = -1;
 
-        /// <summary>Only raises Host.QuitRequested; the host decides what to do.</summary>
-        public static void Quit() => Host.QuitRequested = true;
-
         static string Folder(string setting, string fallback)
         {
             var env = Environment.GetEnvironmentVariable(setting);
@@ -95,7 +83,7 @@ namespace UnityEngine
         }
     }
 
-    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+    public enum LogType { Error = 0, Warning = 2, Log = 3, Exception = 4 }
 
     public interface ILogger
     {
@@ -112,14 +100,8 @@ namespace UnityEngine
         public static bool isDebugBuild => true;
 
         public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
 
         static void Write(LogType type, object message)
@@ -137,17 +119,13 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Layer names: Unity's built-ins plus user layers (Player 8, Tip 9 by default; Host.DefineLayer adds more).</summary>
+    /// <summary>Layer names: Unity's built-ins plus user layers (Player 8, Tip 9).</summary>
     public struct LayerMask
     {
         internal static readonly Dictionary<string, int> layers = new Dictionary<string, int>
         {
             { "Default", 0 }, { "TransparentFX", 1 }, { "Ignore Raycast", 2 }, { "Water", 4 }, { "UI", 5 }, { "Player", 8 }, { "Tip", 9 },
         };
-
-        public int value;
-
-        public static implicit operator int(LayerMask mask) => mask.value;
 
         public static int NameToLayer(string layerName)
         {

@@ -16,7 +16,7 @@ namespace UnityEngine
 
         internal Transform() { }
 
-        public Transform parent { get => m_parent; set => SetParent(value); }
+        public Transform parent => m_parent;
         public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
 
@@ -132,10 +132,8 @@ namespace UnityEngine
     /// <summary>UI transform: size and anchored position; anchoredPosition maps to localPosition x/y.</summary>
     public sealed class RectTransform : Transform
     {
-        public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
-        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 sizeDelta { get; } = new Vector2(100f, 100f);
+        public Vector2 pivot { get; } = new Vector2(0.5f, 0.5f);
 
         internal RectTransform() { }
 

@@ -37,7 +37,6 @@ namespace UnityEngine
     {
         volatile bool m_isDone;
         public bool isDone => m_isDone;
-        public float progress => m_isDone ? 1f : 0f;
         internal void SetDone() => m_isDone = true;
     }
 }

@@ -57,54 +57,6 @@ namespace UnityEngine
                 (float)(aw * sz + az * cz), (float)(aw * cz - az * sz));
         }
 
-        public static Quaternion Euler(Vector3 euler) => Euler(euler.x, euler.y, euler.z);
-
-        // Degrees, each in [0, 360), as Unity reports them; at gimbal lock z is 0.
-        public Vector3 eulerAngles
-        {
-            get
-            {
-                double qx = x, qy = y, qz = z, qw = w;
-                double n = Math.Sqrt(qx * qx + qy * qy + qz * qz + qw * qw);
-                if (n < 1e-20) return Vector3.zero;
-                qx /= n; qy /= n; qz /= n; qw /= n;
-                double m00 = 1 - 2 * (qy * qy + qz * qz), m02 = 2 * (qx * qz + qw * qy);
-                double m10 = 2 * (qx * qy + qw * qz), m11 = 1 - 2 * (qx * qx + qz * qz), m12 = 2 * (qy * qz - qw * qx);
-                double m20 = 2 * (qx * qz - qw * qy), m22 = 1 - 2 * (qx * qx + qy * qy);
-                double cosX = Math.Sqrt(m02 * m02 + m22 * m22);
-                double ex = Math.Atan2(-m12, cosX), ey, ez;
-                if (cosX > 1e-5)
-                {
-                    ey = Math.Atan2(m02, m22);
-                    ez = Math.Atan2(m10, m11);
-                }
-                else
-                {
-                    ey = Math.Atan2(-m20, m00);
-                    ez = 0;
-                }
-                const double toDeg = 180.0 / Math.PI;
-                return new Vector3(Positive(ex * toDeg), Positive(ey * toDeg), Positive(ez * toDeg));
-            }
-            set { this = Euler(value); }
-        }
-
-        private static float Positive(double degrees)
-        {
-            float f = (float)(degrees % 360.0);
-            if (f < 0f) f += 360f;
-            if (f >= 360f) f -= 360f;
-            return f + 0f; // no negative zero
-        }
-
-        public static Quaternion AngleAxis(float angle, Vector3 axis)
-        {
-            double len = Math.Sqrt((double)axis.x * axis.x + (double)axis.y * axis.y + (double)axis.z * axis.z);
-            if (len < 1e-6) return identity;
-            double h = angle * Math.PI / 360.0, s = Math.Sin(h) / len;
-            return new Quaternion((float)(axis.x * s), (float)(axis.y * s), (float)(axis.z * s), (float)Math.Cos(h));
-        }
-
         // Shortest-arc rotation turning direction from into direction to.
         public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
         {
@@ -172,13 +124,6 @@ namespace UnityEngine
 
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
-        // Angle in degrees between two rotations.
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float dot = Math.Min(Math.Abs(Dot(a, b)), 1f);
-            return dot > 1f - 1e-6f ? 0f : (float)Math.Acos(dot) * 2f * Mathf.Rad2Deg;
-        }
-
         public static Quaternion Normalize(Quaternion q)
         {
             float mag = (float)Math.Sqrt(Dot(q, q));
@@ -187,8 +132,6 @@ namespace UnityEngine
         }
 
         public void Normalize() { this = Normalize(this); }
-
-        public Quaternion normalized => Normalize(this);
 
         // Hamilton product: rhs is applied first, then lhs.
         public static Quaternion operator *(Quaternion lhs, Quaternion rhs) => new Quaternion(
@@ -209,10 +152,6 @@ namespace UnityEngine
                 (xy + wz) * v.x + (1f - (xx + zz)) * v.y + (yz - wx) * v.z,
                 (xz - wy) * v.x + (yz + wx) * v.y + (1f - (xx + yy)) * v.z);
         }
-
-        // As Unity: equal when the dot product is within 1e-6 of 1 (q and -q are not equal).
-        public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 1f - 1e-6f;
-        public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 
         public override bool Equals(object other) =>
             other is Quaternion q && x.Equals(q.x) && y.Equals(q.y) && z.Equals(q.z) && w.Equals(q.w);

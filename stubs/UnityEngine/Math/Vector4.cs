@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Vector4 (Unity engine): 4D vector value type (UI vertex tangents and UVs).
+// Stand-in for UnityEngine.Vector4 (Unity engine): 4D vector value type (UI vertex tangents).
 using System;
 
 namespace UnityEngine
@@ -12,7 +12,5 @@ namespace UnityEngine
         public float w;
 
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-
-        public static Vector4 zero => new Vector4(0f, 0f, 0f, 0f);
     }
 }

@@ -1,25 +1,18 @@
-// Stand-in for the Unity engine's UI drawing types (Canvas, CanvasRenderer, UIVertex, Graphic,
+// Stand-in for the Unity engine's UI drawing types (CanvasRenderer, UIVertex, Graphic,
 // MaskableGraphic, VertexHelper, Image, RawImage): they hold their values and draw nothing.
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public sealed class Canvas : Behaviour
-    {
-    }
-
-    /// <summary>Keeps the mesh and material given to it.</summary>
+    /// <summary>Keeps the mesh given to it (GetMesh lets tests see it); materials draw nothing.</summary>
     public sealed class CanvasRenderer : Component
     {
         private Mesh m_Mesh;
-        private Material m_Material;
-        private Texture m_Texture;
 
         public void SetMesh(Mesh mesh) { m_Mesh = mesh; }
         public Mesh GetMesh() { return m_Mesh; }
-        public void SetMaterial(Material material, Texture texture) { m_Material = material; m_Texture = texture; }
-        public Material GetMaterial() { return m_Material; }
+        public void SetMaterial(Material material, Texture texture) { }
     }
 
     public struct UIVertex
@@ -28,10 +21,6 @@ namespace UnityEngine
         public Vector3 normal;
         public Vector4 tangent;
         public Color32 color;
-        public Vector4 uv0;
-        public Vector4 uv1;
-        public Vector4 uv2;
-        public Vector4 uv3;
 
         /// <summary>Unity's default vertex: normal (0,0,-1), tangent (1,0,0,-1), white, the rest zero.</summary>
         public static UIVertex simpleVert = new UIVertex
@@ -53,7 +42,6 @@ namespace UnityEngine.UI
         private readonly List<int> m_Indices = new List<int>();
 
         public int currentVertCount { get { return m_Verts.Count; } }
-        public int currentIndexCount { get { return m_Indices.Count; } }
 
         public void Clear()
         {
@@ -71,15 +59,6 @@ namespace UnityEngine.UI
         }
 
         public void PopulateUIVertex(ref UIVertex vertex, int i) { vertex = m_Verts[i]; }
-
-        public void SetUIVertex(UIVertex vertex, int i) { m_Verts[i] = vertex; }
-
-        /// <summary>One vertex per index, three per triangle.</summary>
-        public void GetUIVertexStream(List<UIVertex> stream)
-        {
-            stream.Clear();
-            foreach (int i in m_Indices) stream.Add(m_Verts[i]);
-        }
 
         /// <summary>The triangle index list (stand-in accessor).</summary>
         public void GetIndices(List<int> indices)

@@ -65,13 +65,6 @@ namespace TMPro
             set { m_ItemText = value; }
         }
 
-        /// <summary>Shown while nothing is chosen; with one, value may be -1.</summary>
-        public Graphic placeholder
-        {
-            get { return m_Placeholder; }
-            set { m_Placeholder = value; RefreshShownValue(); }
-        }
-
         /// <summary>The live option list.</summary>
         public List<OptionData> options
         {
@@ -82,7 +75,6 @@ namespace TMPro
         public DropdownEvent onValueChanged
         {
             get { return m_OnValueChanged; }
-            set { m_OnValueChanged = value; }
         }
 
         /// <summary>No-op when unchanged or without options; otherwise clamped to the options
@@ -90,17 +82,15 @@ namespace TMPro
         public int value
         {
             get { return m_Value; }
-            set { SetValue(value, true); }
+            set { SetValue(value); }
         }
 
-        public void SetValueWithoutNotify(int input) { SetValue(input, false); }
-
-        private void SetValue(int input, bool sendCallback)
+        private void SetValue(int input)
         {
             if (input == m_Value || m_Options.Count == 0) return;
             m_Value = Mathf.Clamp(input, m_Placeholder != null ? -1 : 0, m_Options.Count - 1);
             RefreshShownValue();
-            if (sendCallback) m_OnValueChanged.Invoke(m_Value);
+            m_OnValueChanged.Invoke(m_Value);
         }
 
         public void RefreshShownValue()
@@ -168,10 +158,10 @@ namespace TMPro
             set { m_ReadOnly = value; }
         }
 
-        public SubmitEvent onEndEdit { get { return m_OnEndEdit; } set { m_OnEndEdit = value; } }
-        public OnChangeEvent onValueChanged { get { return m_OnValueChanged; } set { m_OnValueChanged = value; } }
-        public SelectionEvent onSelect { get { return m_OnSelect; } set { m_OnSelect = value; } }
-        public SelectionEvent onDeselect { get { return m_OnDeselect; } set { m_OnDeselect = value; } }
+        public SubmitEvent onEndEdit { get { return m_OnEndEdit; } }
+        public OnChangeEvent onValueChanged { get { return m_OnValueChanged; } }
+        public SelectionEvent onSelect { get { return m_OnSelect; } }
+        public SelectionEvent onDeselect { get { return m_OnDeselect; } }
 
         public override void OnSelect(BaseEventData eventData)
         {
