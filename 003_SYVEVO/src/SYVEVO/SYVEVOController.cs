@@ -190,10 +190,6 @@ namespace SYVEVO
             for (int i = 0; i < bones.Count; i++)
             {
                 cAvatarBone b = bones[i];
-                if (b.boneMotion == null || b.boneMotion.Length < 7)
-                {
-                    b.boneMotion = new float[7];
-                }
                 MOXICFunction.MxCGetUnityBoneJointMotionData(id, b.iBone, b.boneMotion);
             }
 
@@ -798,28 +794,23 @@ namespace SYVEVO
 
         public string GetTransponderVersion()
         {
-            StringBuilder sb = new StringBuilder(VERSION_CAPACITY);
-            if (mxSyvevoId == 0 || !MOXICFunction.MxCGetTransponderVersion(mxSyvevoId, sb))
-            {
-                return "";
-            }
-            return sb.ToString();
+            return ReadVersion(MOXICFunction.MxCGetTransponderVersion);
         }
 
         public string GetHubVersion()
         {
-            StringBuilder sb = new StringBuilder(VERSION_CAPACITY);
-            if (mxSyvevoId == 0 || !MOXICFunction.MxCGetHubVersion(mxSyvevoId, sb))
-            {
-                return "";
-            }
-            return sb.ToString();
+            return ReadVersion(MOXICFunction.MxCGetHubVersion);
         }
 
         public string GetMOTiVersion()
         {
+            return ReadVersion(MOXICFunction.MxCGetMOTiVersion);
+        }
+
+        string ReadVersion(Func<uint, StringBuilder, bool> read)
+        {
             StringBuilder sb = new StringBuilder(VERSION_CAPACITY);
-            if (mxSyvevoId == 0 || !MOXICFunction.MxCGetMOTiVersion(mxSyvevoId, sb))
+            if (mxSyvevoId == 0 || !read(mxSyvevoId, sb))
             {
                 return "";
             }
@@ -1158,7 +1149,7 @@ namespace SYVEVO
             Transform baseTr = mxAvatarBase != null ? mxAvatarBase : mxTargetAvatar.transform;
             float minY = 0.0f;
             float maxY = 0.0f;
-            foreach (Transform t in AllChildren(mxTargetAvatar.transform))
+            foreach (Transform t in SYVEVOBoneBindMenuCtrl.GetAllChildTransform(mxTargetAvatar.transform))
             {
                 float y = baseTr.InverseTransformPoint(t.position).y;
                 minY = Mathf.Min(minY, y);
@@ -1180,7 +1171,7 @@ namespace SYVEVO
             {
                 used.Add(b.trBone);
             }
-            foreach (Transform t in AllChildren(mxTargetAvatar.transform))
+            foreach (Transform t in SYVEVOBoneBindMenuCtrl.GetAllChildTransform(mxTargetAvatar.transform))
             {
                 if (used.Contains(t))
                 {
@@ -1199,18 +1190,6 @@ namespace SYVEVO
                 unused.Add(b);
             }
             return unused;
-        }
-
-        static List<Transform> AllChildren(Transform root)
-        {
-            List<Transform> list = new List<Transform>();
-            for (int i = 0; i < root.childCount; i++)
-            {
-                Transform c = root.GetChild(i);
-                list.Add(c);
-                list.AddRange(AllChildren(c));
-            }
-            return list;
         }
 
         public void ClearDisableAvatarBone()
