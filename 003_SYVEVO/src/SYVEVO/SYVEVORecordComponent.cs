@@ -21,13 +21,12 @@ namespace SYVEVO
         public Button recordButton;
         public TMP_Text recordButtonText;
 
-        bool bRecording = false;
         bool bRawData = false;
         readonly List<uint> recordingIds = new List<uint>();
 
         public bool IsRecording()
         {
-            return bRecording;
+            return recordingIds.Count > 0;
         }
 
         void Start()
@@ -46,7 +45,7 @@ namespace SYVEVO
 
         public void OnClickRecord()
         {
-            if (bRecording) StopRecording();
+            if (IsRecording()) StopRecording();
             else StartRecording();
         }
 
@@ -57,7 +56,7 @@ namespace SYVEVO
         public bool StartRecording()
         {
             SYVEVOManager mgr = GetManager();
-            if (bRecording || mgr == null || mgr.GetMxControllers() == null)
+            if (IsRecording() || mgr == null || mgr.GetMxControllers() == null)
             {
                 return false;
             }
@@ -89,14 +88,13 @@ namespace SYVEVO
             // The recorded frame counter restarts at 0 with the acquisition period.
             mgr.ResetAcquringSPF();
             mgr.SetExporting(true);
-            bRecording = true;
             RefreshUI();
             return true;
         }
 
         public void StopRecording()
         {
-            if (!bRecording)
+            if (!IsRecording())
             {
                 return;
             }
@@ -112,7 +110,6 @@ namespace SYVEVO
                 else MOXICFunction.MxCFinishRecordMotionData(id);
             }
             recordingIds.Clear();
-            bRecording = false;
             RefreshUI();
         }
 
@@ -120,7 +117,7 @@ namespace SYVEVO
         {
             if (recordButtonText != null)
             {
-                recordButtonText.text = bRecording ? "Stop" : "Record";
+                recordButtonText.text = IsRecording() ? "Stop" : "Record";
             }
         }
     }
