@@ -38,7 +38,6 @@ namespace SYVEVO
         // Kept for the native side, which may call it after MxCCheckDevice returns.
         static readonly SYVEVOCheckDeviceCallback checkDeviceCB = SYVEVOManager.SYVEVOCheckDeviceResponse;
 
-        MOXIUIManager uiManager;
         SYVEVOManager manager;
         SYVEVOControllerMenuBehaviour warningTarget;
         int shownPanels = 0;
@@ -47,7 +46,6 @@ namespace SYVEVO
 
         public void Init(MOXIUIManager ui)
         {
-            uiManager = ui;
             manager = ui.GetSYVEVOManager();
             List<SYVEVOController> ctrls = manager.GetMxControllers();
             int count = (ctrls == null) ? 0 : ctrls.Count;
@@ -74,8 +72,8 @@ namespace SYVEVO
                     continue;
                 }
                 panel.Init(this, ui, i, addFileOption);
-                panel.SetEndEditChannelCallback(c => uiManager.RefreshCharacter());
-                panel.SetConfirmSetupCallback(c => uiManager.RefreshCharacter());
+                panel.SetEndEditChannelCallback(c => ui.RefreshCharacter());
+                panel.SetConfirmSetupCallback(c => ui.RefreshCharacter());
                 knownAvatars[panel] = ctrls[i].GetTargetAvatar();
             }
             shownPanels = Mathf.Min(1, Mathf.Min(count, playerPanels.Count));
