@@ -109,7 +109,7 @@ namespace SYVEVO
             List<int> path = new List<int>();
             for (Transform t = part.transform; t != boxTemplate.transform; t = t.parent)
             {
-                Transform p = (t == null) ? null : t.parent;
+                Transform p = t.parent;
                 if (p == null)
                 {
                     return null;
