@@ -110,7 +110,7 @@ namespace Player
             MoxiManager.bindBoneMenu = menu;
 
             // The top bar's avatar database button.
-            Button(UIManager != null ? UIManager.gameObject : root, "AvatarButton", "Avatar").onClick.AddListener(MoxiManager.OnClickAvatardatabase);
+            Button(UIManager.gameObject, "AvatarButton", "Avatar").onClick.AddListener(MoxiManager.OnClickAvatardatabase);
         }
     }
 }

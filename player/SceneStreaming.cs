@@ -37,8 +37,7 @@ namespace Player
             ControllerTemplate.GetComponent<SYVEVOVmcSender>().enabled = false;
 
             MoxiManager.vmcSettingMenu = menu;
-            var ui = MoxiManager.uiManager;
-            if (ui != null && ui.vmcButton != null) ui.vmcButton.onClick.AddListener(menu.OnClickOpenUI);
+            UIManager.vmcButton.onClick.AddListener(menu.OnClickOpenUI);
         }
     }
 }
