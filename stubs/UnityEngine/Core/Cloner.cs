@@ -14,7 +14,7 @@ namespace UnityEngine
         const BindingFlags Flags = BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
         static readonly Dictionary<Type, FieldInfo[]> fieldCache = new Dictionary<Type, FieldInfo[]>();
 
-        static bool IsEngineBase(Type t) =>
+        internal static bool IsEngineBase(Type t) =>
             t == typeof(object) || t == typeof(Object) || t == typeof(Component) || t == typeof(Behaviour)
             || t == typeof(MonoBehaviour) || t == typeof(ScriptableObject) || t == typeof(Transform);
 
@@ -102,14 +102,7 @@ namespace UnityEngine
                 rt.m_localPosition = srcRoot.transform.position;
                 rt.m_localRotation = srcRoot.transform.rotation;
             }
-            foreach (var (src, copy) in pairs)
-            {
-                foreach (var f in Serialization.Fields(src.GetType()))
-                {
-                    var v = Copy(f.GetValue(src), true);
-                    if (v != Keep) f.SetValue(copy, v);
-                }
-            }
+            foreach (var (src, copy) in pairs) CopyFields(src, copy);
             foreach (var (_, copy) in pairs)
             {
                 if (!(copy is Transform)) Serialization.ApplyDefaults(copy);
@@ -184,12 +177,11 @@ namespace UnityEngine
 
         object CopyFields(object src, object dst)
         {
-            for (var t = src.GetType(); t != null && t != typeof(object) && t != typeof(ValueType); t = t.BaseType)
-                foreach (var f in t.GetFields(BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                {
-                    var v = Copy(f.GetValue(src), true);
-                    if (v != Keep) f.SetValue(dst, v);
-                }
+            foreach (var f in Serialization.Fields(src.GetType()))
+            {
+                var v = Copy(f.GetValue(src), true);
+                if (v != Keep) f.SetValue(dst, v);
+            }
             return dst;
         }
 

@@ -83,8 +83,7 @@ namespace UnityEngine
         static MethodInfo FindMessage(Type type, string name)
         {
             const BindingFlags flags = BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-            for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != typeof(Behaviour)
-                 && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
+            for (var t = type; t != null && !Serialization.IsEngineBase(t); t = t.BaseType)
             {
                 var m = t.GetMethod(name, flags, null, Type.EmptyTypes, null);
                 if (m != null) return m;
@@ -116,12 +115,12 @@ namespace UnityEngine
             c.m_gameObject = go;
             go.m_components.Add(c);
             Serialization.ApplyDefaults(c);
-            if (c is MonoBehaviour mb) behaviours.Add(mb);
+            Track(c);
             Refresh(c);
             return c;
         }
 
-        /// <summary>Adds components made elsewhere (the cloner) to the schedule; no messages yet.</summary>
+        /// <summary>Adds a new component (from AddComponent or the cloner) to the schedule; no messages yet.</summary>
         internal static void Track(Component c) { if (c is MonoBehaviour mb) behaviours.Add(mb); }
 
         static RectTransform ToRectTransform(GameObject go)

@@ -9,11 +9,10 @@ namespace UnityEngine
     /// <summary>Game time advanced by the host's step; realtimeSinceStartup is the real clock.</summary>
     public static class Time
     {
-        const float DefaultStep = 1f / 60f;
         static readonly Stopwatch clock = Stopwatch.StartNew();
         internal static double m_time;
 
-        public static float deltaTime { get; private set; } = DefaultStep;
+        public static float deltaTime { get; private set; } = Host.DefaultStep;
         public static int frameCount { get; private set; }
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
 
@@ -26,7 +25,7 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            deltaTime = DefaultStep;
+            deltaTime = Host.DefaultStep;
             m_time = 0;
             frameCount = 0;
         }

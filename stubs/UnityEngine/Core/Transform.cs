@@ -10,9 +10,9 @@ namespace UnityEngine
     {
         internal Transform m_parent;
         internal readonly List<Transform> m_children = new List<Transform>();
-        internal Vector3 m_localPosition = new Vector3(0f, 0f, 0f);
-        internal Quaternion m_localRotation = new Quaternion(0f, 0f, 0f, 1f);
-        internal Vector3 m_localScale = new Vector3(1f, 1f, 1f);
+        internal Vector3 m_localPosition = Vector3.zero;
+        internal Quaternion m_localRotation = Quaternion.identity;
+        internal Vector3 m_localScale = Vector3.one;
 
         internal Transform() { }
 
@@ -52,12 +52,12 @@ namespace UnityEngine
 
         public Vector3 forward
         {
-            get => rotation * new Vector3(0f, 0f, 1f);
-            set => rotation = Quaternion.LookRotation(value, new Vector3(0f, 1f, 0f));
+            get => rotation * Vector3.forward;
+            set => rotation = Quaternion.LookRotation(value, Vector3.up);
         }
 
-        public Vector3 right => rotation * new Vector3(1f, 0f, 0f);
-        public Vector3 up => rotation * new Vector3(0f, 1f, 0f);
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
 
         internal Affine LocalToWorld()
         {
@@ -103,7 +103,7 @@ namespace UnityEngine
             {
                 position = pos;
                 rotation = rot;
-                var ps = p == null ? new Vector3(1f, 1f, 1f) : p.lossyScale;
+                var ps = p == null ? Vector3.one : p.lossyScale;
                 m_localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
             }
             if (go.activeInHierarchy != activeBefore) Engine.Propagate(go);

@@ -47,15 +47,12 @@ namespace UnityEngine
         // Rotation matrix of q; its columns are q * right, q * up, q * forward.
         public static Matrix4x4 Rotate(Quaternion q)
         {
-            float x2 = q.x * 2f, y2 = q.y * 2f, z2 = q.z * 2f;
-            float xx = q.x * x2, yy = q.y * y2, zz = q.z * z2;
-            float xy = q.x * y2, xz = q.x * z2, yz = q.y * z2;
-            float wx = q.w * x2, wy = q.w * y2, wz = q.w * z2;
+            var r = Affine.FromRotation(q);
             return new Matrix4x4
             {
-                m00 = 1f - (yy + zz), m01 = xy - wz, m02 = xz + wy,
-                m10 = xy + wz, m11 = 1f - (xx + zz), m12 = yz - wx,
-                m20 = xz - wy, m21 = yz + wx, m22 = 1f - (xx + yy),
+                m00 = r.M00, m01 = r.M01, m02 = r.M02,
+                m10 = r.M10, m11 = r.M11, m12 = r.M12,
+                m20 = r.M20, m21 = r.M21, m22 = r.M22,
                 m33 = 1f
             };
         }

@@ -27,10 +27,10 @@ namespace UnityEngine
             GameObject target = ClickHandlerOf(go) ?? go;
             Select(target);
             bool acted = false;
-            foreach (Component c in target.GetComponents<Component>())
+            foreach (IPointerClickHandler h in target.GetComponents<IPointerClickHandler>())
             {
-                if (!(c is IPointerClickHandler) || !Receives(c)) continue;
-                Selectable s = c as Selectable;
+                if (!Receives(h)) continue;
+                Selectable s = h as Selectable;
                 if ((s is Button || s is Toggle) && !s.IsInteractable()) continue;
                 acted = true;
             }
@@ -143,18 +143,18 @@ namespace UnityEngine
         }
 
         // As Unity's ExecuteEvents: only enabled behaviours in active objects get events.
-        private static bool Receives(Component c)
+        private static bool Receives(IEventSystemHandler handler)
         {
-            Behaviour b = c as Behaviour;
+            Behaviour b = handler as Behaviour;
             return b == null || b.isActiveAndEnabled;
         }
 
         private static void Send<T>(GameObject go, Action<T> call) where T : class, IEventSystemHandler
         {
             if (go == null) return;
-            foreach (Component c in go.GetComponents<Component>())
+            foreach (T handler in go.GetComponents<T>())
             {
-                if (c is T handler && Receives(c)) call(handler);
+                if (Receives(handler)) call(handler);
             }
         }
 
@@ -162,9 +162,9 @@ namespace UnityEngine
         {
             for (Transform t = go.transform; t != null; t = t.parent)
             {
-                foreach (Component c in t.gameObject.GetComponents<Component>())
+                foreach (IPointerClickHandler h in t.gameObject.GetComponents<IPointerClickHandler>())
                 {
-                    if (c is IPointerClickHandler && Receives(c)) return t.gameObject;
+                    if (Receives(h)) return t.gameObject;
                 }
             }
             return null;
