@@ -264,12 +264,13 @@ unsigned int MxCStartMocap(int channel, int sensorType) {
   return id;
 }
 
-static void closeFiles(Session *s) {
-  if (s->recMotion) fclose(s->recMotion);
-  if (s->recSensor) fclose(s->recSensor);
-  if (s->exportFile) fclose(s->exportFile);
-  s->recMotion = s->recSensor = s->exportFile = NULL;
+/* Closes a session's output file (recording, export); 1 when one was open. */
+static int closeOut(FILE **out) {
+  if (!*out) return 0;
+  fclose(*out); *out = NULL;
+  return 1;
 }
+static void closeFiles(Session *s) { closeOut(&s->recMotion); closeOut(&s->recSensor); closeOut(&s->exportFile); }
 
 void MxCFinishMocap(unsigned int id) {
   LOCK;
@@ -305,15 +306,18 @@ static int connectSession(unsigned int id, const char *file, ConnectionCb cb) {
 int MxCConnect(unsigned int id, ConnectionCb cb) { return connectSession(id, NULL, cb); }
 int MxCConnectFile(unsigned int id, const char *file, ConnectionCb cb) { return connectSession(id, file ? file : "", cb); }
 
+/* The connection ends (MxCDisconnect, or a dropped suit): idle, nothing calibrated. Gives the stored
+ * connection callback, for the caller to tell DISCONNECTED after unlocking. */
+static ConnectionCb endConnection(Session *s) {
+  s->connected = 0; s->status = ST_IDLE; s->frame = 0;
+  memset(s->calibrated, 0, sizeof s->calibrated);
+  return s->connCb;
+}
 void MxCDisconnect(unsigned int id) {
   LOCK;
   Session *s = get(id);
   ConnectionCb cb = NULL; int ch = 0;
-  if (s && s->connected) {
-    s->connected = 0; s->status = ST_IDLE; s->frame = 0;
-    memset(s->calibrated, 0, sizeof s->calibrated);
-    cb = s->connCb; ch = s->channel;
-  }
+  if (s && s->connected) { cb = endConnection(s); ch = s->channel; }
   UNLOCK;
   if (cb) cb(ch, CC_DISCONNECTED, NULL);
 }
@@ -438,9 +442,7 @@ int MxCAcquireDeviceData(unsigned int id, int extrapolate) {
   int ok = s && s->connected;
   ConnectionCb dropCb = NULL; int ch = 0, drop = envInt("MOXISDK_DROP_AFTER", 0);
   if (ok && !s->isFile && drop > 0 && ++s->acquired >= drop) { /* the suit goes away */
-    s->connected = 0; s->status = ST_IDLE; s->frame = 0;
-    memset(s->calibrated, 0, sizeof s->calibrated);
-    dropCb = s->connCb; ch = s->channel; ok = 0;
+    dropCb = endConnection(s); ch = s->channel; ok = 0;
   }
   if (ok && !s->isFile && s->status == ST_CAPTURING) {
     applyFrame(s, s->nFrames ? s->frame % s->nFrames : -1);
@@ -592,41 +594,36 @@ int MxCUpdateDeviceFirmware(const char *dir, const char *name, int block, int pa
 }
 
 /* ---- recording and export ---- */
-static FILE *openOut(const char *file) { return (file && *file) ? fopen(file, "w") : NULL; }
+/* Replaces a session's output file (closing the open one); 1 when the new one opened. */
+static int openOut(FILE **out, const char *file) {
+  closeOut(out);
+  *out = (file && *file) ? fopen(file, "w") : NULL;
+  return *out != NULL;
+}
 int MxCStartRecordMotionData(unsigned int id, const char *file, float fps, int fmt, float scale) {
   (void)fps; (void)fmt; (void)scale;
-  LOCK; Session *s = get(id); int ok = 0;
-  if (s) { if (s->recMotion) fclose(s->recMotion); s->recMotion = openOut(file); ok = s->recMotion != NULL; }
-  UNLOCK; return ok;
+  LOCK; Session *s = get(id); int ok = s && openOut(&s->recMotion, file); UNLOCK; return ok;
 }
 int MxCFinishRecordMotionData(unsigned int id) {
-  LOCK; Session *s = get(id); int ok = s && s->recMotion;
-  if (ok) { fclose(s->recMotion); s->recMotion = NULL; }
-  UNLOCK; return ok;
+  LOCK; Session *s = get(id); int ok = s && closeOut(&s->recMotion); UNLOCK; return ok;
 }
 int MxCStartRecordSensorData(unsigned int id, const char *file, float fps, int sync) {
   (void)fps; (void)sync;
-  LOCK; Session *s = get(id); int ok = 0;
-  if (s) { if (s->recSensor) fclose(s->recSensor); s->recSensor = openOut(file); ok = s->recSensor != NULL; }
-  UNLOCK; return ok;
+  LOCK; Session *s = get(id); int ok = s && openOut(&s->recSensor, file); UNLOCK; return ok;
 }
 void MxCFinishRecordSensorData(unsigned int id) {
-  LOCK; Session *s = get(id); if (s && s->recSensor) { fclose(s->recSensor); s->recSensor = NULL; } UNLOCK;
+  LOCK; Session *s = get(id); if (s) closeOut(&s->recSensor); UNLOCK;
 }
 int MxCStartExportSensorData(unsigned int id, const char *file, float fps) {
   (void)fps;
-  LOCK; Session *s = get(id); int ok = 0;
-  if (s) { if (s->exportFile) fclose(s->exportFile); s->exportFile = openOut(file); ok = s->exportFile != NULL; }
-  UNLOCK; return ok;
+  LOCK; Session *s = get(id); int ok = s && openOut(&s->exportFile, file); UNLOCK; return ok;
 }
 int MxCExportSensorData(unsigned int id, double t, float *data) {
   (void)t; (void)data; /* the row is the current device rotations, in the motion file format */
   LOCK; Session *s = get(id); int ok = s && s->exportFile; if (ok) writeFrameLine(s, s->exportFile); UNLOCK; return ok;
 }
 int MxCFinishExportSensorData(unsigned int id) {
-  LOCK; Session *s = get(id); int ok = s && s->exportFile;
-  if (ok) { fclose(s->exportFile); s->exportFile = NULL; }
-  UNLOCK; return ok;
+  LOCK; Session *s = get(id); int ok = s && closeOut(&s->exportFile); UNLOCK; return ok;
 }
 
 /* ---- options and diagnostics (state only) ---- */
