@@ -9,6 +9,7 @@
  *   release <channel>
  * Quaternions are w, x, y, z as the caller passes them; the name is UTF-8 and ends the line. */
 #include <pthread.h>
+#include <stdarg.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -31,6 +32,13 @@ static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static FILE *openLog(void) {
   const char *path = getenv("SYVEVO_SENDER_LOG");
   return (path && *path) ? fopen(path, "a") : NULL;
+}
+static void logLine(const char *format, ...) { /* one line appended to the log, when there is one */
+  FILE *f = openLog();
+  if (!f) return;
+  va_list args;
+  va_start(args, format); vfprintf(f, format, args); va_end(args);
+  fclose(f);
 }
 static void copyf(float *d, const float *s, int n) { if (s) memcpy(d, s, n * sizeof(float)); else memset(d, 0, n * sizeof(float)); }
 
@@ -55,8 +63,7 @@ void MxBeginSenderJoint(int channel, int count, float height) {
     c->nJoints = count > 0 ? count : 0; c->nRows = c->nJoints; c->height = height; c->dirty = 0;
     c->joints = calloc(c->nJoints + 1, sizeof(SenderJoint));
     c->rows = calloc(c->nRows + 1, sizeof(MotionRow));
-    FILE *f = openLog();
-    if (f) { fprintf(f, "begin %d %d %g\n", channel, count, height); fclose(f); }
+    logLine("begin %d %d %g\n", channel, count, height);
   }
   pthread_mutex_unlock(&lock);
 }
@@ -73,12 +80,8 @@ void MxSetupSenderJoint(int channel, int index, int controllerId, int parent, in
     if (name) memcpy(j->name, name, n);
     j->name[n] = 0;
     copyf(j->pos, pos, 3); copyf(j->quat, quat, 4);
-    FILE *f = openLog();
-    if (f) {
-      fprintf(f, "joint %d %d %d %d %d %g %g %g %g %g %g %g %s\n", channel, index, controllerId, parent, flags,
-              j->pos[0], j->pos[1], j->pos[2], j->quat[0], j->quat[1], j->quat[2], j->quat[3], j->name);
-      fclose(f);
-    }
+    logLine("joint %d %d %d %d %d %g %g %g %g %g %g %g %s\n", channel, index, controllerId, parent, flags,
+            j->pos[0], j->pos[1], j->pos[2], j->quat[0], j->quat[1], j->quat[2], j->quat[3], j->name);
   }
   pthread_mutex_unlock(&lock);
 }
@@ -86,10 +89,7 @@ void MxSetupSenderJoint(int channel, int index, int controllerId, int parent, in
 void MxEndSenderJoint(int channel) {
   pthread_mutex_lock(&lock);
   Channel *c = find(channel, 0);
-  if (c) {
-    FILE *f = openLog();
-    if (f) { fprintf(f, "end %d\n", channel); fclose(f); }
-  }
+  if (c) logLine("end %d\n", channel);
   pthread_mutex_unlock(&lock);
 }
 
@@ -135,8 +135,7 @@ void MxReleaseSender(int channel) {
   Channel *c = find(channel, 0);
   if (c) {
     clear(c);
-    FILE *f = openLog();
-    if (f) { fprintf(f, "release %d\n", channel); fclose(f); }
+    logLine("release %d\n", channel);
   }
   pthread_mutex_unlock(&lock);
 }
