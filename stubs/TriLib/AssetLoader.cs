@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using TriLibCore.General;
 using TriLibCore.Mappers;
-using TriLibCore.Utils;
 using UnityEngine;
 
 namespace TriLibCore
@@ -56,7 +55,7 @@ namespace TriLibCore
             AssetLoaderOptions assetLoaderOptions = null)
         {
             var context = new AssetLoaderContext { Filename = path, BasePath = Path.GetDirectoryName(path) ?? "" };
-            Dispatcher.Post(() =>
+            Host.Post(() =>
             {
                 if (!File.Exists(path))
                 {

@@ -11,11 +11,5 @@ namespace TriLibCore.Utils
         {
             Host.RunOnMainThread(action);
         }
-
-        /// <summary>Runs the action on the main thread during the next frame, whichever thread asks.</summary>
-        internal static void Post(Action action)
-        {
-            Host.Post(action);
-        }
     }
 }

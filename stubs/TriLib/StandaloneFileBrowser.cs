@@ -1,4 +1,4 @@
-// Stand-in for TriLib's copy of the Standalone File Browser (TriLibCore.SFB): answers from the setting SFB_OPEN_FILE.
+// Stand-in for TriLib's copy of the Standalone File Browser (TriLibCore.SFB): answers as the SFB stand-in does, from the setting SFB_OPEN_FILE.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,18 +24,16 @@ namespace TriLibCore.SFB
     }
 
     /// <summary>
-    /// No desktop here: the "chosen" files are the paths in the environment variable SFB_OPEN_FILE
-    /// (';'-separated). The callback runs at once, with the items or with null when the setting is
-    /// unset or empty (cancelled).
+    /// No desktop here: the "chosen" files are those of the SFB stand-in's OpenFilePanel (the paths in
+    /// the setting SFB_OPEN_FILE). The callback runs at once, with the items or with null when the
+    /// setting is unset or empty (cancelled).
     /// </summary>
     public static class StandaloneFileBrowser
     {
         public static void OpenFilePanelAsync(string title, string directory, ExtensionFilter[] extensions, bool multiselect, Action<IList<ItemWithStream>> cb)
         {
-            var setting = Environment.GetEnvironmentVariable("SFB_OPEN_FILE") ?? "";
-            var items = setting.Split(';').Select(p => p.Trim()).Where(p => p.Length > 0)
+            var items = global::SFB.StandaloneFileBrowser.OpenFilePanel(title, directory, "", multiselect)
                 .Select(p => new ItemWithStream { Name = p }).ToList();
-            if (!multiselect && items.Count > 1) items.RemoveRange(1, items.Count - 1);
             cb?.Invoke(items.Count > 0 ? items : null);
         }
     }
