@@ -45,10 +45,7 @@ namespace Manus
         /// <summary>Reads MANUS_HOSTS again and raises onHostsFound in the next frame.</summary>
         public void SearchAndFetchHosts()
         {
-            State before = currentState;
-            currentState = State.Searching;
-            m_Hosts = ReadHosts(Environment.GetEnvironmentVariable("MANUS_HOSTS"));
-            currentState = before;
+            m_Hosts = ReadHosts();
             UnityEngine.Host.Post(onHostsFound.Invoke); // answered in the next frame, as the real search runs in the background
         }
 
@@ -57,7 +54,7 @@ namespace Manus
         {
             if (currentState == State.Connected) Disconnect();
             if (host == null) return;
-            foreach (ManusHost h in ReadHosts(Environment.GetEnvironmentVariable("MANUS_HOSTS")))
+            foreach (ManusHost h in ReadHosts())
             {
                 if (h.ipAddress == host.ipAddress && h.hostName == host.hostName)
                 {
@@ -74,8 +71,9 @@ namespace Manus
             onDisconnectedFromCore.Invoke();
         }
 
-        static List<ManusHost> ReadHosts(string setting)
+        static List<ManusHost> ReadHosts()
         {
+            string setting = Environment.GetEnvironmentVariable("MANUS_HOSTS");
             List<ManusHost> hosts = new List<ManusHost>();
             if (string.IsNullOrEmpty(setting)) return hosts;
             foreach (string entry in setting.Split(';'))
