@@ -78,14 +78,12 @@ namespace FirmwareStandIn
                     string requestLine = ReadHead(stream);
                     if (requestLine == null) return;
                     string[] parts = requestLine.Split(' ');
-                    if (parts.Length >= 2)
-                    {
-                        string key = url + parts[1].Split('?')[0];
-                        lock (s_Requests) s_Requests[key] = s_Requests.TryGetValue(key, out int n) ? n + 1 : 1;
-                    }
                     if (parts.Length < 2) { Reply(stream, 400, "Bad Request", "text/plain", Encoding.UTF8.GetBytes("bad request")); return; }
+                    string path = parts[1].Split('?')[0];
+                    string key = url + path;
+                    lock (s_Requests) s_Requests[key] = s_Requests.TryGetValue(key, out int n) ? n + 1 : 1;
                     if (parts[0] != "GET") { Reply(stream, 405, "Method Not Allowed", "text/plain", Encoding.UTF8.GetBytes("only GET")); return; }
-                    Answer(stream, root, parts[1]);
+                    Answer(stream, root, path);
                 }
                 catch (IOException) { }
                 catch (SocketException) { }
@@ -109,10 +107,9 @@ namespace FirmwareStandIn
             return end < 0 ? text : text.Substring(0, end);
         }
 
+        // target: the request target without its query.
         static void Answer(NetworkStream stream, string root, string target)
         {
-            int q = target.IndexOf('?');
-            if (q >= 0) target = target.Substring(0, q);
             List<string> seg = new List<string>();
             foreach (string s in target.Split('/', StringSplitOptions.RemoveEmptyEntries)) seg.Add(Uri.UnescapeDataString(s));
             if (seg.Count > 0 && seg[0] == "api") seg.RemoveAt(0);
