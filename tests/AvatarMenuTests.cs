@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using Player;
 using SYVEVO;
@@ -47,12 +46,8 @@ public class AvatarMenuTests : EngineTest
         var human = bones.Select((b, i) => b.bone == null ? null : $"\"{b.bone}\":{{\"node\":{i}}}").Where(h => h != null);
         var json = "{\"asset\":{\"version\":\"2.0\"},\"scene\":0,\"scenes\":[{\"nodes\":[0]}],\"nodes\":[" + string.Join(",", nodes)
             + "],\"extensions\":{\"VRMC_vrm\":{\"specVersion\":\"1.0\",\"humanoid\":{\"humanBones\":{" + string.Join(",", human) + "}}}}}";
-        var bytes = Encoding.UTF8.GetBytes(json.PadRight((json.Length + 3) / 4 * 4));
         Directory.CreateDirectory(Path.GetDirectoryName(path));
-        using (var w = new BinaryWriter(File.Create(path)))
-        {
-            w.Write(0x46546C67u); w.Write(2u); w.Write((uint)(20 + bytes.Length)); w.Write((uint)bytes.Length); w.Write(0x4E4F534Au); w.Write(bytes);
-        }
+        WriteGlb(path, json);
     }
 
     /// <summary>An avatar folder: model.vrm, optionally a setting.mxbone and a thumbnail.</summary>

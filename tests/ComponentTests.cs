@@ -9,19 +9,8 @@ using Xunit;
 /// <summary>Lines (UGUILine, UIMeshLine) and small components run in tiny scenes by the host.</summary>
 public class ComponentTests : EngineTest
 {
-    static void Near(Vector3 expected, Vector3 actual) =>
-        Assert.True((expected - actual).magnitude < 1e-4f, $"expected {expected}, got {actual}");
-
-    static void Near(Quaternion expected, Quaternion actual) =>
-        Assert.True(Mathf.Abs(Quaternion.Dot(expected, actual)) > 0.99999f, $"expected {expected}, got {actual}");
-
     /// <summary>An inactive scene root: fields are set on its components before Activate, as a saved scene holds them.</summary>
-    static GameObject Root(string name)
-    {
-        var go = new GameObject(name);
-        go.SetActive(false);
-        return go;
-    }
+    static GameObject Root(string name) => Scene.Child(null, name, active: false);
 
     /// <summary>Left normal of segment a->b.</summary>
     static Vector3 Normal(Vector3 a, Vector3 b)

@@ -103,14 +103,22 @@ public class CoreTests : EngineTest
     /// <summary>One controller on the channel, session started and connected.</summary>
     SYVEVOController Connected(int channel, List<eConnectionCode> codes = null)
     {
+        var c = Connect(channel, codes, out uint session);
+        Assert.NotEqual(0u, session);
+        Assert.True(c.IsConnected());
+        return c;
+    }
+
+    /// <summary>One controller on the channel: session started, connection asked for and answered (one frame).</summary>
+    SYVEVOController Connect(int channel, List<eConnectionCode> codes, out uint session)
+    {
         if (scene == null) mgr.SetPlayerNumber(1);
         var c = mgr.GetMxControllers()[0];
         c.SetChannelID(channel);
         if (codes != null) mgr.mxConnectResponse.AddListener((ctl, code) => { if (ctl == c) codes.Add(code); });
-        Assert.NotEqual(0u, mgr.StartSYVEVOController(c));
+        session = mgr.StartSYVEVOController(c);
         mgr.ConnectDevice(0);
         Host.Step();
-        Assert.True(c.IsConnected());
         return c;
     }
 
@@ -210,14 +218,8 @@ public class CoreTests : EngineTest
     {
         SetEnv("MOXISDK_CONNECT_CODE", ((int)eConnectionCode.FOUND_DEVICE_ON_BOOT_MODE).ToString());
         Manager();
-        mgr.SetPlayerNumber(1);
-        var c = mgr.GetMxControllers()[0];
-        c.SetChannelID(1);
         var codes = new List<eConnectionCode>();
-        mgr.mxConnectResponse.AddListener((ctl, code) => codes.Add(code));
-        mgr.StartSYVEVOController(c);
-        mgr.ConnectDevice(0);
-        Host.Step();
+        var c = Connect(1, codes, out _);
         Assert.Equal(new[] { eConnectionCode.FOUND_DEVICE_ON_BOOT_MODE }, codes);
         Assert.False(c.IsConnected());
         Assert.False(mgr.IsAllControllerIdle());
@@ -362,14 +364,8 @@ public class CoreTests : EngineTest
     public void MissingPlaybackFileDoesNotConnect()
     {
         Manager();
-        mgr.SetPlayerNumber(1);
-        var c = mgr.GetMxControllers()[0];
-        c.SetChannelID(-1);
         var codes = new List<eConnectionCode>();
-        mgr.mxConnectResponse.AddListener((ctl, code) => codes.Add(code));
-        mgr.StartSYVEVOController(c);
-        mgr.ConnectDevice(0);
-        Host.Step();
+        var c = Connect(-1, codes, out _);
         Assert.Equal(new[] { (eConnectionCode)(-1) }, codes);
         Assert.False(c.IsConnected());
         Assert.False(mgr.IsAllControllerCapturing());

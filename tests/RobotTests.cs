@@ -88,12 +88,6 @@ public class RobotTests : EngineTest
     static float Field(SYVEVORobotControl rc, string name) =>
         (float)typeof(SYVEVORobotControl).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(rc);
 
-    static void Near(Vector3 expected, Vector3 actual) =>
-        Assert.True((expected - actual).magnitude < 1e-4f, $"expected {expected}, got {actual}");
-
-    static void Near(Quaternion expected, Quaternion actual) =>
-        Assert.True(Mathf.Abs(Quaternion.Dot(expected, actual)) > 0.99999f, $"expected {expected}, got {actual}");
-
     [Fact]
     public void SessionBuildsRobotJointTableFromAvatar()
     {

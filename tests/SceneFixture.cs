@@ -47,19 +47,25 @@ public abstract class SceneTest : EngineTest
         SYVEVOConfig.playersControlConfig = null;
     }
 
-    /// <summary>
-    /// Gives a player the shipped default avatar the way the avatar menu hands a loaded model over: loaded
-    /// through VrmReader (the VRM stand-in), devices mapped to its humanoid bones, bone list rebuilt.
-    /// </summary>
+    /// <summary>Gives a player the shipped default avatar (see LoadAvatar).</summary>
     protected MOXIPController LoadDefaultAvatar(SYVEVOController player)
     {
-        var task = VrmReader.LoadVRM(Path.Combine(StreamingAssetsDir, "avatar", "DefaultAvatar", "model.vrm"));
+        return LoadAvatar(player, Path.Combine(StreamingAssetsDir, "avatar", "DefaultAvatar", "model.vrm"));
+    }
+
+    /// <summary>
+    /// Gives a player a model the way the avatar menu hands a loaded one over: loaded through VrmReader
+    /// (the VRM stand-in), devices mapped to its humanoid bones, bone list rebuilt.
+    /// </summary>
+    public static MOXIPController LoadAvatar(SYVEVOController player, string vrmPath, bool isVrm = true)
+    {
+        var task = VrmReader.LoadVRM(vrmPath);
         RunUntil(() => task.IsCompleted, "VRM load");
         var root = task.Result;
         var ctrl = (MOXIPController)player;
         ctrl.mxAvatarBase = root.transform;
         ctrl.mxTargetAvatar = root.GetComponent<Animator>();
-        ctrl.isVRMAvatar = true;
+        ctrl.isVRMAvatar = isVrm;
         ctrl.InitializeDeviceBones();
         ctrl.AutoMappingAvatar();
         ctrl.Init();

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
@@ -45,8 +43,7 @@ public class StandInJobTests : EngineTest
     [Fact]
     public void BlobSamplesSendTexturePngThatServerLoads()
     {
-        int port;
-        using (var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) port = ((IPEndPoint)probe.Client.LocalEndPoint).Port;
+        int port = SceneTest.FreeUdpPort();
         var server = new GameObject("Server");
         server.SetActive(false);
         server.AddComponent<Renderer>();
@@ -88,13 +85,7 @@ public class StandInJobTests : EngineTest
             : "{\"VRM\":{\"humanoid\":{\"humanBones\":[{\"bone\":\"hips\",\"node\":1},{\"bone\":\"head\",\"node\":2},{\"bone\":\"leftHand\",\"node\":3}]}}}";
         string json = "{\"asset\":{\"version\":\"2.0\"},\"scene\":0,\"scenes\":[{\"nodes\":[0]}],\"nodes\":" + nodes
             + ",\"extensionsUsed\":[\"" + (vrm1 ? "VRMC_vrm" : "VRM") + "\"],\"extensions\":" + humanoid + "}";
-        var body = Encoding.UTF8.GetBytes(json).ToList();
-        while (body.Count % 4 != 0) body.Add((byte)' ');
-        using (var w = new BinaryWriter(File.Create(path)))
-        {
-            w.Write(0x46546C67u); w.Write(2u); w.Write((uint)(12 + 8 + body.Count)); // "glTF", version, length
-            w.Write((uint)body.Count); w.Write(0x4E4F534Au); w.Write(body.ToArray()); // JSON chunk
-        }
+        WriteGlb(path, json);
     }
 
     static string Tree(Transform t) =>
@@ -301,9 +292,6 @@ public class StandInJobTests : EngineTest
             return Convert.ToHexString(h.ComputeHash(Encoding.UTF8.GetBytes(version))).ToLowerInvariant();
     }
 
-    static IDictionary<string, string> LatestVersions =>
-        (IDictionary<string, string>)typeof(MOXIFWUpdateManager).GetField("DeviceLatestVersion", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-
     [Fact]
     public void FirmwareManagerFetchesVersionsDownloadsAndRetries()
     {
@@ -325,7 +313,6 @@ public class StandInJobTests : EngineTest
         Directory.CreateDirectory(tmp);
         File.WriteAllText(Path.Combine(tmp, Hmac("1.0.2", "IR23071@ST")), "kept"); // already downloaded
 
-        LatestVersions.Clear(); // static: other tests' runs
         string url = FirmwareServer.Start(root, 0);
         try
         {
@@ -364,7 +351,6 @@ public class StandInJobTests : EngineTest
         finally
         {
             FirmwareServer.Stop(url);
-            LatestVersions.Clear();
         }
     }
 }

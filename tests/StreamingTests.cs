@@ -34,7 +34,7 @@ public class StreamingTests : EngineTest
     /// <summary>Builds the scene and runs its first frames: the UI creates the players (channels 1..4).</summary>
     List<MOXIPController> Start()
     {
-        SetEnv("SYVEVO_UDP_PORT", (receiverPort = FreeUdpPort()).ToString());
+        SetEnv("SYVEVO_UDP_PORT", (receiverPort = SceneTest.FreeUdpPort()).ToString());
         scene = Scene.Build();
         Host.Run(2);
         return scene.Manager.GetMxControllers().Cast<MOXIPController>().ToList();
@@ -82,30 +82,14 @@ public class StreamingTests : EngineTest
         nodes.Add($"{{\"name\":\"Avatar\",\"children\":[{hips}]}}");
         string json = "{\"asset\":{\"version\":\"2.0\"},\"scene\":0,\"scenes\":[{\"nodes\":[" + (nodes.Count - 1) + "]}],\"nodes\":["
             + string.Join(",", nodes) + "],\"extensions\":{\"VRM\":{\"humanoid\":{\"humanBones\":[" + string.Join(",", human) + "]}}}}";
-        var body = Encoding.UTF8.GetBytes(json);
-        int padded = (body.Length + 3) & ~3;
-        using (var w = new BinaryWriter(File.Create(path)))
-        {
-            w.Write(0x46546C67); w.Write(2); w.Write(12 + 8 + padded);
-            w.Write(padded); w.Write(0x4E4F534A); w.Write(body);
-            for (int i = body.Length; i < padded; i++) w.Write((byte)' ');
-        }
+        WriteGlb(path, json);
         return path;
     }
 
     /// <summary>Gives a player an avatar loaded by the program's VRM reader, set up as the avatar menu applies one.</summary>
     GameObject GiveAvatar(MOXIPController p, bool vrm = true)
     {
-        var task = VrmReader.LoadVRM(WriteVrm(), null);
-        for (int i = 0; i < 400 && !task.IsCompleted; i++) { Host.Step(); Thread.Sleep(5); }
-        var go = task.Result;
-        p.mxTargetAvatar = go.GetComponent<Animator>();
-        p.mxAvatarBase = go.transform;
-        p.isVRMAvatar = vrm;
-        p.InitializeDeviceBones();
-        p.AutoMappingAvatar();
-        p.Init();
-        return go;
+        return SceneTest.LoadAvatar(p, WriteVrm(), vrm).mxAvatarBase.gameObject;
     }
 
     /// <summary>Starts and connects the players (suit status 4), then, with capture, sets the pose (status 21).</summary>
@@ -119,11 +103,6 @@ public class StreamingTests : EngineTest
         Host.Run(2);
         if (capture) foreach (var p in players) Assert.True(p.DoCapture(eMocapDataType.SYVEVO_MOCAP_TYPE_MOTION_FOR_GAIT));
         Host.Run(2);
-    }
-
-    static int FreeUdpPort()
-    {
-        using (var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0))) return ((IPEndPoint)u.Client.LocalEndPoint).Port;
     }
 
     // ---------- the external receiver's packets (SYVEVOToolHelper format) ----------
@@ -226,7 +205,7 @@ public class StreamingTests : EngineTest
 
         foreach (var p in players) p.DoCapture(eMocapDataType.SYVEVO_MOCAP_TYPE_MOTION_FOR_GAIT);
         Host.Run(3);
-        Discover(tcpPort, ((byte)channel, udpPort), (99, FreeUdpPort()));
+        Discover(tcpPort, ((byte)channel, udpPort), (99, SceneTest.FreeUdpPort()));
         for (int i = 0; i < 500 && !listener.Pending(); i++) Thread.Sleep(10);
         Assert.True(listener.Pending(), "no TCP connection");
         var tcp = Peer(listener.AcceptTcpClient());
@@ -587,7 +566,7 @@ public class StreamingTests : EngineTest
         var players = Start();
         var player = players[0];
         GiveAvatar(player);
-        int port = FreeUdpPort();
+        int port = SceneTest.FreeUdpPort();
         var gloves = player.GetComponent<SYVEVOGlovesController>();
         player.mxBeUseGloves = true;
         player.mxGlovesType = SYVEVOController.eGlovesControllType.VMC;

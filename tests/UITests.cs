@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Player;
 using SYVEVO;
 using TMPro;
@@ -18,9 +17,7 @@ public class UITests : SceneTest
     public override void Dispose()
     {
         if (firmwareUrl != null) FirmwareStandIn.FirmwareServer.Stop(firmwareUrl);
-        Manus.ManusManager.communicationHub = null;
         base.Dispose();
-        ResetConfig();
     }
 
     /// <summary>The scene after its first frames (the UI manager has made the players and their panels).</summary>
@@ -73,8 +70,6 @@ public class UITests : SceneTest
         Directory.CreateDirectory(root);
         firmwareUrl = FirmwareStandIn.FirmwareServer.Start(root, 0);
         SetEnv("UNITY_URL_MAP", "https://firmware-dfu.example/api=" + firmwareUrl);
-        // The latest versions are kept process-wide (first answer wins): this test's server decides.
-        ((Dictionary<string, string>)typeof(MOXIFWUpdateManager).GetField("DeviceLatestVersion", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Clear();
     }
 
     // Job 1: USB fixes 0, Wi-Fi takes the lowest free channel and typed ones clamped and unique, FILE -1 without gloves;
@@ -412,7 +407,6 @@ public class UITests : SceneTest
     [Fact]
     public void SettingsListAndConnectGloveHosts()
     {
-        Manus.ManusManager.communicationHub = null;
         SetEnv("MANUS_HOSTS", "alpha|127.0.0.1;beta|localhost");
         Build();
         Click(UI("SettingButton"));
