@@ -178,7 +178,7 @@ public class AvatarMenuTests : EngineTest
     }
 
     [Fact]
-    public void Import_Cancelled_ChangesNothing()
+    public void Import_CancelledOrNotAVrm_ChangesNothing_AndLaterImportsRun()
     {
         Start();
         Assert.True(Host.Click(Host.Find("UI/AvatarButton")));
@@ -187,6 +187,18 @@ public class AvatarMenuTests : EngineTest
         Assert.False(Host.Find("AvatarMenuCanvas/LoadingPanel").activeSelf);
         Assert.Empty(Directory.GetDirectories(Customs));
         Assert.Null(Host.Find("AssetLoaderFilePicker"));
+
+        // A ".vrm" that holds no VRM: the caller's warning, the panel closes and later imports still run.
+        var plain = Path.Combine(TempDir, "plain.vrm");
+        WriteGlb(plain, "{\"asset\":{\"version\":\"2.0\"},\"scene\":0,\"scenes\":[{\"nodes\":[0]}],\"nodes\":[{\"name\":\"Box\"}]}");
+        SetEnv("SFB_OPEN_FILE", plain);
+        Click("AvatarPanel/ImportBtn");
+        Until(() => !Host.Find("AvatarMenuCanvas/LoadingPanel").activeSelf, "bad import");
+        Assert.Contains(warnings, w => w.StartsWith("get vrm game object failed"));
+        Assert.Empty(Directory.GetDirectories(Customs));
+        WriteVrm(plain);
+        Click("AvatarPanel/ImportBtn");
+        Until(() => Directory.Exists(Path.Combine(Customs, "plain")) && !Host.Find("AvatarMenuCanvas/LoadingPanel").activeSelf, "import");
         AssertNoScriptExceptions();
     }
 
@@ -203,6 +215,15 @@ public class AvatarMenuTests : EngineTest
         Assert.Null(Bone(Edit, eDeviceID.CHEST));
         Assert.Equal("Neck", Caption(eDeviceID.HEAD));
         Assert.Equal("Null", Caption(eDeviceID.CHEST));
+
+        // A folder without setting.mxbone gets its own auto mapping, not the previous avatar's.
+        var bob = Avatar(Customs, "Bob");
+        Click("AvatarPanel/RefreshBtn");
+        Host.Step();
+        Assert.True(Host.Click(Icon("Bob").transform.Find("IconBtn").gameObject));
+        Until(() => Label == "Bob" && !Host.Find("AvatarMenuCanvas/LoadingPanel").activeSelf, "load Bob");
+        Assert.Contains($"{(int)eDeviceID.HEAD},{eDeviceID.HEAD},Head", File.ReadAllLines(Path.Combine(bob, "setting.mxbone")));
+        Assert.Equal("Head", Caption(eDeviceID.HEAD));
         AssertNoScriptExceptions();
     }
 

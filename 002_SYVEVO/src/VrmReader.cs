@@ -84,7 +84,7 @@ public class VrmReader
         await Task.Delay(100);
 
         MeasureTime?.Invoke(1);
-        return instance.gameObject;
+        return instance == null ? null : instance.gameObject;
     }
     public static async Task<RuntimeGltfInstance> LoadVRM(string path)
     {

@@ -1151,6 +1151,7 @@ namespace SYVEVO
 
         private void VRMCoreOnLoaded(string sPath, string sPathName, GameObject rootObject)
         {
+            boneBindCtrl?.ClearEditAvatar();
             string name = "";
             bool bDefault = false;
             switch (loadModelType)
