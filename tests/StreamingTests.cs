@@ -631,29 +631,21 @@ public class StreamingTests : EngineTest
         Host.Run(2);
         Assert.True(skeleton.enabled);
 
-        // The SDK writes the finger (and hand) rotations, then reports the data applied.
-        var finger = anim.GetBoneTransform(HumanBodyBones.LeftIndexProximal);
-        var hand = anim.GetBoneTransform(HumanBodyBones.LeftHand);
-        Quaternion fingerRest = finger.localRotation, handRest = hand.localRotation, turn = Quaternion.Euler(0, 0, 30);
-        bool sdk = true;
-        var applied = skeleton.onDataApplied;
-        skeleton.onDataApplied = () =>
-        {
-            if (sdk) { finger.localRotation = fingerRest * turn; hand.localRotation = handRest * turn; }
-            applied();
-        };
-        Host.Run(1);
-        var sentHand = DeviceRotation(player, eDeviceID.LEFT_HAND);
+        // The glove host writes the finger (and hand) rotations each frame, then reports the data applied;
+        // the hand follows the turn since the skeleton was enabled, and a still glove sends the same each frame.
+        SetEnv("MANUS_ANGLE", "30");
         bool driveHand = type == SYVEVOController.eGlovesControllType.MANUS_HAND;
-        Assert.Equal(driveHand ? 30f : 0f, Angle(Quaternion.identity, sentHand), 0);
-        var sent = DeviceRotation(player, eDeviceID.LEFT_INDEX_0);
-        Assert.Equal(driveHand ? 60f : 30f, Angle(Quaternion.identity, sent), 0);
+        for (int frame = 0; frame < 3; frame++)
+        {
+            Host.Run(1);
+            Assert.Equal(driveHand ? 30f : 0f, Angle(Quaternion.identity, DeviceRotation(player, eDeviceID.LEFT_HAND)), 0);
+            Assert.Equal(driveHand ? 60f : 30f, Angle(Quaternion.identity, DeviceRotation(player, eDeviceID.LEFT_INDEX_0)), 0);
+        }
         Quaternion reported;
         Assert.True(player.GetComponent<SYVEVOGlovesController>().TryGetFingerQuaternion(eDeviceID.LEFT_INDEX_0, out reported));
-        Near(sent, reported, 1e-5f);
+        Near(DeviceRotation(player, eDeviceID.LEFT_INDEX_0), reported, 1e-5f);
 
         // Reset: the fingers go back to their rest pose on the hand until new data arrives.
-        sdk = false;
         player.ResetAvatarPose();
         Host.Run(1);
         Near(DeviceRotation(player, eDeviceID.LEFT_HAND), DeviceRotation(player, eDeviceID.LEFT_INDEX_0), 1e-5f);

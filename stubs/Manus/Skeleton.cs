@@ -1,7 +1,9 @@
 // Stand-in for the Manus glove SDK's skeleton component (Manus.Skeletons): it holds the skeleton description,
-// lists the object's hierarchy as nodes, and calls onDataApplied each frame while enabled and connected.
-// No glove data arrives, so no bone is moved.
+// lists the object's hierarchy as nodes, and each frame while enabled and connected writes the glove data to the
+// chains' nodes, then calls onDataApplied. No glove exists here: the glove data is each chain node's local rotation
+// as taken at SetupNodes, turned by the setting MANUS_ANGLE degrees (default 0) about its local Z axis.
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using Manus.CoreSDK;
 using UnityEngine;
@@ -12,7 +14,9 @@ namespace Manus.Skeletons
     {
         public SkeletonData skeletonData = new SkeletonData();
 
-        /// <summary>Called after each frame's (absent) glove data has been applied.</summary>
+        List<Quaternion> m_RestRotations = new List<Quaternion>();
+
+        /// <summary>Called after each frame's glove data has been applied.</summary>
         public Action onDataApplied;
 
         public void ResetSkeletonData()
@@ -24,6 +28,7 @@ namespace Manus.Skeletons
         public void SetupNodes()
         {
             skeletonData.nodes = new List<Node>();
+            m_RestRotations.Clear();
             AddNode(transform);
         }
 
@@ -32,12 +37,19 @@ namespace Manus.Skeletons
             Node n = new Node();
             n.unityTransform = t;
             skeletonData.nodes.Add(n);
+            m_RestRotations.Add(t.localRotation);
             for (int i = 0; i < t.childCount; i++) AddNode(t.GetChild(i));
         }
 
         void Update()
         {
             if (ManusManager.communicationHub?.currentState != CommunicationHub.State.Connected) return;
+            float angle;
+            if (!float.TryParse(Environment.GetEnvironmentVariable("MANUS_ANGLE"), NumberStyles.Float, CultureInfo.InvariantCulture, out angle)) angle = 0;
+            Quaternion turn = Quaternion.Euler(0, 0, angle);
+            foreach (Chain chain in skeletonData.chains)
+                foreach (uint id in chain.nodeIds)
+                    skeletonData.nodes[(int)id].unityTransform.localRotation = m_RestRotations[(int)id] * turn;
             onDataApplied?.Invoke();
         }
     }
