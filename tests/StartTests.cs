@@ -118,7 +118,7 @@ public class StartTests : SceneTest
     public void DebugView_CapturingPlayer_FillsTextsChartsHoverAndBones()
     {
         string motion = Path.Combine(TempDir, "motion.txt");
-        File.WriteAllText(motion, "2 0.7071068 0 0.7071068 0\n");
+        File.WriteAllText(motion, "2 0.7071068 0 0.7071068 0 12 0.7071068 0 0 0.7071068\n"); // left hand: 90 degrees about Z
         SetEnv("MOXISDK_MOTION", motion);
         BuildScene();
         var p = LoadDefaultAvatar(Scene.Manager.GetMxControllers()[0]);
@@ -147,14 +147,14 @@ public class StartTests : SceneTest
         Assert.Equal(eDeviceID.DEVICE_SYVEVO_LEFTFOOT, ui.currentDeviceID);
         Assert.True(ui.dataChart.activeSelf);
 
-        // ACCEL plots acceleration (the stand-in reports 0,0,1 g) times the scale; GRAVITY the next three values.
+        // ACCEL plots acceleration (a still foot at rest measures 1 g up) times the scale; GRAVITY the next three values (1 g down).
         Assert.True(Host.Pick(ui.dataOptions.gameObject, "ACCEL"));
         Host.Step();
-        Assert.Equal(10f, ui.dataChartZ.points[0].y);
+        Assert.Equal(10f, ui.dataChartY.points[0].y);
         Assert.Equal(-2f * 5, ui.dataChartZ.points[5].x);
         Assert.True(Host.Pick(ui.dataOptions.gameObject, "GRAVITY"));
         Host.Step();
-        Assert.Equal(0f, ui.dataChartZ.points[0].y);
+        Assert.Equal(-10f, ui.dataChartY.points[0].y);
         // ACCEL_LEN: only the Z line, in units of the foot's zero level, coloured by gait (stand: white).
         Assert.True(Host.Pick(ui.dataOptions.gameObject, "ACCEL_LEN"));
         Host.Step();
@@ -184,6 +184,12 @@ public class StartTests : SceneTest
         Assert.True(ui.dataChartX.enabled && ui.dataChartY.enabled);
         Assert.Equal(0f, ui.dataChartZ.points[0].y);
         Assert.Equal("Z:0.000000", chart.hoverTextZ.text);
+
+        // The left hand, turned 90 degrees about Z, sees gravity along its -X axis.
+        Assert.True(Host.Pick(ui.deviceOptions.gameObject, 0));
+        Assert.True(Host.Pick(ui.dataOptions.gameObject, "GRAVITY"));
+        Host.Step();
+        Assert.Equal("X:-1.000000", chart.hoverTextX.text);
         AssertNoScriptExceptions();
     }
 

@@ -17,6 +17,9 @@
  *   line, groups "device w x y z"; '#' starts a comment line. Live sessions read the next line on each
  *   MxCAcquireDeviceData while capturing (wrapping around); file sessions advance on
  *   MxCFetchSensorDataFromFile (holding the last frame) and jump with MxCGotoFrame.
+ * - MxCGetDeviceRawData: a still sensor turned by the device's current rotation: gravity (raw[3..5])
+ *   is the 1 g downward direction (Unity -Y) expressed in the device's own frame, acceleration
+ *   (raw[0..2]) the opposite of it (what an accelerometer at rest measures); raw[6..8] stay 0.
  * - Status numbers (shared/GAPS.md 1, 5.3): 0 idle, 4 connected and ready (6 when no sensor is
  *   connected), 10 calibrating, 20 during set-pose, 21 capturing; file sessions 2 when connected.
  * - bool parameters/returns are 4-byte BOOL (int); callbacks are called on the calling thread.
@@ -524,7 +527,12 @@ void MxCGetDeviceRawData(unsigned int id, int dev, float *q, float *raw, float *
   LOCK; Session *s = get(id);
   if (s && dev >= 0 && dev < MAX_DEV) {
     if (q) qset(q, deviceRotation(s, dev));
-    if (raw) { memset(raw, 0, 9 * sizeof(float)); raw[2] = 1.0f; } /* acc (g), gyro, mag */
+    if (raw) { /* a still sensor: gravity (raw[3..5]) is 1 g down in the device's frame, acceleration (raw[0..2]) its opposite */
+      float c[4], down[3] = {0, -1, 0};
+      memset(raw, 0, 9 * sizeof(float));
+      qinv(c, deviceRotation(s, dev)); qrot(raw + 3, c, down);
+      for (int i = 0; i < 3; i++) raw[i] = -raw[3 + i];
+    }
     if (p) memset(p, 0, 3 * sizeof(float));
   }
   UNLOCK;
