@@ -1007,6 +1007,7 @@ namespace SYVEVO
                 return;
             }
 
+            boneBindCtrl?.ClearEditAvatar();
             SetLoading(true);
 
             if (bArrivalFBX)
@@ -1151,7 +1152,6 @@ namespace SYVEVO
 
         private void VRMCoreOnLoaded(string sPath, string sPathName, GameObject rootObject)
         {
-            boneBindCtrl?.ClearEditAvatar();
             string name = "";
             bool bDefault = false;
             switch (loadModelType)
