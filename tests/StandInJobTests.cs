@@ -171,6 +171,32 @@ public class StandInJobTests : EngineTest
         catch (CryptographicException) { } // bad padding: also not the message
     }
 
+    // The plain length ahead of the cipher text must fit in the message: a negative one or one past its end is refused.
+    sealed class AesStreams : NetCryptoProviderEncryption
+    {
+        readonly Aes aes = Aes.Create();
+        public AesStreams(NetPeer peer) : base(peer) { }
+        public override void SetKey(byte[] data, int offset, int count) { }
+        protected override CryptoStream GetEncryptStream(MemoryStream ms) => new CryptoStream(ms, aes.CreateEncryptor(), CryptoStreamMode.Write);
+        protected override CryptoStream GetDecryptStream(MemoryStream ms) => new CryptoStream(ms, aes.CreateDecryptor(), CryptoStreamMode.Read);
+    }
+
+    [Theory]
+    [InlineData("AES")]
+    [InlineData("DES")]
+    [InlineData("streams")]
+    public void DecryptRefusesALengthTheMessageCannotHold(string algorithm)
+    {
+        var peer = new NetPeer();
+        var enc = algorithm == "streams" ? new AesStreams(peer) : Make(algorithm, peer, "mocap-key");
+        foreach (uint length in new[] { uint.MaxValue, 8000u })
+        {
+            var wire = Send(enc, new byte[21]);
+            BitConverter.GetBytes(length).CopyTo(wire.m_data, 0);
+            Assert.False(enc.Decrypt(wire));
+        }
+    }
+
     // ---- 4. SYVEVORobotLoader ----
 
     string WriteUrdf()

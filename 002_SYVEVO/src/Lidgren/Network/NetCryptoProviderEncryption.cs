@@ -51,6 +51,8 @@ namespace Lidgren.Network
         public override bool Decrypt(NetIncomingMessage msg)
         {
             int unEncLenBits = (int)(msg.ReadUInt32());
+            if (unEncLenBits < 0 || unEncLenBits > (msg.LengthBytes - 4) * 8)
+                return false; // the length must fit in what was received
 
             MemoryStream ms = new MemoryStream(msg.m_data, 4, msg.LengthBytes - 4);
             CryptoStream decStream = GetDecryptStream(ms);
