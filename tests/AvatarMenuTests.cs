@@ -227,6 +227,21 @@ public class AvatarMenuTests : EngineTest
         AssertNoScriptExceptions();
     }
 
+    // A folder whose model.vrm holds no VRM: the same warning as import, and the loading panel closes.
+    [Fact]
+    public void Load_AFolderWhoseModelHoldsNoVrm_WarnsAndClosesTheLoadingPanel()
+    {
+        var dir = Path.Combine(Customs, "Plain");
+        Directory.CreateDirectory(dir);
+        WriteGlb(Path.Combine(dir, "model.vrm"), "{\"asset\":{\"version\":\"2.0\"},\"scene\":0,\"scenes\":[{\"nodes\":[0]}],\"nodes\":[{\"name\":\"Box\"}]}");
+        Start();
+        Assert.True(Host.Click(Host.Find("UI/AvatarButton")));
+        Assert.True(Host.Click(Icon("Plain").transform.Find("IconBtn").gameObject));
+        Until(() => !Host.Find("AvatarMenuCanvas/LoadingPanel").activeSelf, "loading panel closed");
+        Assert.Contains(warnings, w => w.StartsWith("get vrm game object failed"));
+        AssertNoScriptExceptions();
+    }
+
     // ---------- 4. mapping ----------
 
     [Fact]

@@ -1017,6 +1017,12 @@ namespace SYVEVO
             else if(bArrivalVRM)
             {                
                 var rootObject = await VrmReader.LoadVRM(modelPathVRM, VrmOnProgress);
+                if (rootObject == null)
+                {
+                    Debug.LogWarning("get vrm game object failed : " + modelPathVRM);
+                    SetLoading(false);
+                    return;
+                }
                 VRMCoreOnLoaded(path, modelPathVRM, rootObject);
             }
             else if(bArrivalAB)
