@@ -190,6 +190,7 @@ namespace SYVEVO
 
         private void Update()
         {
+            lock (mainThreadAction)
             while (mainThreadAction.TryDequeue(out var action))
             {
                 action();
@@ -339,9 +340,11 @@ namespace SYVEVO
                 return;
             }
 
-            SyvevoConnect pSyvevoTCPConnect = new SyvevoConnect(this, socket, channels, udpPorts);
             lock (_connectData)
-            _connectData.Add(targetIPAddr, pSyvevoTCPConnect);
+            {
+                SyvevoConnect pSyvevoTCPConnect = new SyvevoConnect(this, socket, channels, udpPorts);
+                _connectData.Add(targetIPAddr, pSyvevoTCPConnect);
+            }
         }
         #endregion
 
@@ -400,6 +403,7 @@ namespace SYVEVO
                             UDPStartConnection(true);
                         });
 
+                        lock (mainThreadAction)
                         mainThreadAction.Enqueue(socketAction);
                     }
                     break;
@@ -745,6 +749,7 @@ namespace SYVEVO
                 if (!clientSocket.Connected)
                     return;
 
+                lock (channelVaild)
                 switch (type)
                 {
                     case HEADER_AQUIRE_CHANNEL_INFO:
