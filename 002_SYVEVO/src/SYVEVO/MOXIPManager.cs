@@ -337,6 +337,7 @@ namespace SYVEVO
             if (!socket.Connected)
             {
                 Debug.Log("S:Connect TimeOut");
+                socket.Close();
                 return;
             }
 
@@ -431,7 +432,7 @@ namespace SYVEVO
                             int[] udpPorts = new int[channelCount];
 
                             int idx = 0;
-                            for (int i = 2; i < packet.length; i += 3)
+                            for (int i = 2; i + 2 < packet.length; i += 3)
                             {
                                 channels[idx] = packet.data[i];
                                 udpPorts[idx] = BitConverter.ToUInt16(packet.data, i + 1);
@@ -1080,6 +1081,7 @@ namespace SYVEVO
 
             if (abcr.asset == null)
             {
+                ab.Unload(false);
                 SetLoading(false);
                 yield break;
             }
