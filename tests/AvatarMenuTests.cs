@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -300,6 +301,30 @@ public class AvatarMenuTests : EngineTest
         Assert.Equal("Neck", Caption(eDeviceID.HEAD));
         Assert.Equal("Armature", Edit.rootBone.name);
         Assert.Equal(Vector3.up, Edit.LeftFingerDiection);
+        AssertNoScriptExceptions();
+    }
+
+    [Fact]
+    public void SaveAndLoadMapping_UnderACommaDecimalCulture_KeepsHandDirections()
+    {
+        var dir = Avatar(Customs, "Bob", "version: 1\n0,ROOT,Armature\nHAND_DIRECTION,LFinger,0.5,1,0\n");
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Start();
+            OpenAndLoad("Bob");
+            Assert.Equal(new Vector3(0.5f, 1, 0), Edit.LeftFingerDiection);
+            Click("Tabs/BoneTab");
+            Click("BonePanel/SaveBtn");
+            var file = Path.Combine(dir, "setting.mxbone");
+            Assert.Contains("HAND_DIRECTION,LFinger,0.500000,1.000000,0.000000", File.ReadAllLines(file));
+            Edit.LeftFingerDiection = Vector3.zero;
+            SetEnv("SFB_OPEN_FILE", file);
+            Click("BonePanel/LoadBtn");
+            Assert.Equal(new Vector3(0.5f, 1, 0), Edit.LeftFingerDiection);
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
         AssertNoScriptExceptions();
     }
 

@@ -2,6 +2,7 @@ using SYVEVO;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using TMPro;
@@ -1736,34 +1737,34 @@ public class SYVEVOBoneBindMenuCtrl : MonoBehaviour
 
         {
             //write hand diection
-            string x = targetController.LeftFingerDiection.x.ToString("F6");
+            string x = targetController.LeftFingerDiection.x.ToString("F6", CultureInfo.InvariantCulture);
             // "F6" keeps six decimals, for example 0.7071068 becomes "0.707107".
-            string y = targetController.LeftFingerDiection.y.ToString("F6");
-            string z = targetController.LeftFingerDiection.z.ToString("F6");
+            string y = targetController.LeftFingerDiection.y.ToString("F6", CultureInfo.InvariantCulture);
+            string z = targetController.LeftFingerDiection.z.ToString("F6", CultureInfo.InvariantCulture);
             string data = "HAND_DIRECTION,LFinger,"+x+","+y+ "," + z;
             saveBoneSetting.Add(data);
         }
         {
             //write hand diection
-            string x = targetController.LeftThumbDiection.x.ToString("F6");
-            string y = targetController.LeftThumbDiection.y.ToString("F6");
-            string z = targetController.LeftThumbDiection.z.ToString("F6");
+            string x = targetController.LeftThumbDiection.x.ToString("F6", CultureInfo.InvariantCulture);
+            string y = targetController.LeftThumbDiection.y.ToString("F6", CultureInfo.InvariantCulture);
+            string z = targetController.LeftThumbDiection.z.ToString("F6", CultureInfo.InvariantCulture);
             string data = "HAND_DIRECTION,LThumb," + x + "," + y + "," + z;
             saveBoneSetting.Add(data);
         }
         {
             //write hand diection
-            string x = targetController.RightFingerDiection.x.ToString("F6");
-            string y = targetController.RightFingerDiection.y.ToString("F6");
-            string z = targetController.RightFingerDiection.z.ToString("F6");
+            string x = targetController.RightFingerDiection.x.ToString("F6", CultureInfo.InvariantCulture);
+            string y = targetController.RightFingerDiection.y.ToString("F6", CultureInfo.InvariantCulture);
+            string z = targetController.RightFingerDiection.z.ToString("F6", CultureInfo.InvariantCulture);
             string data = "HAND_DIRECTION,RFinger," + x + "," + y + "," + z;
             saveBoneSetting.Add(data);
         }
         {
             //write hand diection
-            string x = targetController.RightThumbDiection.x.ToString("F6");
-            string y = targetController.RightThumbDiection.y.ToString("F6");
-            string z = targetController.RightThumbDiection.z.ToString("F6");
+            string x = targetController.RightThumbDiection.x.ToString("F6", CultureInfo.InvariantCulture);
+            string y = targetController.RightThumbDiection.y.ToString("F6", CultureInfo.InvariantCulture);
+            string z = targetController.RightThumbDiection.z.ToString("F6", CultureInfo.InvariantCulture);
             string data = "HAND_DIRECTION,RThumb," + x + "," + y + "," + z;
             saveBoneSetting.Add(data);
         }
@@ -1845,20 +1846,19 @@ public class SYVEVOBoneBindMenuCtrl : MonoBehaviour
                     continue;
                 }
 
-                // float.TryParse uses the current culture, but SaveMxInitFile writes with "F6"
-                // under the current culture as well. Reading back on a machine with a different
-                // decimal separator can parse to a different value or fail.
-                if (!float.TryParse(bindStrings[2], out handDirectionX))
+                // SaveMxInitFile writes with "F6" under the invariant culture, so the numbers are
+                // read back with it on any machine.
+                if (!float.TryParse(bindStrings[2], NumberStyles.Float, CultureInfo.InvariantCulture, out handDirectionX))
                 {
                     Debug.LogWarning("wrong hand direction info");
                     continue;
                 }
-                if (!float.TryParse(bindStrings[3], out handDirectionY))
+                if (!float.TryParse(bindStrings[3], NumberStyles.Float, CultureInfo.InvariantCulture, out handDirectionY))
                 {
                     Debug.LogWarning("wrong hand direction info");
                     continue;
                 }
-                if (!float.TryParse(bindStrings[4], out handDirectionZ))
+                if (!float.TryParse(bindStrings[4], NumberStyles.Float, CultureInfo.InvariantCulture, out handDirectionZ))
                 {
                     Debug.LogWarning("wrong hand direction info");
                     continue;
