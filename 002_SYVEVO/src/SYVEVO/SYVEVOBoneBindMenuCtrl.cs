@@ -1363,13 +1363,8 @@ public class SYVEVOBoneBindMenuCtrl : MonoBehaviour
 
                 isSet = true;
             }
-            // Any missing required bone clears isSet, so the "not set up yet" message in the else
-            // branch only shows when the error string is empty.
-            if (boneTypeErrorMsg.Length > 0)
-            {
-                isSet = false;
-            }
-
+            // With no required bone mapped the general message shows. Otherwise any missing
+            // required bone is listed, and apply is refused in both cases.
             if (!isSet)
             {
                 SYVEVOMessageBoxManager.instanse.ShowInstantiate(-1, "Tip", "Bone", "Please setup the skeleton mapping."
@@ -1382,6 +1377,7 @@ public class SYVEVOBoneBindMenuCtrl : MonoBehaviour
                 {
                     SYVEVOMessageBoxManager.instanse.ShowInstantiate(-1, "Tip", "Bone", "These bone mappings have not been set up yet:" + boneTypeErrorMsg
 , "OK", "");
+                    return;
                 }
             }
         }
