@@ -975,7 +975,7 @@ public class SYVEVOBoneBindMenuCtrl : MonoBehaviour
     /// </summary>
     private void onUpTraceButtonClick(eDeviceID type)
     {
-        if (_targetResultController == null)
+        if (_targetSYVEVOController == null)
         {
             return;
         }
