@@ -1059,7 +1059,7 @@ public class SYVEVOBoneBindMenuCtrl : MonoBehaviour
                 // The listener is removed so setting the value does not run
                 // OnBoneDropdownValueChange again.
                 dropdown.value = boneIdx;
-                dropdown.itemText.text = dropdown.itemText.text.TrimStart(boneTabHierarchySymbol);
+                dropdown.captionText.text = dropdown.captionText.text.TrimStart(boneTabHierarchySymbol);
                 dropdown.onValueChanged.AddListener((dpIdx) =>
                 {
                     OnBoneDropdownValueChange(SyvevoTargetID1, dpIdx);
@@ -1072,7 +1072,7 @@ public class SYVEVOBoneBindMenuCtrl : MonoBehaviour
                 cDeviceBone0.bone = parent2;
                 int boneIdx = dropdown.options.FindIndex(a => a.text.TrimStart(boneTabHierarchySymbol) == parent2.name);
                 dropdown.value = boneIdx;
-                dropdown.itemText.text = dropdown.itemText.text.TrimStart(boneTabHierarchySymbol);
+                dropdown.captionText.text = dropdown.captionText.text.TrimStart(boneTabHierarchySymbol);
                 dropdown.onValueChanged.AddListener((dpIdx) =>
                 {
                     OnBoneDropdownValueChange(SyvevoTargetID0, dpIdx);
