@@ -476,6 +476,11 @@ public class SYVEVOBoneBindMenuCtrl : MonoBehaviour
     {
         foreach (AvatarIconData iconData in avatarIcons)
         {
+            // The thumbnail texture was loaded for this icon alone.
+            if (iconData.icon && iconData.icon.texture)
+            {
+                Destroy(iconData.icon.texture);
+            }
             Destroy(iconData.go);
         }
         avatarIcons.Clear();
