@@ -736,7 +736,7 @@ public class SYVEVODebugInformation : MonoBehaviour
 		int iMaxOp = ops.Count;
 		int iMaxType = (int)eDebugTextInfo.NUMBER_TYPE;
 
-		if (iValue < 0 || iValue >= iMaxType-1)
+		if (iValue < 0 || iValue >= iMaxType)
 		{
 			ShowContactInfo(false);
 			return;
