@@ -1026,12 +1026,12 @@ public class SYVEVODebugInformation : MonoBehaviour
 				boneObjects[i].boneJointRenderer.material.color = Color.gray;
 			}
 			boneObjects[i].radius = radius;
+			boneObjects[i].boneJointRenderer.gameObject.SetActive(true);
 
 			// Bone 0 gets no segment because segments join each bone to its parent.
 			if (i > 0)
 			{
 				float fDefault = 0.02f;
-				boneObjects[i].boneJointRenderer.gameObject.SetActive(true);
 				GameObject childObject = boneObjects[i].boneRenderer.gameObject;
 				if (parentNode != null)
 				{
