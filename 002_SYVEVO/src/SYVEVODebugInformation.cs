@@ -998,6 +998,9 @@ public class SYVEVODebugInformation : MonoBehaviour
 				boneObj.radius = 0f;
 				boneObjects.Add(boneObj);
 
+				jointObject.transform.SetParent(bonesRoot);
+				childObject.transform.SetParent(bonesRoot);
+
 				jointObject.SetActive(false);
 				childObject.SetActive(false);
 			}
