@@ -202,6 +202,8 @@ public class MOXIPSettingUI : MonoBehaviour
         if (iHostCount > 0)
         {
             manusDropDown.value = 0;
+            // Setting an unchanged value does not redraw the caption for the new host list.
+            manusDropDown.RefreshShownValue();
         }
         else
         {
