@@ -44,7 +44,7 @@ public class FPSCounter : MonoBehaviour {
         {
             // The capture rate comes from the SYVEVO manager, separately from the render frame rate.
             iFPS = SYVEVOManager.Instance().GetAcquringFPS();
-            fDeltaTime2 -= 1;
+            fDeltaTime2 -= 0.5f;
         }
     }
 
