@@ -736,7 +736,7 @@ public class SYVEVODebugInformation : MonoBehaviour
 		int iMaxOp = ops.Count;
 		int iMaxType = (int)eDebugTextInfo.NUMBER_TYPE;
 
-		if (iValue < 0 || iValue >= iMaxType-1)
+		if (iValue < 0 || iValue >= iMaxType)
 		{
 			ShowContactInfo(false);
 			return;
@@ -998,6 +998,9 @@ public class SYVEVODebugInformation : MonoBehaviour
 				boneObj.radius = 0f;
 				boneObjects.Add(boneObj);
 
+				jointObject.transform.SetParent(bonesRoot);
+				childObject.transform.SetParent(bonesRoot);
+
 				jointObject.SetActive(false);
 				childObject.SetActive(false);
 			}
@@ -1026,12 +1029,12 @@ public class SYVEVODebugInformation : MonoBehaviour
 				boneObjects[i].boneJointRenderer.material.color = Color.gray;
 			}
 			boneObjects[i].radius = radius;
+			boneObjects[i].boneJointRenderer.gameObject.SetActive(true);
 
 			// Bone 0 gets no segment because segments join each bone to its parent.
 			if (i > 0)
 			{
 				float fDefault = 0.02f;
-				boneObjects[i].boneJointRenderer.gameObject.SetActive(true);
 				GameObject childObject = boneObjects[i].boneRenderer.gameObject;
 				if (parentNode != null)
 				{
