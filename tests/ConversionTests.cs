@@ -29,11 +29,10 @@ public class ConversionTests : EngineTest
         QuaternionUtility.DecompressQuaternion(ref back, QuaternionUtility.Compress(q.w, q.x, q.y, q.z));
         for (int i = 0; i < 4; i++) Assert.True(Mathf.Abs(back[i] - s * c[i]) < 0.002f, $"v1 {q} -> {back}");
 
-        // V2 keeps its arguments in w, x, y, z order: the decoded quaternion's slots 0..3 hold w, x, y, z.
+        // V2 packs its arguments in w, x, y, z order and gives the same rotation back.
         var back2 = new Quaternion();
         QuaternionUtilityV2.DecompressQuaternion(ref back2, QuaternionUtilityV2.Compress(q.w, q.x, q.y, q.z));
-        float[] wFirst = { q.w, q.x, q.y, q.z };
-        for (int i = 0; i < 4; i++) Assert.True(Mathf.Abs(back2[i] - s * wFirst[i]) < 0.002f, $"v2 {q} -> {back2}");
+        for (int i = 0; i < 4; i++) Assert.True(Mathf.Abs(back2[i] - s * c[i]) < 0.002f, $"v2 {q} -> {back2}");
     }
 
     // ---- 2. QuaternionExtensions ----

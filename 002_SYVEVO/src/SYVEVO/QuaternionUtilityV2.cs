@@ -99,6 +99,7 @@ namespace SYVEVO
 
 
         // maximum performance for decompression of floats
+        // the packed slots hold w, x, y, z; slot i goes to the quaternion's index (i + 3) % 4 (x, y, z, w)
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         public static void DecompressQuaternion(ref Quaternion quaternion, uint compressed)
         {
@@ -109,13 +110,13 @@ namespace SYVEVO
             {
                 if (x != missing)
                 {
-                    quaternion[x] = ((compressed & _NegBit) > 0f ? -1f : 1f) * ((float)(compressed & _elementPrecisionMask) * _decodingMask);
-                    sqrtAdd += quaternion[x] * quaternion[x];
+                    quaternion[(x + 3) % 4] = ((compressed & _NegBit) > 0f ? -1f : 1f) * ((float)(compressed & _elementPrecisionMask) * _decodingMask);
+                    sqrtAdd += quaternion[(x + 3) % 4] * quaternion[(x + 3) % 4];
                     compressed = compressed >> 10;
                 }
             }
 
-            quaternion[missing] = Mathf.Sqrt(1 - sqrtAdd);
+            quaternion[(missing + 3) % 4] = Mathf.Sqrt(1 - sqrtAdd);
         }
 
         #endregion
