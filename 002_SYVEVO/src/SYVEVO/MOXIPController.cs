@@ -96,6 +96,7 @@ namespace SYVEVO
         {
             foreach (cAvatarBone curBone in mxBonesData)
             {
+                if (curBone.trBone == null) continue;
                 skeletonList.Add(curBone.trBone);
             }
         }
@@ -143,7 +144,8 @@ namespace SYVEVO
             }
 
             // A fresh list replaces the old one because GetMotionData iterates allSkeletons. Its
-            // order follows mxBonesData, and its count sets the number of rows sent.
+            // order follows mxBonesData (bones without a transform left out), and its count sets
+            // the number of rows sent.
             allSkeletons = new List<Transform>();
             GetAvatarMappingSkeletons(ref allSkeletons);
             _allInitialData.Clear();
@@ -281,8 +283,8 @@ namespace SYVEVO
 				Quaternion boneRot = Quaternion.identity;
                 // Only the first bone in allSkeletons gets the hip delta, and the flag is cleared
                 // at once so no later bone does. This relies on the first mapped bone being the
-                // root the hip delta belongs to.
-                if (ifHipDeltaMotion && i == 0)
+                // root the hip delta belongs to. Without a mapped hip there is no delta.
+                if (ifHipDeltaMotion && curHipBone != null && i == 0)
 				{
                     Quaternion mxHipDeltaRot = getHipDeltaRotationToBase(curHipBone.trBone, curHipBone.defaultQuaternionToBase);
 

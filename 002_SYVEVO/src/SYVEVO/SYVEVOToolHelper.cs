@@ -209,6 +209,10 @@ namespace SYVEVO
                 Vector3 vRootPos = syvevoController.mxTargetAvatar.transform.position;
 
                 MOXIPController syvevoPController = syvevoController as MOXIPController;
+                if (syvevoPController == null)
+                {
+                    return 0;
+                }
 
                 foreach (cAvatarBone bone in syvevoController.mxBonesData)
                 {
@@ -224,8 +228,9 @@ namespace SYVEVO
                     if (isFirst)
                     {
                         // Axes are reordered and x and z negated, so the wire order is -x, -z, y;
-                        // the rotation below uses a matching w, x, z, -y order.
-                        Vector3 relativeHipPos = boneTransform.position - vRootPos;
+                        // the rotation below uses a matching w, x, z, -y order. A bone without a
+                        // transform gives a zero position.
+                        Vector3 relativeHipPos = boneTransform ? boneTransform.position - vRootPos : Vector3.zero;
                         Array.Copy(BitConverter.GetBytes(-relativeHipPos.x), 0, buffer, iBufferIdx, 4);
                         iBufferIdx += 4;
                         Array.Copy(BitConverter.GetBytes(-relativeHipPos.z), 0, buffer, iBufferIdx, 4);

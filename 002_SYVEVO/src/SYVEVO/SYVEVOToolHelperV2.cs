@@ -198,6 +198,7 @@ namespace SYVEVO
                 Vector3 playerPos = syvevoController.mxTargetAvatar.transform.position;
                 bool bUseGloves = syvevoController.mxBeUseGloves;
                 MOXIPController targetController = syvevoController as MOXIPController;
+                if (targetController == null) return 0;
                 #region SendMotion
                 buffer[idx] = (byte)syvevoController.mxBonesData.Count;
                 idx++;
@@ -215,7 +216,7 @@ namespace SYVEVO
                     // root position
                     if (isRoot == true)
                     {
-                        Vector3 pos = tr.position - playerPos;
+                        Vector3 pos = tr ? tr.position - playerPos : Vector3.zero;
 
                         Array.Copy(BitConverter.GetBytes(-pos.x), 0, buffer, idx, 4);
                         idx += 4;
