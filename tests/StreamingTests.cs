@@ -651,4 +651,27 @@ public class StreamingTests : EngineTest
         Near(DeviceRotation(player, eDeviceID.LEFT_HAND), DeviceRotation(player, eDeviceID.LEFT_INDEX_0), 1e-5f);
         AssertNoScriptExceptions();
     }
+
+    [Fact]
+    public void GloveHostChainsTheFingersOfHandsWithoutThumb()
+    {
+        SetEnv("MANUS_HOSTS", "core|127.0.0.1");
+        var player = Start()[0];
+        var avatar = GiveAvatar(player);
+        player.mxBeUseGloves = true;
+        player.mxGlovesType = SYVEVOController.eGlovesControllType.MANUS;
+        player.FindDeviceBone(eDeviceID.LEFT_THUMB_0).bone = player.FindDeviceBone(eDeviceID.RIGHT_THUMB_0).bone = null;
+        Connect(new[] { player }, capture: false);
+
+        // Two hands and four finger chains each; every hand names its own index finger.
+        var data = avatar.GetComponent<Manus.Skeletons.Skeleton>().skeletonData;
+        Assert.Equal(10, data.chains.Count);
+        foreach (var (hand, side) in new[] { (data.chains[0], "Left"), (data.chains[5], "Right") })
+        {
+            var index = data.chains.Single(c => c.id == hand.settings.hand.fingerChainIds[1]);
+            var bone = player.mxTargetAvatar.GetBoneTransform(Enum.Parse<HumanBodyBones>(side + "IndexProximal"));
+            Assert.Equal(data.nodes.FindIndex(n => n.unityTransform == bone), (int)index.nodeIds[0]);
+        }
+        AssertNoScriptExceptions();
+    }
 }

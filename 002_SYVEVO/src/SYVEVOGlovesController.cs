@@ -281,7 +281,7 @@ public class SYVEVOGlovesController : MonoBehaviour
                     // and 5.
                     tempD = mxController.FindDeviceBone((eDeviceID)((int)eDeviceID.DT_LeftThumbFirst + pt)) as cDeviceBone;
 
-                    if (tempD == null || tempD.bone == null) continue;
+                    if (tempD == null || tempD.bone == null) { pt += 3; continue; }
                     chainNodes.Clear();
 
                     chainParent = tempD;
@@ -366,7 +366,7 @@ public class SYVEVOGlovesController : MonoBehaviour
                 // Same three-per-finger layout, starting at DT_RightThumbFirst.
                 tempD = mxController.FindDeviceBone((eDeviceID)((int)eDeviceID.DT_RightThumbFirst + pt)) as cDeviceBone;
 
-                if (tempD == null || tempD.bone == null) continue;
+                if (tempD == null || tempD.bone == null) { pt += 3; continue; }
                 chainNodes.Clear();
 
                 chainParent = tempD;
