@@ -247,4 +247,22 @@ public class StartTests : SceneTest
         Assert.Equal("   3 0 0 1 2", cw3[f + 1]);
         AssertNoScriptExceptions();
     }
+
+    [Fact]
+    public void ExportJoints_Space_JointNameWithoutUnderscoreNamesItsModelInFull()
+    {
+        BuildScene();
+        var arm = Host.Find("arm_joint_right").transform;
+        UnityEngine.Object.Instantiate(arm.gameObject, arm.parent).name = "joint1";
+        string cwd = Directory.GetCurrentDirectory();
+        Directory.SetCurrentDirectory(TempDir);
+        try { Press(KeyCode.Space); }
+        finally { Directory.SetCurrentDirectory(cwd); }
+
+        string dir = Path.Combine(TempDir, "D:", "Test", "tm_gen1_00");
+        Assert.True(File.Exists(Path.Combine(dir, "joint1_mesh4.cw3")));
+        var cwr = File.ReadAllLines(Path.Combine(dir, "tm_gen1_00.cwr"));
+        Assert.Equal(new[] { "Joint joint1", "{", "   Model joint1_mesh4" }, cwr.Skip(Array.IndexOf(cwr, "Joint joint1")).Take(3));
+        AssertNoScriptExceptions();
+    }
 }

@@ -133,7 +133,8 @@ public class ExportJoints : MonoBehaviour {
 
 			sw.Close ();
 			file.Close ();
-		} catch {
+		} catch (System.Exception ex) {
+			Debug.LogError ("failed to export model " + sFileName + " : " + ex.Message);
 		} finally {
 			if (sw != null) {
 				sw.Close ();
@@ -150,8 +151,6 @@ public class ExportJoints : MonoBehaviour {
 		// the same folder.
 		string kStrRootDir = "D:/Test/" + sFileName;
 		Debug.Log ("ExportJointCluster " + kStrRootDir);
-		FileStream file;
-		StreamWriter sw;
 
 		if (!System.IO.Directory.Exists (kStrRootDir)) {
 			try {
@@ -162,9 +161,10 @@ public class ExportJoints : MonoBehaviour {
 			}
 		}
 
-		// FileMode.Create overwrites an existing description file.
-		file = new FileStream (kStrRootDir + "/" + sFileName + ".cwr", FileMode.Create);
-		sw = new StreamWriter (file);
+		// FileMode.Create overwrites an existing description file. Both are closed when the export
+		// ends, also by an exception.
+		using FileStream file = new FileStream (kStrRootDir + "/" + sFileName + ".cwr", FileMode.Create);
+		using StreamWriter sw = new StreamWriter (file);
 
 		float [] syvevoUpDefined = new float [4];
 		float [] syvevoPos = new float[3];
@@ -297,9 +297,9 @@ public class ExportJoints : MonoBehaviour {
 						string joinName = jData.tr.name;
 						
 						// Cuts the name at its last underscore, so "arm_joint_left" becomes
-						// "arm_joint". A name with no underscore makes LastIndexOf return -1, and
-						// Substring then throws.
-						string kFilteredJointName = joinName.Substring(0, joinName.LastIndexOf('_')); // filter joint_[left/right]_mesh
+						// "arm_joint". A name with no underscore is kept whole.
+						int kCut = joinName.LastIndexOf('_');
+						string kFilteredJointName = kCut < 0 ? joinName : joinName.Substring(0, kCut); // filter joint_[left/right]_mesh
 
 						if (iModelCount > 1) {
 							// With several meshes each name gets a model suffix, such as
