@@ -187,6 +187,32 @@ public class CoreTests : EngineTest
         Assert.Equal(before, mgr.GetMxControllers());
     }
 
+    // The acquisition thread walks the controllers under the manager's lock, as this walker does: while it holds
+    // the lock, SetPlayerNumber's rebuild neither changes the list nor leaves a released (null) entry in it.
+    [Fact]
+    public void SetPlayerNumberRebuildsUnderTheAcquisitionLock()
+    {
+        Manager();
+        mgr.SetPlayerNumber(4);
+        var list = mgr.GetMxControllers();
+        bool stop = false, broken = false;
+        var walker = new Thread(() =>
+        {
+            while (!Volatile.Read(ref stop))
+                lock (SYVEVOManager.GetLockThreadObject())
+                {
+                    var seen = list.ToArray();
+                    Thread.Sleep(1);
+                    if (seen.Contains(null) || !seen.SequenceEqual(list)) broken = true;
+                }
+        });
+        walker.Start();
+        for (int i = 0; i < 20; i++) mgr.SetPlayerNumber(4);
+        Volatile.Write(ref stop, true);
+        walker.Join();
+        Assert.False(broken);
+    }
+
     // Job 2.
     [Fact]
     public void RequestedDisconnectIsDisconnectedAndDeviceDropIsInternal()

@@ -198,13 +198,16 @@ namespace SYVEVO
               // the cast or GetComponent yields null.
               SYVEVOController mc = ( Instantiate(syvevoControllerSource, transform) as GameObject).GetComponent<SYVEVOController>();
               mc.Init();
-              syvevoControllers.Add(mc);
+              lock (lockThreadObj) {
+                syvevoControllers.Add(mc);
+              }
             }
         }
 
         /// <summary>
         /// Works on the singleton's list and resets every controller before destroying its object.
-        /// The list ends empty but stays allocated.
+        /// The list ends empty but stays allocated. It holds lockThreadObj, as the acquisition
+        /// thread does while it walks the list.
         /// </summary>
         public void ReleaseAllControllers()
         {
@@ -213,15 +216,17 @@ namespace SYVEVO
               return;
             }
 
-            int size = list.Count;
-            for (int i=0; i < size; ++i) {
-                list[i].ReleaseController();
-                list[i].ReleaseAvatar();
-                Destroy(list[i].gameObject);
-                list[i] = null;
-            }
+            lock (lockThreadObj) {
+              int size = list.Count;
+              for (int i=0; i < size; ++i) {
+                  list[i].ReleaseController();
+                  list[i].ReleaseAvatar();
+                  Destroy(list[i].gameObject);
+                  list[i] = null;
+              }
 
-            list.Clear();
+              list.Clear();
+            }
 
             numPlayer = 0;
         }
