@@ -712,13 +712,12 @@ namespace SYVEVO
               int iChannel = responseData.iChannel;
 
               SYVEVOController mctrl = GetSYVEVOController(channel);
-              // Failed stops are dropped, so FinishWaitingStop is never called and
-              // IsAllControllerIdle stays false for that controller.
-              if (mctrl != null && bOK) {
+              // A failed stop also ends the wait, and listeners get its result.
+              if (mctrl != null) {
                   mctrl.FinishWaitingStop();
 
                   if (mxStopResponse != null) {
-                      mxStopResponse.Invoke(mctrl, 0, true);
+                      mxStopResponse.Invoke(mctrl, 0, bOK);
                   }
               }
             }
