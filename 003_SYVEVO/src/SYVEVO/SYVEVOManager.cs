@@ -380,7 +380,6 @@ namespace SYVEVO
             float fNetworkElapsedTimne = 0.0f;
             float fThreadSPF;
             float fTemp;
-            System.DateTime tbefore;
             int size = 0;
             int i = 0;
 
@@ -428,10 +427,9 @@ namespace SYVEVO
                     currentRecordedFrame++;
                   }
 
-                  tbefore = System.DateTime.Now;
-                  // Adds the time spent updating controllers, so the next period accounts for work
-                  // done inside this one.
-                  fTemp = fElapsedTime + (float)(tbefore - t1).TotalSeconds;
+                  // The time spent updating controllers lies after t1, so the next timeGap
+                  // (from t0 = t1) already counts it.
+                  fTemp = fElapsedTime;
 
                   // Carries the overshoot into the next period. With SPF 0.01667 and 0.02 elapsed,
                   // 0.00333 s carries over.
