@@ -387,6 +387,32 @@ public class UITests : SceneTest
         AssertNoScriptExceptions();
     }
 
+    // Job 7: a template as MOXIUIManager describes it (inactive root, the panel with the component a child of it)
+    // opens its copy too, and OK closes the whole copy.
+    [Fact]
+    public void ErrorCallbackOpensPanelFromInactiveTemplateRoot()
+    {
+        SetEnv("MOXISDK_MOCAP_ERROR", "1;0,0x11,0x01,0x10,0,0x11,0x11,0");
+        Build();
+        var root = Scene.Child(null, "ErrorRoot", false, true);
+        var info = Scene.Add<SYVEVOErrorInfo>(root, "ErrorPanel", false);
+        info.root = root;
+        info.errorText = Scene.Text(info.gameObject, "ErrorText");
+        info.okBtn = Scene.Button(info.gameObject, "OKButton", "OK");
+        info.cancelBtn = Scene.Button(info.gameObject, "CancelButton", "Cancel");
+        Scene.UIManager.errorInfo = info;
+        StartAndConnect();
+        Click(P(0, "Calibration/SetPoseButton"));
+        var copy = Host.Find("ErrorRoot(Clone)");
+        Assert.NotNull(copy);
+        var panel = copy.transform.Find("ErrorPanel").gameObject;
+        Assert.True(panel.activeInHierarchy);
+        Assert.Equal("[Channel-1]Sensor disconnected : [Right Forearm] [Hip] ", Text(panel, "ErrorText"));
+        Click(panel.transform.Find("OKButton").gameObject);
+        Assert.Null(Host.Find("ErrorRoot(Clone)"));
+        AssertNoScriptExceptions();
+    }
+
     // Job 7: a failed connection with a negative code opens the "cannot be found" box, or the boot-mode one.
     [Theory]
     [InlineData(-1, "The SYVEVO Mocap Suit cannot be found.")]

@@ -112,7 +112,8 @@ public class SYVEVOErrorInfo : MonoBehaviour
 
     /// <summary>
     /// Spawns a separate copy of the panel per error so several messages can be open at once; each
-    /// copy destroys itself on OK.
+    /// copy destroys its root on OK. The template's root may be inactive, with the component on it
+    /// or on a child.
     /// </summary>
     public void OpenInstantiate(int iChannel, int iErrorType, int errorDataSize, byte[] errorData)
     {
@@ -123,7 +124,7 @@ public class SYVEVOErrorInfo : MonoBehaviour
         }
 
         GameObject newObject = Instantiate<GameObject>(root);
-        SYVEVOErrorInfo newInfo = newObject.GetComponentInChildren<SYVEVOErrorInfo>();
+        SYVEVOErrorInfo newInfo = newObject.GetComponentInChildren<SYVEVOErrorInfo>(true);
         if (newInfo == null)
         {
             Destroy(newObject);
@@ -141,6 +142,6 @@ public class SYVEVOErrorInfo : MonoBehaviour
 
     public void Close()
     {
-        Destroy(gameObject);
+        Destroy(root);
     }
 }
