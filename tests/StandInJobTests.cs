@@ -344,6 +344,7 @@ public class StandInJobTests : EngineTest
             foreach (var (pid, info) in new[] { ("IC-18121", "IC18121@BMX"), ("IR23071", "IR23071@ST"), ("IR23072", "IR23072@ST"), ("1812102", "IC18121-02@ST") })
                 Assert.Equal(Path.GetFullPath(Path.Combine(tmp, Hmac(served[info], info))), MOXIFWUpdateManager.GetDfuFilePath(pid).FullName);
             Assert.Null(MOXIFWUpdateManager.GetDfuFilePath("HR19011@ST01")); // not a downloaded model
+            Assert.Null(MOXIFWUpdateManager.GetDfuFilePath("MR25091")); // every version fetch failed
             File.Delete(Path.Combine(tmp, Hmac(served["IC18121@BMX"], "IC18121@BMX")));
             Assert.Null(MOXIFWUpdateManager.GetDfuFilePath("IC-18121")); // file gone
             AssertNoScriptExceptions();

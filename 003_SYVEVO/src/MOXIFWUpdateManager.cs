@@ -105,7 +105,8 @@ public class MOXIFWUpdateManager : MonoBehaviour
         Debug.Log("GetDfuFilePath : " + pid);
         string projectCode = GetProjectCode(pid);
         if (!NeedDownloadUpdateFileList.Contains(projectCode)) return null;
-        string fileName = SHA256(DeviceLatestVersion[projectCode], projectCode);
+        if (!DeviceLatestVersion.TryGetValue(projectCode, out string version)) return null;
+        string fileName = SHA256(version, projectCode);
         if (CheckDfuFile(fileName)) {
             return new FileInfo($"{GetDfuFileFolder()}/{fileName}");
         }

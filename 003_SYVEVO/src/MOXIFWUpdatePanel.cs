@@ -101,7 +101,7 @@ public class MOXIFWUpdatePanel : MonoBehaviour
         }
         catch (System.Exception e)
         {
-            // No version of this product has been fetched yet.
+            // The firmware folder could not be read.
             Debug.Log("GetDfuFilePath failed: " + e.Message);
         }
         if (file == null || !file.Exists)
