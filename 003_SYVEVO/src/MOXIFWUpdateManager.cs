@@ -187,7 +187,7 @@ public class MOXIFWUpdateManager : MonoBehaviour
         string[] db = deviceModelInfo.Split("@");
         string model = db[0];
         string batch_id = db[1];
-        var www = UnityWebRequest.Get(DALNETRO_BASE_URL + "/firmware/" + model + "/" + batch_id + "/latest");
+        using var www = UnityWebRequest.Get(DALNETRO_BASE_URL + "/firmware/" + model + "/" + batch_id + "/latest");
         foreach (var h in DalnetroHeaders) {
             www.SetRequestHeader(h.Key, h.Value);
         }
@@ -209,7 +209,7 @@ public class MOXIFWUpdateManager : MonoBehaviour
         string[] db = deviceModelInfo.Split("@");
         string model = db[0];
         string batch_id = db[1];
-        var www = UnityWebRequest.Get(DALNETRO_BASE_URL + "/firmware/" + model + "/" + batch_id + "/latest/download");
+        using var www = UnityWebRequest.Get(DALNETRO_BASE_URL + "/firmware/" + model + "/" + batch_id + "/latest/download");
         foreach (var h in DalnetroHeaders) {
             www.SetRequestHeader(h.Key, h.Value);
         }
