@@ -227,8 +227,6 @@ public class SYVEVODeviceInfo : MonoBehaviour
                         if ( int.TryParse(subsplits[0], out devicePos))
                         {
                             string targetFWVersion = MOXIFWUpdateManager.GetLatestVersion(subsplits[1]);
-                            this.downloadedUpperSuitVersion.text = targetFWVersion;
-                            this.downloadedLowerSuitVersion.text = targetFWVersion;
 
                             int iTargetFWVersion = -1;
                             int iCurrentFWVersion = -1;
@@ -237,6 +235,7 @@ public class SYVEVODeviceInfo : MonoBehaviour
 
                             if (devicePos == 1)
                             {
+                                this.downloadedUpperSuitVersion.text = targetFWVersion;
                                 this.syvevoUpperSuitFWVersion.text = subsplits[2];
                                 this.syvevoUpperSuitName.text = pn;
 
@@ -254,6 +253,7 @@ public class SYVEVODeviceInfo : MonoBehaviour
                             }
                             else
                             {
+                                this.downloadedLowerSuitVersion.text = targetFWVersion;
                                 this.syvevoLowerSuitFWVersion.text = subsplits[2];
                                 this.syvevoLowerSuitName.text = pn;
 
