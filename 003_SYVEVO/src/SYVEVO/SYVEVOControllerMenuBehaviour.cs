@@ -638,6 +638,7 @@ namespace SYVEVO
             if (!_mxController.DoCapture(bRawData ? eMocapDataType.DATA_TYPE_RAW_ONLY : eMocapDataType.DATA_TYPE_BVH_ONLY))
             {
                 Debug.Log("set pose start failed " + _mxController.GetChannelID().ToString());
+                return;
             }
 
             ForceRefreshUIStatus(20);
