@@ -290,8 +290,7 @@ namespace SYVEVO
 
         /// <summary>
         /// Each listener is removed before it is added, so calling Init more than once does not
-        /// stack duplicate handlers. channelInputField.onEndEdit is the one exception: it is added
-        /// without being removed first, so each extra Init registers OnChannelEndEdit again.
+        /// stack duplicate handlers.
         /// </summary>
         void InitUIEvent()
         {
@@ -331,6 +330,7 @@ namespace SYVEVO
             stopCaptureBtn.onClick.RemoveAllListeners();
             connectTypeDropDown.onValueChanged.RemoveAllListeners();
             isMoveToggle.onValueChanged.RemoveAllListeners();
+            channelInputField.onEndEdit.RemoveAllListeners();
 
             if (null != editAvararBtn)
             {
