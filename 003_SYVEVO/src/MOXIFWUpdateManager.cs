@@ -105,7 +105,8 @@ public class MOXIFWUpdateManager : MonoBehaviour
         Debug.Log("GetDfuFilePath : " + pid);
         string projectCode = GetProjectCode(pid);
         if (!NeedDownloadUpdateFileList.Contains(projectCode)) return null;
-        string fileName = SHA256(DeviceLatestVersion[projectCode], projectCode);
+        if (!DeviceLatestVersion.TryGetValue(projectCode, out string version)) return null;
+        string fileName = SHA256(version, projectCode);
         if (CheckDfuFile(fileName)) {
             return new FileInfo($"{GetDfuFileFolder()}/{fileName}");
         }
@@ -186,7 +187,7 @@ public class MOXIFWUpdateManager : MonoBehaviour
         string[] db = deviceModelInfo.Split("@");
         string model = db[0];
         string batch_id = db[1];
-        var www = UnityWebRequest.Get(DALNETRO_BASE_URL + "/firmware/" + model + "/" + batch_id + "/latest");
+        using var www = UnityWebRequest.Get(DALNETRO_BASE_URL + "/firmware/" + model + "/" + batch_id + "/latest");
         foreach (var h in DalnetroHeaders) {
             www.SetRequestHeader(h.Key, h.Value);
         }
@@ -208,7 +209,7 @@ public class MOXIFWUpdateManager : MonoBehaviour
         string[] db = deviceModelInfo.Split("@");
         string model = db[0];
         string batch_id = db[1];
-        var www = UnityWebRequest.Get(DALNETRO_BASE_URL + "/firmware/" + model + "/" + batch_id + "/latest/download");
+        using var www = UnityWebRequest.Get(DALNETRO_BASE_URL + "/firmware/" + model + "/" + batch_id + "/latest/download");
         foreach (var h in DalnetroHeaders) {
             www.SetRequestHeader(h.Key, h.Value);
         }

@@ -198,13 +198,16 @@ namespace SYVEVO
               // the cast or GetComponent yields null.
               SYVEVOController mc = ( Instantiate(syvevoControllerSource, transform) as GameObject).GetComponent<SYVEVOController>();
               mc.Init();
-              syvevoControllers.Add(mc);
+              lock (lockThreadObj) {
+                syvevoControllers.Add(mc);
+              }
             }
         }
 
         /// <summary>
         /// Works on the singleton's list and resets every controller before destroying its object.
-        /// The list ends empty but stays allocated.
+        /// The list ends empty but stays allocated. It holds lockThreadObj, as the acquisition
+        /// thread does while it walks the list.
         /// </summary>
         public void ReleaseAllControllers()
         {
@@ -213,15 +216,17 @@ namespace SYVEVO
               return;
             }
 
-            int size = list.Count;
-            for (int i=0; i < size; ++i) {
-                list[i].ReleaseController();
-                list[i].ReleaseAvatar();
-                Destroy(list[i].gameObject);
-                list[i] = null;
-            }
+            lock (lockThreadObj) {
+              int size = list.Count;
+              for (int i=0; i < size; ++i) {
+                  list[i].ReleaseController();
+                  list[i].ReleaseAvatar();
+                  Destroy(list[i].gameObject);
+                  list[i] = null;
+              }
 
-            list.Clear();
+              list.Clear();
+            }
 
             numPlayer = 0;
         }
@@ -375,7 +380,6 @@ namespace SYVEVO
             float fNetworkElapsedTimne = 0.0f;
             float fThreadSPF;
             float fTemp;
-            System.DateTime tbefore;
             int size = 0;
             int i = 0;
 
@@ -423,10 +427,9 @@ namespace SYVEVO
                     currentRecordedFrame++;
                   }
 
-                  tbefore = System.DateTime.Now;
-                  // Adds the time spent updating controllers, so the next period accounts for work
-                  // done inside this one.
-                  fTemp = fElapsedTime + (float)(tbefore - t1).TotalSeconds;
+                  // The time spent updating controllers lies after t1, so the next timeGap
+                  // (from t0 = t1) already counts it.
+                  fTemp = fElapsedTime;
 
                   // Carries the overshoot into the next period. With SPF 0.01667 and 0.02 elapsed,
                   // 0.00333 s carries over.
@@ -707,13 +710,12 @@ namespace SYVEVO
               int iChannel = responseData.iChannel;
 
               SYVEVOController mctrl = GetSYVEVOController(channel);
-              // Failed stops are dropped, so FinishWaitingStop is never called and
-              // IsAllControllerIdle stays false for that controller.
-              if (mctrl != null && bOK) {
+              // A failed stop also ends the wait, and listeners get its result.
+              if (mctrl != null) {
                   mctrl.FinishWaitingStop();
 
                   if (mxStopResponse != null) {
-                      mxStopResponse.Invoke(mctrl, 0, true);
+                      mxStopResponse.Invoke(mctrl, 0, bOK);
                   }
               }
             }
