@@ -110,8 +110,9 @@ namespace SYVEVO
             {
                 if (x != missing)
                 {
-                    quaternion[(x + 3) % 4] = ((compressed & _NegBit) > 0f ? -1f : 1f) * ((float)(compressed & _elementPrecisionMask) * _decodingMask);
-                    sqrtAdd += quaternion[(x + 3) % 4] * quaternion[(x + 3) % 4];
+                    int slot = (x + 3) % 4;
+                    quaternion[slot] = ((compressed & _NegBit) > 0f ? -1f : 1f) * ((float)(compressed & _elementPrecisionMask) * _decodingMask);
+                    sqrtAdd += quaternion[slot] * quaternion[slot];
                     compressed = compressed >> 10;
                 }
             }
